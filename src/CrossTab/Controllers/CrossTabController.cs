@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Web.Http;
+using System.Net.Http;
+using MongoDB.Bson;
+using MongoDB.Bson.Serialization;
+using Aldabex.PollStudio.Models;
+using Aldabex.PollStudio.DAL;
+using Aldabex.PollStudio.Helpers;
+using PollStudioHelpers;
+
+namespace Aldabex.CrossTab.Controllers
+{
+    [RoutePrefix("")]
+    [AllowAnonymous]
+    public class CrossTabController : ApiController
+    {
+        [Route("crosstab")]
+        [HttpGet]
+        public IHttpActionResult CrossTabSingleResp(string surveyCode, string bannerQuest = null, string stubQuest = null)
+        {
+            VariableLabelDAL VariableLabelDAL = new VariableLabelDAL(surveyCode);
+            var DataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
+            var BannerValues = new List<string>();
+            var StubValues = new List<string>();
+            var listBanVariableLables = new List<VariableLabel>();
+            var listVariableLables = new List<VariableLabel>();
+            var listTable = new List<Table>();
+            VariableLabel VariableLabelVar = null;
+            VariableLabel VariableLabelVarOpen = null;
+            Table TableTemp = null;
+            // Banner values
+            if (bannerQuest != null)
+            {
+                BannerValues = bannerQuest.Split(',').ToList();
+                foreach (var banner in BannerValues)
+                {
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => banner == x.QuestCode).ToList();
+                    if (lstVariableLabel.Count > 0)
+                    {
+                        foreach (var vl in lstVariableLabel)
+                        {
+                            listBanVariableLables.Add(vl);
+                            VariableLabelVar = vl;
+                        }
+                    }
+                }
+            }
+
+            // Stub Values
+            if (stubQuest != null)
+            {
+                StubValues = stubQuest.Split(',').ToList();
+                foreach (var stub in StubValues)
+                {
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => stub == x.QuestCode).ToList();
+                    if (lstVariableLabel.Count > 0)
+                    {
+                        foreach (var genVl in lstVariableLabel)
+                        {
+                            listVariableLables.Add(genVl);
+                            VariableLabelVarOpen = genVl;
+                        }
+                    }
+                }
+            }
+
+            // Generating Table
+            TableTemp = null;
+            if (VariableLabelVar != null && VariableLabelVarOpen != null)
+            {
+                if (listBanVariableLables.Count > 0 && listVariableLables.Count > 0)
+                {
+                    foreach (var vl in listVariableLables)
+                    {
+                        TableTemp = DataHelper.CrossTabTable(vl, listBanVariableLables[0], listVariableLables, listBanVariableLables, null, null, null, true);
+                        listTable.Add(TableTemp);
+                    }
+                }
+            }
+
+            // Referring Questions
+            else if (VariableLabelVar != null)
+            {
+                foreach (var vl in listBanVariableLables)
+                {
+                    //generate Table
+                    TableTemp = DataHelper.FreqSingleRespTable(vl, null, null, true);
+                    TableTemp.bannerActive = true;
+                    var countAll = DataHelper.CountAll(null);
+                    TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
+                    var dataPoints = DataHelper.PercSingleResp(vl, null, false);
+                    TableTemp.Banners[0].Values = dataPoints.Values.ToList();
+
+                    listTable.Add(TableTemp);
+                }
+            }
+            else if (VariableLabelVarOpen != null)
+            {
+                foreach (var vl in listVariableLables)
+                {
+                    //generate Table
+                    TableTemp = DataHelper.FreqSingleRespTable(vl, null, null, true);
+                    TableTemp.stubActive = true;
+                    var countAll = DataHelper.CountAll(null);
+                    TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
+                    var dataPoints = DataHelper.PercSingleResp(vl, null, false);
+                    TableTemp.Banners[0].Values = dataPoints.Values.ToList();
+                    listTable.Add(TableTemp);
+                }
+            }
+
+            return Ok(listTable);
+        }
+
+        [Route("topline-report")]
+        [HttpGet]
+        public IHttpActionResult GetTopLineReport(string surveyCode, string bannerQuest = null, string stubQuest = null)
+        {
+            VariableLabelDAL VariableLabelDAL = new VariableLabelDAL(surveyCode);
+            var DataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
+            var SurveyDAL = new SurveyDAL();
+            var Survey = SurveyDAL.GetDetails(surveyCode);
+            var listTable = new List<Table>();
+
+
+            // Get Query
+            string query = "{\"$and\":[{\"sys_survey_status\":{\"$in\":[1]}}]}";
+
+            BsonDocument expressionFilterQuery =
+                query == null
+                    ? null
+                    : BsonSerializer.Deserialize<BsonDocument>(query);
+
+            if (Survey.Questionnaire.Questions.Count > 0)
+            {
+                // Parent Questions Loop
+                for (int i = 0; i < Survey.Questionnaire.Questions.Count; i++)
+                {
+                    // Banner values
+                    var BannerValues = new List<string>();
+                    Question Quest = new Question();
+                    var listVariableLables = new List<VariableLabel>();
+                    var listBanVariableLables = new List<VariableLabel>();
+                    VariableLabel VariableLabelVar = null;
+                    VariableLabel VariableLabelVarOpen = null;
+                    Quest = Survey.Questionnaire.Questions[i];
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => Quest.Code == x.QuestCode).ToList();
+                    if (lstVariableLabel.Count > 0)
+                    {
+                        foreach (var vl in lstVariableLabel)
+                        {
+                            listVariableLables.Add(vl);
+                            VariableLabelVar = vl;
+                        }
+                    }
+
+                    // Generating Table
+                    Table TableTemp = null;
+                    if (Quest.Type == "OpenEnd")
+                    {
+                        foreach (var vl in listVariableLables)
+                        {
+                            TableTemp = DataHelper.FreqOpenEndRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            TableTemp.Banners[0].Values = dataPoints.Values.ToList();
+                            TableTemp.Type = "OpenEnd";
+                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
+                            listTable.Add(TableTemp);
+                        }
+                    }
+                    if (Quest.Type == "SingleSelect")
+                    {
+                        foreach (var vl in listVariableLables)
+                        {
+                            TableTemp = DataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            TableTemp.Banners[0].Values = dataPoints.Values.ToList();
+                            TableTemp.Type = "SingleSelect";
+                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
+                            listTable.Add(TableTemp);
+                        }
+                    }
+                    if (Quest.Type == "MultiSelect")
+                    {
+                        TableTemp = DataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
+                        var dataPoints = DataHelper.PercMultiResp(listVariableLables, expressionFilterQuery, null, true);
+                        TableTemp.Banners[0].Values = dataPoints.Values.ToList();
+                        TableTemp.Banners[0].Id = Quest.Code;
+                        TableTemp.Banners[0].Name = Quest.Text;
+                        TableTemp.Type = "MultiSelect";
+                        var countAll = DataHelper.CountAll(expressionFilterQuery);
+                        TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
+                        listTable.Add(TableTemp);
+                    }
+                    if (Quest.Type == "Grid")
+                    {
+                        var tab = new Table();
+                        var AllTables = new List<Table>();
+                        foreach (var vl in listVariableLables)
+                        {
+                            tab = DataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            tab.Banners[0].Values = dataPoints.Values.ToList();
+                            tab.Type = "SingleSelect";
+                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            tab.Banners[0].Base = Convert.ToInt32(countAll);
+                            AllTables.Add(tab);
+                        }
+                        TableTemp = DataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
+                        TableTemp.Banners.Clear();
+                        foreach (var z in AllTables)
+                        {
+                            TableTemp.Banners.Add(z.Banners[0]);
+                        }
+                        TableTemp.Type = "Grid";
+                        TableTemp.QuestText = "[" + Quest.Code + " : Grid] " + Quest.Text;
+                        listTable.Add(TableTemp);
+                    }
+                }
+                return Ok(listTable);
+            }
+            else
+            {
+                return Ok(listTable);
+            }
+        }
+    }
+}
