@@ -23,7 +23,7 @@ namespace Aldabex.PollStudio.Controllers
         public IHttpActionResult Decrypt(string encryptedText)
         {
             Cryptography c = new Cryptography();
-            string encryptedText2 = c.Encrypt(encryptedText);
+            string encryptedText2 = c.Decrypt(encryptedText);
             return Ok(encryptedText2);
         }
     }

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Builder;
 using System.Web.Http.OData.Query;
 
 namespace Aldabex.PollStudio.Controllers

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.Results;
 using System.Web.Http.OData;
 using System.Web.Http.OData.Extensions;
@@ -27,7 +26,7 @@ namespace Aldabex.PollStudio.Controllers
 		[HttpGet]
 		public PageResult<BsonDocument> GetQueryable(string surveyCode, ODataQueryOptions<BsonDocument> options)
 		{
-			IQueryable results = options.ApplyTo(new TranslationDAL(surveyCode).GetQueryable());
+			IQueryable results = options.ApplyTo(new ExternalDataDAL(surveyCode).GetQueryable());
 			var presult = new PageResult<BsonDocument>(
 				results as IEnumerable<BsonDocument>,
 				Request.ODataProperties().NextLink,
@@ -46,6 +45,7 @@ namespace Aldabex.PollStudio.Controllers
 
 			JsonSerializerSettings settings = new JsonSerializerSettings();
 			settings.NullValueHandling = NullValueHandling.Ignore;
+			settings.Converters.Add(new Common.BsonJsonConverter());
 
 			return Json(doc, settings);
 		}

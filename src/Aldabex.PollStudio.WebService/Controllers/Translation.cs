@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.Results;
 using System.Web.Http.OData;
 using System.Web.Http.OData.Extensions;

@@ -288,7 +288,7 @@ namespace Aldabex.PollStudio.Controllers
                 await content.ReadAsMultipartAsync(provider);
 
                 var uploadingFileName = provider.FileData.Select(x => x.LocalFileName).FirstOrDefault();
-                var originalFileName = fileuploadPath + "\\" + provider.Contents[0].Headers.ContentDisposition.FileName.Trim('\"');
+                var originalFileName = Path.Combine(fileuploadPath, provider.Contents[0].Headers.ContentDisposition.FileName.Trim('\"'));
 
                 if (respId.HasValue)
                 {

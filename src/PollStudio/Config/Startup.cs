@@ -14,6 +14,7 @@ namespace Aldabex.Config
         {
             var httpConfig = new HttpConfiguration();
 
+            app.Use<GlobalExceptionMiddleware>();
             ConfigureOAuth(app);
 
             app.UseCors(CorsOptions.AllowAll);

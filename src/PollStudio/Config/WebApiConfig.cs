@@ -32,6 +32,7 @@ namespace Aldabex.Config
             jsonFormatter.SerializerSettings.PreserveReferencesHandling = Newtonsoft.Json.PreserveReferencesHandling.None;
             config.Formatters.Remove(config.Formatters.XmlFormatter);
             jsonFormatter.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
+            jsonFormatter.SerializerSettings.Converters.Add(new Aldabex.PollStudio.Common.BsonJsonConverter());
         }
     }
 }

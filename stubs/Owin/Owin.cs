@@ -1,0 +1,158 @@
+// Stand-in (stubs/) for the OWIN pieces PollStudio uses (Owin.IAppBuilder, Microsoft.Owin's OwinMiddleware and
+// context, app.Use<T>()), which are not served here: only the members PollStudio calls, over System.Web's HttpContext.
+using Microsoft.Owin;
+using System;
+using System.Collections.Generic;
+using System.Security.Claims;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+
+namespace Owin
+{
+    public interface IAppBuilder
+    {
+        IAppBuilder Use(object middleware, params object[] args);
+    }
+
+    public class AppBuilder : IAppBuilder
+    {
+        private readonly List<Tuple<Type, object[]>> middlewares = new List<Tuple<Type, object[]>>();
+
+        // middleware: a type deriving from OwinMiddleware, built with (next, args...)
+        public IAppBuilder Use(object middleware, params object[] args)
+        {
+            middlewares.Add(Tuple.Create((Type)middleware, args));
+            return this;
+        }
+
+        public OwinMiddleware Build()
+        {
+            OwinMiddleware next = new NotFoundMiddleware();
+            for (int i = middlewares.Count - 1; i >= 0; i--)
+            {
+                var args = new List<object> { next };
+                args.AddRange(middlewares[i].Item2);
+                next = (OwinMiddleware)Activator.CreateInstance(middlewares[i].Item1, args.ToArray());
+            }
+            return next;
+        }
+
+        private class NotFoundMiddleware : OwinMiddleware
+        {
+            public NotFoundMiddleware() : base(null) { }
+
+            public override Task Invoke(IOwinContext context)
+            {
+                context.Response.StatusCode = 404;
+                return Task.FromResult(0);
+            }
+        }
+    }
+
+    public static class AppBuilderUseExtensions
+    {
+        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args)
+        {
+            return app.Use(typeof(T), args);
+        }
+    }
+}
+
+namespace Microsoft.Owin
+{
+    public abstract class OwinMiddleware
+    {
+        protected OwinMiddleware(OwinMiddleware next)
+        {
+            Next = next;
+        }
+
+        protected OwinMiddleware Next { get; set; }
+
+        public abstract Task Invoke(IOwinContext context);
+    }
+
+    public interface IOwinContext
+    {
+        IOwinRequest Request { get; }
+        IOwinResponse Response { get; }
+        HttpContext HttpContext { get; }
+    }
+
+    public interface IOwinRequest
+    {
+        string Method { get; }
+        Uri Uri { get; }
+        IPrincipal User { get; set; }
+        string GetHeader(string name);
+    }
+
+    public interface IOwinResponse
+    {
+        int StatusCode { get; set; }
+        string ReasonPhrase { get; set; }
+        string ContentType { get; set; }
+        System.IO.Stream Body { get; }
+        void AppendHeader(string name, string value);
+        void Write(string text);
+    }
+
+    public class OwinContext : IOwinContext, IOwinRequest, IOwinResponse
+    {
+        public OwinContext(HttpContext httpContext)
+        {
+            HttpContext = httpContext;
+            User = httpContext.User ?? new ClaimsPrincipal(new ClaimsIdentity());
+        }
+
+        public HttpContext HttpContext { get; private set; }
+        public IOwinRequest Request { get { return this; } }
+        public IOwinResponse Response { get { return this; } }
+
+        public string Method { get { return HttpContext.Request.HttpMethod; } }
+        public Uri Uri { get { return HttpContext.Request.Url; } }
+
+        public IPrincipal User
+        {
+            get { return HttpContext.User; }
+            set { HttpContext.User = value; Thread.CurrentPrincipal = value; }
+        }
+
+        public string GetHeader(string name)
+        {
+            return HttpContext.Request.Headers[name];
+        }
+
+        public int StatusCode
+        {
+            get { return HttpContext.Response.StatusCode; }
+            set { HttpContext.Response.StatusCode = value; }
+        }
+
+        public string ReasonPhrase
+        {
+            get { return HttpContext.Response.StatusDescription; }
+            set { if (!string.IsNullOrEmpty(value)) HttpContext.Response.StatusDescription = value; }
+        }
+
+        public string ContentType
+        {
+            get { return HttpContext.Response.ContentType; }
+            set { HttpContext.Response.ContentType = value; }
+        }
+
+        public System.IO.Stream Body { get { return HttpContext.Response.OutputStream; } }
+
+        public void AppendHeader(string name, string value)
+        {
+            HttpContext.Response.AppendHeader(name, value);
+        }
+
+        public void Write(string text)
+        {
+            HttpContext.Response.Write(text);
+        }
+    }
+}

@@ -1,0 +1,239 @@
+// Stand-in for a MongoDB server (stubs/): an in-memory server speaking the MongoDB wire
+// protocol for the MongoDB .NET driver, handing query, update and pipeline work to mingo
+// and bson. Not a database: nothing is persisted.
+'use strict';
+const net = require('net');
+const { serialize, deserialize, calculateObjectSize, EJSON, ObjectId, Long, BSONRegExp } = require('bson');
+const mingo = require('mingo');
+
+const portAt = process.argv.indexOf('--port'); // usage: node server.js [--port N]
+const PORT = portAt > 0 ? Number(process.argv[portAt + 1]) : 27017;
+const AGG = { processingMode: mingo.ProcessingMode.CLONE_INPUT }; // stages must not change stored docs
+
+const dbs = new Map();     // db -> Map(collection -> array of docs, with .ids: Set of _id keys)
+const cursors = new Map(); // cursor id -> { ns, docs, pos }
+let lastCursorId = 0, lastRequestId = 0, lastConnectionId = 0;
+
+const fail = (code, message) => { throw Object.assign(new Error(message), { code }); };
+const errorOf = e => ({ code: typeof e.code === 'number' ? e.code : 2, errmsg: e.message }); // 2: BadValue
+const isPlain = v => v?.constructor === Object;
+const idKey = v => (v instanceof ObjectId ? v.toHexString() : EJSON.stringify({ v }, { relaxed: false }));
+// A copy of d with _id first: the given id, else d's own, else a new ObjectId.
+const withId = (d, id = d._id === undefined ? new ObjectId() : d._id) => Object.assign({ _id: id }, d, { _id: id });
+
+function coll(db, name, create) {
+  const d = dbs.get(db) || (create ? dbs.set(db, new Map()).get(db) : new Map());
+  if (create && !d.has(name)) d.set(name, Object.assign([], { ids: new Set() }));
+  return d.get(name);
+}
+
+function find(db, name, filter, { projection, sort, skip, limit } = {}) {
+  const cur = mingo.find(coll(db, name) || [], filter || {}, projection);
+  return (sort ? cur.sort(sort) : cur).skip(skip || 0).limit(Math.abs(limit || 0) || Infinity).all();
+}
+
+// A new doc: doc changed by u (a replacement, an operator doc or a pipeline).
+function applyUpdate(doc, u, arrayFilters, query, inserting) {
+  if (Array.isArray(u)) return withId(mingo.aggregate([doc], u, AGG)[0] || {}, doc._id);
+  if (!Object.keys(u).some(k => k[0] === '$')) return withId(u, doc._id);
+  const { $setOnInsert, ...mod } = u;
+  if ($setOnInsert && inserting) mod.$set = { ...mod.$set, ...$setOnInsert };
+  const next = deserialize(serialize(doc));
+  if (Object.keys(mod).length) mingo.update(next, mod, arrayFilters, query);
+  return next;
+}
+
+// An upserted doc starts from the equality fields of the query.
+function upsertDoc(q, u, arrayFilters) {
+  const fields = {};
+  (function addFields(q) {
+    for (const [path, v] of Object.entries(q || {})) {
+      if (path === '$and') v.forEach(addFields);
+      else if (path[0] !== '$' && !(isPlain(v) && Object.keys(v).some(k => k[0] === '$'))) fields[path] = v;
+    }
+  })(q);
+  const { _id, ...rest } = fields, seed = _id === undefined ? {} : { _id };
+  mingo.update(seed, { $set: rest }); // mingo refuses to $set an _id
+  return withId(applyUpdate(seed, u, arrayFilters, undefined, true), _id);
+}
+
+function insertUnique(ns, docs, d) {
+  const key = idKey(d._id);
+  if (docs.ids.has(key)) fail(11000, `E11000 duplicate key error collection: ${ns} index: _id_`);
+  docs.ids.add(key);
+  docs.push(d);
+}
+
+// Updates the docs matching q (only the first unless multi); upserts when none match.
+function modify(db, name, q, u, { multi, upsert, arrayFilters, sort }) {
+  const docs = coll(db, name, true), changes = [];
+  for (const old of find(db, name, q, { sort, limit: multi ? 0 : 1 })) {
+    const next = applyUpdate(old, u, arrayFilters, q);
+    docs[docs.indexOf(old)] = next;
+    changes.push([old, next]);
+  }
+  const upserted = !changes.length && upsert ? upsertDoc(q, u, arrayFilters) : undefined;
+  if (upserted) insertUnique(`${db}.${name}`, docs, upserted);
+  return { changes, upserted };
+}
+
+function remove(docs = [], gone) {
+  const set = new Set(gone);
+  let kept = 0;
+  for (const d of docs) if (!set.has(d)) docs[kept++] = d; else docs.ids.delete(idKey(d._id));
+  docs.length = kept;
+  return gone.length;
+}
+
+// Runs fn on each write, adding up the n it returns; an error stops an ordered batch.
+function writes(cmd, items, fn, counts = {}) {
+  const writeErrors = [];
+  let n = 0;
+  items.every((item, index) => {
+    try { n += fn(item, index); return true; } catch (e) {
+      writeErrors.push({ index, ...errorOf(e) });
+      return cmd.ordered === false;
+    }
+  });
+  return { n, ...counts, ...(writeErrors.length && { writeErrors }), ok: 1 };
+}
+
+function takeBatch(c, size) {
+  const out = [];
+  for (let bytes = 0; c.pos < c.docs.length && out.length < size; out.push(c.docs[c.pos++])) {
+    bytes += calculateObjectSize(c.docs[c.pos]);
+    if (out.length && bytes > 15e6) break; // keep the reply under maxBsonObjectSize
+  }
+  return out;
+}
+
+function openCursor(ns, docs, batchSize = 101, singleBatch = false) {
+  const c = { ns, docs, pos: 0 }, firstBatch = takeBatch(c, batchSize);
+  let id = 0;
+  if (!singleBatch && c.pos < docs.length) cursors.set(id = ++lastCursorId, c);
+  return { cursor: { firstBatch, id: Long.fromNumber(id), ns }, ok: 1 };
+}
+
+const hello = (db, cmd, conn) => ({
+  helloOk: true, isWritablePrimary: true, ismaster: true, maxBsonObjectSize: 16777216,
+  maxMessageSizeBytes: 48000000, maxWriteBatchSize: 100000, localTime: new Date(),
+  minWireVersion: 0, maxWireVersion: 17, connectionId: conn.id, ok: 1,
+});
+const ok = () => ({ ok: 1 });
+
+const commands = {
+  hello, isMaster: hello, ismaster: hello, ping: ok, endSessions: ok, killAllSessions: ok,
+  buildInfo: () => ({ version: '6.0.0', versionArray: [6, 0, 0, 0], ok: 1 }),
+  getLastError: () => ({ err: null, n: 0, ok: 1 }),
+
+  find: (db, cmd) => openCursor(`${db}.${cmd.find}`, find(db, cmd.find, cmd.filter, cmd),
+    cmd.batchSize, cmd.singleBatch || cmd.limit < 0),
+  getMore(db, cmd) {
+    const id = Number(cmd.getMore), c = cursors.get(id) || fail(43, `cursor id ${id} not found`);
+    const nextBatch = takeBatch(c, cmd.batchSize || Infinity);
+    if (c.pos >= c.docs.length) cursors.delete(id);
+    return { cursor: { nextBatch, id: Long.fromNumber(cursors.has(id) ? id : 0), ns: c.ns }, ok: 1 };
+  },
+  killCursors: (db, cmd) => (cmd.cursors.forEach(id => cursors.delete(Number(id))), { cursorsKilled: cmd.cursors, ok: 1 }),
+  aggregate: (db, cmd) => openCursor(`${db}.${cmd.aggregate}`,
+    mingo.aggregate(coll(db, cmd.aggregate) || [], cmd.pipeline, AGG), cmd.cursor?.batchSize),
+  count: (db, cmd) => ({ n: find(db, cmd.count, cmd.query, cmd).length, ok: 1 }),
+  distinct(db, cmd) {
+    const pipeline = [{ $match: cmd.query || {} }, { $unwind: `$${cmd.key}` }, { $group: { _id: `$${cmd.key}` } }];
+    return { values: mingo.aggregate(coll(db, cmd.distinct) || [], pipeline, AGG).map(g => g._id), ok: 1 };
+  },
+
+  insert: (db, cmd) => writes(cmd, cmd.documents, d => (insertUnique(`${db}.${cmd.insert}`, coll(db, cmd.insert, true), withId(d)), 1)),
+  delete: (db, cmd) => writes(cmd, cmd.deletes, s => remove(coll(db, cmd.delete), find(db, cmd.delete, s.q, s))),
+  update(db, cmd) {
+    const counts = { nModified: 0, upserted: [] };
+    return writes(cmd, cmd.updates, (s, index) => {
+      const { changes, upserted } = modify(db, cmd.update, s.q, s.u, s);
+      counts.nModified += changes.filter(([old, next]) => !serialize(old).equals(serialize(next))).length;
+      if (upserted) counts.upserted.push({ index, _id: upserted._id });
+      return changes.length + (upserted ? 1 : 0);
+    }, counts);
+  },
+  findAndModify(db, cmd) {
+    const name = cmd.findAndModify;
+    if (cmd.remove) {
+      const value = find(db, name, cmd.query, { sort: cmd.sort, limit: 1 })[0] || null;
+      return { lastErrorObject: { n: remove(coll(db, name), value ? [value] : []) }, value, ok: 1 };
+    }
+    const { changes: [[old, next] = []], upserted } = modify(db, name, cmd.query, cmd.update, { ...cmd, multi: false });
+    const value = (cmd.new ? next || upserted : old) || null;
+    const lastErrorObject = { n: old || upserted ? 1 : 0, updatedExisting: !!old, ...(upserted && { upserted: upserted._id }) };
+    return { lastErrorObject, value: value && cmd.fields ? mingo.find([value], {}, cmd.fields).all()[0] : value, ok: 1 };
+  },
+
+  listCollections(db, cmd) {
+    const all = [...(dbs.get(db)?.keys() || [])].map(name => ({ name, type: 'collection', options: {}, info: { readOnly: false } }));
+    return openCursor(`${db}.$cmd.listCollections`, mingo.find(all, cmd.filter || {}).all(), cmd.cursor?.batchSize);
+  },
+  listDatabases: () => ({ databases: [...dbs.keys()].map(name => ({ name, sizeOnDisk: 0, empty: false })), totalSize: 0, ok: 1 }),
+  create: (db, cmd) => (coll(db, cmd.create, true), { ok: 1 }),
+  drop: (db, cmd) => (dbs.get(db)?.delete(cmd.drop) ? { ns: `${db}.${cmd.drop}`, ok: 1 } : fail(26, 'ns not found')),
+  dropDatabase: db => (dbs.delete(db), { dropped: db, ok: 1 }),
+  createIndexes: (db, cmd) => (coll(db, cmd.createIndexes, true), { numIndexesBefore: 1, numIndexesAfter: 1, ok: 1 }), // not kept
+  listIndexes: (db, cmd) => openCursor(`${db}.${cmd.listIndexes}`, [{ v: 2, key: { _id: 1 }, name: '_id_' }]),
+};
+
+function runCommand(conn, body) {
+  const name = Object.keys(body)[0];
+  try {
+    if (!Object.hasOwn(commands, name)) fail(59, `no such command: ${name}`);
+    return commands[name](body.$db || 'admin', body, conn);
+  } catch (e) {
+    return { ok: 0, ...errorOf(e) };
+  }
+}
+
+// bson would turn the BSON regex option "s" into the JS flag "g", so RegExps are built here.
+function jsRegex(v) {
+  if (v instanceof BSONRegExp) return new RegExp(v.pattern, [...v.options].filter(f => 'imsu'.includes(f)).join(''));
+  if (Array.isArray(v) || isPlain(v)) for (const k of Object.keys(v)) v[k] = jsRegex(v[k]);
+  return v;
+}
+const docAt = (msg, at) => {
+  const end = at + msg.readInt32LE(at);
+  return [jsRegex(deserialize(msg.subarray(at, end), { bsonRegExp: true })), end];
+};
+
+// Answers OP_MSG (2013) with OP_MSG, and OP_QUERY (2004, only the handshake) with OP_REPLY (1).
+function onMessage(conn, msg) {
+  const requestId = msg.readInt32LE(4), opCode = msg.readInt32LE(12);
+  let body = {}, prefix, doc;
+  if (opCode === 2013) { // flags, sections (0: body, 1: document sequence), checksum?
+    const flags = msg.readUInt32LE(16), end = msg.length - (flags & 1 ? 4 : 0), seqs = {};
+    for (let at = 20; at < end;) {
+      if (msg[at++] === 0) { [body, at] = docAt(msg, at); continue; }
+      const stop = at + msg.readInt32LE(at), id = msg.toString('utf8', at + 4, at = msg.indexOf(0, at + 4));
+      for (seqs[id] = [], at++; at < stop; seqs[id].push(doc)) [doc, at] = docAt(msg, at);
+    }
+    Object.assign(body, seqs);
+    if (flags & 2) return runCommand(conn, body); // moreToCome: no reply
+    prefix = Buffer.alloc(5); // flags 0, section kind 0
+  } else if (opCode === 2004) { // flags, "<db>.$cmd", skip, return, query
+    const nameEnd = msg.indexOf(0, 20);
+    body = { ...docAt(msg, nameEnd + 9)[0], $db: msg.toString('utf8', 20, nameEnd).split('.')[0] };
+    prefix = Buffer.alloc(20); // OP_REPLY: flags, cursor id (int64), starting from, number returned
+    prefix.writeInt32LE(1, 16);
+  } else throw new Error(`unsupported opCode ${opCode}`);
+  const reply = serialize(runCommand(conn, body)), header = Buffer.alloc(16);
+  [16 + prefix.length + reply.length, ++lastRequestId, requestId, opCode === 2004 ? 1 : 2013].forEach((v, i) => header.writeInt32LE(v, 4 * i));
+  conn.sock.write(Buffer.concat([header, prefix, reply]));
+}
+
+net.createServer(sock => {
+  const conn = { id: ++lastConnectionId, sock };
+  let chunks = [], have = 0;
+  sock.on('error', e => console.error(`connection ${conn.id}: ${e.message}`));
+  sock.on('data', chunk => { // a message may come in pieces, or several in one chunk
+    chunks.push(chunk); have += chunk.length;
+    while (have >= 4 && have >= (chunks[0].length >= 4 ? chunks[0] : Buffer.concat(chunks)).readInt32LE(0)) {
+      const all = Buffer.concat(chunks), len = all.readInt32LE(0);
+      [chunks, have] = [[all.subarray(len)], have - len];
+      try { onMessage(conn, all.subarray(0, len)); } catch (e) { return sock.destroy(e); } // unreadable message
+    }
+  });
+}).listen(PORT, '127.0.0.1', () => console.log(`mongod stand-in listening on 127.0.0.1:${PORT}`));

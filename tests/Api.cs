@@ -1,0 +1,106 @@
+using MongoDB.Bson;
+using MongoDB.Driver;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+
+namespace PollStudio.Tests
+{
+    // calls the started program over HTTP on loopback, as its clients do, and seeds MongoDB through the driver
+    public static class Api
+    {
+        public static readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/") };
+        public static readonly IMongoDatabase Db = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("PollStudio");
+
+        public static string WebRoot
+        {
+            get
+            {
+                var dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "src", "Web.config")))
+                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return Path.Combine(dir, "src");
+            }
+        }
+
+        public static string NewCode()
+        {
+            return "t" + Guid.NewGuid().ToString("n").Substring(0, 10);
+        }
+
+        public static HttpResponseMessage Send(HttpMethod method, string url, object body = null, string token = null)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (token != null)
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            if (body is HttpContent)
+                request.Content = (HttpContent)body;
+            else if (body != null)
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return Client.SendAsync(request).Result;
+        }
+
+        public static HttpResponseMessage Get(string url, string token = null)
+        {
+            return Send(HttpMethod.Get, url, null, token);
+        }
+
+        public static HttpResponseMessage Post(string url, object body, string token = null)
+        {
+            return Send(HttpMethod.Post, url, body, token);
+        }
+
+        public static string Text(HttpResponseMessage response)
+        {
+            var body = response.Content.ReadAsStreamAsync().Result;
+            if (response.Content.Headers.ContentEncoding.Contains("gzip"))
+                body = new System.IO.Compression.GZipStream(body, System.IO.Compression.CompressionMode.Decompress);
+            return new StreamReader(body).ReadToEnd();
+        }
+
+        // the body of a 200 answer, parsed
+        public static JToken Json(HttpResponseMessage response)
+        {
+            var text = Text(response);
+            if (response.StatusCode != HttpStatusCode.OK)
+                throw new Exception((int)response.StatusCode + " " + text);
+            return text == "" ? null : JToken.Parse(text);
+        }
+
+        // an .xlsx of sheets, each a header row then data rows
+        public static byte[] Xlsx(params (string Sheet, object[][] Rows)[] sheets)
+        {
+            var book = new System.Collections.Generic.Dictionary<string, object>();
+            foreach (var sheet in sheets)
+                book[sheet.Sheet] = sheet.Rows.Skip(1).Select(row => sheet.Rows[0].Select((h, i) => new { h, i })
+                    .ToDictionary(x => x.h.ToString(), x => row[x.i])).ToList();
+            var stream = new MemoryStream();
+            MiniExcelLibs.MiniExcel.SaveAs(stream, book);
+            return stream.ToArray();
+        }
+
+        public static string SeedUser(string role, params string[] surveys)
+        {
+            var userName = NewCode() + "@example.test";
+            var roleDoc = new BsonDocument { { "_id", ObjectId.GenerateNewId() }, { "Name", role } };
+            Db.GetCollection<BsonDocument>("AuthRole").InsertOne(roleDoc);
+            Db.GetCollection<BsonDocument>("AuthUser").InsertOne(new BsonDocument
+            {
+                { "Name", "Tester" }, { "UserName", userName }, { "Password", "secret" },
+                { "Role", roleDoc }, { "Surveys", new BsonArray(surveys) }
+            });
+            return userName;
+        }
+
+        public static string Token(string role = "Admin", params string[] surveys)
+        {
+            return (string)Json(Post("auth/token", new { UserName = SeedUser(role, surveys), Password = "secret" }));
+        }
+    }
+}
