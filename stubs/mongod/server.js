@@ -17,6 +17,7 @@ let lastCursorId = 0, lastRequestId = 0, lastConnectionId = 0;
 const fail = (code, message) => { throw Object.assign(new Error(message), { code }); };
 const errorOf = e => ({ code: typeof e.code === 'number' ? e.code : 2, errmsg: e.message }); // 2: BadValue
 const isPlain = v => v?.constructor === Object;
+const hasOps = d => Object.keys(d).some(k => k[0] === '$');
 const idKey = v => (v instanceof ObjectId ? v.toHexString() : EJSON.stringify({ v }, { relaxed: false }));
 // A copy of d with _id first: the given id, else d's own, else a new ObjectId.
 const withId = (d, id = d._id === undefined ? new ObjectId() : d._id) => Object.assign({ _id: id }, d, { _id: id });
@@ -33,28 +34,22 @@ function find(db, name, filter, { projection, sort, skip, limit } = {}) {
 }
 
 // A new doc: doc changed by u (a replacement, an operator doc or a pipeline).
-function applyUpdate(doc, u, arrayFilters, query, inserting) {
+function applyUpdate(doc, u, query, inserting) {
   if (Array.isArray(u)) return withId(mingo.aggregate([doc], u, AGG)[0] || {}, doc._id);
-  if (!Object.keys(u).some(k => k[0] === '$')) return withId(u, doc._id);
+  if (!hasOps(u)) return withId(u, doc._id);
   const { $setOnInsert, ...mod } = u;
   if ($setOnInsert && inserting) mod.$set = { ...mod.$set, ...$setOnInsert };
   const next = deserialize(serialize(doc));
-  if (Object.keys(mod).length) mingo.update(next, mod, arrayFilters, query);
+  if (Object.keys(mod).length) mingo.update(next, mod, undefined, query);
   return next;
 }
 
 // An upserted doc starts from the equality fields of the query.
-function upsertDoc(q, u, arrayFilters) {
-  const fields = {};
-  (function addFields(q) {
-    for (const [path, v] of Object.entries(q || {})) {
-      if (path === '$and') v.forEach(addFields);
-      else if (path[0] !== '$' && !(isPlain(v) && Object.keys(v).some(k => k[0] === '$'))) fields[path] = v;
-    }
-  })(q);
-  const { _id, ...rest } = fields, seed = _id === undefined ? {} : { _id };
+function upsertDoc(q, u) {
+  const fields = Object.entries(q || {}).filter(([k, v]) => k[0] !== '$' && !(isPlain(v) && hasOps(v)));
+  const { _id, ...rest } = Object.fromEntries(fields), seed = _id === undefined ? {} : { _id };
   mingo.update(seed, { $set: rest }); // mingo refuses to $set an _id
-  return withId(applyUpdate(seed, u, arrayFilters, undefined, true), _id);
+  return withId(applyUpdate(seed, u, undefined, true), _id);
 }
 
 function insertUnique(ns, docs, d) {
@@ -65,23 +60,20 @@ function insertUnique(ns, docs, d) {
 }
 
 // Updates the docs matching q (only the first unless multi); upserts when none match.
-function modify(db, name, q, u, { multi, upsert, arrayFilters, sort }) {
+function modify(db, name, q, u, { multi, upsert, sort }) {
   const docs = coll(db, name, true), changes = [];
   for (const old of find(db, name, q, { sort, limit: multi ? 0 : 1 })) {
-    const next = applyUpdate(old, u, arrayFilters, q);
+    const next = applyUpdate(old, u, q);
     docs[docs.indexOf(old)] = next;
     changes.push([old, next]);
   }
-  const upserted = !changes.length && upsert ? upsertDoc(q, u, arrayFilters) : undefined;
+  const upserted = !changes.length && upsert ? upsertDoc(q, u) : undefined;
   if (upserted) insertUnique(`${db}.${name}`, docs, upserted);
   return { changes, upserted };
 }
 
-function remove(docs = [], gone) {
-  const set = new Set(gone);
-  let kept = 0;
-  for (const d of docs) if (!set.has(d)) docs[kept++] = d; else docs.ids.delete(idKey(d._id));
-  docs.length = kept;
+function remove(docs, gone) {
+  for (const d of gone) { docs.splice(docs.indexOf(d), 1); docs.ids.delete(idKey(d._id)); }
   return gone.length;
 }
 
@@ -98,20 +90,25 @@ function writes(cmd, items, fn, counts = {}) {
   return { n, ...counts, ...(writeErrors.length && { writeErrors }), ok: 1 };
 }
 
-function takeBatch(c, size) {
+function takeBatch(c, size) { // up to size docs, keeping the reply under maxBsonObjectSize
   const out = [];
   for (let bytes = 0; c.pos < c.docs.length && out.length < size; out.push(c.docs[c.pos++])) {
-    bytes += calculateObjectSize(c.docs[c.pos]);
-    if (out.length && bytes > 15e6) break; // keep the reply under maxBsonObjectSize
+    if ((bytes += calculateObjectSize(c.docs[c.pos])) > 15e6 && out.length) break;
   }
   return out;
 }
 
+// The next batch of cursor c; a drained cursor is forgotten and answered with id 0.
+function batch(c, size, key) {
+  const docs = takeBatch(c, size);
+  if (c.pos >= c.docs.length) cursors.delete(c.id);
+  return { cursor: { [key]: docs, id: Long.fromNumber(cursors.has(c.id) ? c.id : 0), ns: c.ns }, ok: 1 };
+}
+
 function openCursor(ns, docs, batchSize = 101, singleBatch = false) {
-  const c = { ns, docs, pos: 0 }, firstBatch = takeBatch(c, batchSize);
-  let id = 0;
-  if (!singleBatch && c.pos < docs.length) cursors.set(id = ++lastCursorId, c);
-  return { cursor: { firstBatch, id: Long.fromNumber(id), ns }, ok: 1 };
+  const c = { id: ++lastCursorId, ns, docs, pos: 0 };
+  if (!singleBatch) cursors.set(c.id, c);
+  return batch(c, batchSize, 'firstBatch');
 }
 
 const hello = (db, cmd, conn) => ({
@@ -128,15 +125,12 @@ const commands = {
 
   find: (db, cmd) => openCursor(`${db}.${cmd.find}`, find(db, cmd.find, cmd.filter, cmd),
     cmd.batchSize, cmd.singleBatch || cmd.limit < 0),
-  getMore(db, cmd) {
-    const id = Number(cmd.getMore), c = cursors.get(id) || fail(43, `cursor id ${id} not found`);
-    const nextBatch = takeBatch(c, cmd.batchSize || Infinity);
-    if (c.pos >= c.docs.length) cursors.delete(id);
-    return { cursor: { nextBatch, id: Long.fromNumber(cursors.has(id) ? id : 0), ns: c.ns }, ok: 1 };
-  },
-  killCursors: (db, cmd) => (cmd.cursors.forEach(id => cursors.delete(Number(id))), { cursorsKilled: cmd.cursors, ok: 1 }),
+  getMore: (db, cmd) => batch(cursors.get(Number(cmd.getMore)) || fail(43, `cursor id ${cmd.getMore} not found`),
+    cmd.batchSize || Infinity, 'nextBatch'),
+  killCursors: (db, cmd) => (cmd.cursors.forEach(id => cursors.delete(Number(id))), { ok: 1 }),
   aggregate: (db, cmd) => openCursor(`${db}.${cmd.aggregate}`,
-    mingo.aggregate(coll(db, cmd.aggregate) || [], cmd.pipeline, AGG), cmd.cursor?.batchSize),
+    mingo.aggregate(coll(db, cmd.aggregate) || [], cmd.pipeline, { ...AGG, collectionResolver: n => coll(db, n) || [] }),
+    cmd.cursor?.batchSize),
   count: (db, cmd) => ({ n: find(db, cmd.count, cmd.query, cmd).length, ok: 1 }),
   distinct(db, cmd) {
     const pipeline = [{ $match: cmd.query || {} }, { $unwind: `$${cmd.key}` }, { $group: { _id: `$${cmd.key}` } }];
@@ -168,13 +162,13 @@ const commands = {
 
   listCollections(db, cmd) {
     const all = [...(dbs.get(db)?.keys() || [])].map(name => ({ name, type: 'collection', options: {}, info: { readOnly: false } }));
-    return openCursor(`${db}.$cmd.listCollections`, mingo.find(all, cmd.filter || {}).all(), cmd.cursor?.batchSize);
+    return openCursor(`${db}.$cmd.listCollections`, mingo.find(all, cmd.filter || {}).all());
   },
-  listDatabases: () => ({ databases: [...dbs.keys()].map(name => ({ name, sizeOnDisk: 0, empty: false })), totalSize: 0, ok: 1 }),
+  listDatabases: () => ({ databases: [...dbs.keys()].map(name => ({ name, sizeOnDisk: 0 })), totalSize: 0, ok: 1 }),
   create: (db, cmd) => (coll(db, cmd.create, true), { ok: 1 }),
-  drop: (db, cmd) => (dbs.get(db)?.delete(cmd.drop) ? { ns: `${db}.${cmd.drop}`, ok: 1 } : fail(26, 'ns not found')),
+  drop: (db, cmd) => (dbs.get(db)?.delete(cmd.drop) ? { ok: 1 } : fail(26, 'ns not found')),
   dropDatabase: db => (dbs.delete(db), { dropped: db, ok: 1 }),
-  createIndexes: (db, cmd) => (coll(db, cmd.createIndexes, true), { numIndexesBefore: 1, numIndexesAfter: 1, ok: 1 }), // not kept
+  createIndexes: (db, cmd) => (coll(db, cmd.createIndexes, true), { ok: 1 }), // indexes are not kept
   listIndexes: (db, cmd) => openCursor(`${db}.${cmd.listIndexes}`, [{ v: 2, key: { _id: 1 }, name: '_id_' }]),
 };
 
@@ -188,7 +182,7 @@ function runCommand(conn, body) {
   }
 }
 
-// bson would turn the BSON regex option "s" into the JS flag "g", so RegExps are built here.
+// bson would turn the regex option "s" into the JS flag "g": RegExps are built here instead.
 function jsRegex(v) {
   if (v instanceof BSONRegExp) return new RegExp(v.pattern, [...v.options].filter(f => 'imsu'.includes(f)).join(''));
   if (Array.isArray(v) || isPlain(v)) for (const k of Object.keys(v)) v[k] = jsRegex(v[k]);
@@ -207,8 +201,8 @@ function onMessage(conn, msg) {
     const flags = msg.readUInt32LE(16), end = msg.length - (flags & 1 ? 4 : 0), seqs = {};
     for (let at = 20; at < end;) {
       if (msg[at++] === 0) { [body, at] = docAt(msg, at); continue; }
-      const stop = at + msg.readInt32LE(at), id = msg.toString('utf8', at + 4, at = msg.indexOf(0, at + 4));
-      for (seqs[id] = [], at++; at < stop; seqs[id].push(doc)) [doc, at] = docAt(msg, at);
+      const stop = at + msg.readInt32LE(at), nul = msg.indexOf(0, at + 4), id = msg.toString('utf8', at + 4, nul);
+      for (seqs[id] = [], at = nul + 1; at < stop; seqs[id].push(doc)) [doc, at] = docAt(msg, at);
     }
     Object.assign(body, seqs);
     if (flags & 2) return runCommand(conn, body); // moreToCome: no reply
@@ -227,7 +221,7 @@ function onMessage(conn, msg) {
 net.createServer(sock => {
   const conn = { id: ++lastConnectionId, sock };
   let chunks = [], have = 0;
-  sock.on('error', e => console.error(`connection ${conn.id}: ${e.message}`));
+  sock.on('error', e => console.error(e.message));
   sock.on('data', chunk => { // a message may come in pieces, or several in one chunk
     chunks.push(chunk); have += chunk.length;
     while (have >= 4 && have >= (chunks[0].length >= 4 ? chunks[0] : Buffer.concat(chunks)).readInt32LE(0)) {

@@ -2,6 +2,8 @@ using Aldabex.PollStudio.DAL;
 using Aldabex.PollStudio.Models;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Net.Configuration;
 using System.Net.Http;
 using System.Net.Mail;
 using System.Threading.Tasks;
@@ -19,6 +21,10 @@ namespace Aldabex.PollStudio.Helpers
                 using (var mail = new MailMessage())
                 using (var client = new SmtpClient())
                 {
+                    // Mono's SmtpClient reads neither of these from <mailSettings>
+                    var smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                    client.DeliveryMethod = smtp.DeliveryMethod;
+                    client.PickupDirectoryLocation = smtp.SpecifiedPickupDirectory.PickupDirectoryLocation;
                     if (!string.IsNullOrEmpty(from))
                         mail.From = new MailAddress(from);
                     mail.To.Add(to);

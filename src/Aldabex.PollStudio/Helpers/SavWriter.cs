@@ -20,198 +20,156 @@ namespace Aldabex.PollStudio.Helpers
         const double SysMis = -double.MaxValue;
         static readonly Encoding Utf8 = new UTF8Encoding(false);
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        static readonly string[] Reserved = { "ALL", "AND", "BY", "EQ", "GE", "GT", "LE", "LT", "NE", "NOT", "OR", "TO", "WITH" };
+        const string Reserved = " ALL AND BY EQ GE GT LE LT NE NOT OR TO WITH ";
 
         public static void Write(string path, IList<SavVariable> variables, IList<object[]> rows)
         {
-            if (variables == null || variables.Count == 0) throw new ArgumentException("No variables.", "variables");
             rows = rows ?? new object[0][];
             int n = variables.Count, segs = 0;
             var width = new int[n]; var fmt = new int[n]; var index = new int[n];
-            var longNames = new string[n]; var shortNames = new string[n];
+            var longName = new string[n]; var shortName = new string[n];
             var usedLong = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var usedShort = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int j = 0; j < n; j++)
             {
-                longNames[j] = Unique(Clean(variables[j].Name, 64, false), 64, usedLong);
-                shortNames[j] = Unique(Clean(longNames[j], 8, true), 8, usedShort);
-                if (variables[j].IsString)
+                var v = variables[j];
+                longName[j] = Unique(Clean(v.Name, 64, false), 64, usedLong);
+                shortName[j] = Unique(Clean(longName[j], 8, true), 8, usedShort);
+                int w = v.IsString ? 1 : 8, d = 0;
+                if (v.IsString)
                 {
-                    int w = 1;
                     foreach (var r in rows) w = Math.Max(w, Utf8.GetByteCount(Str(Cell(r, j))));
-                    width[j] = Math.Min(w, 255);
-                    fmt[j] = (1 << 16) | (width[j] << 8);
+                    width[j] = w = Math.Min(w, 255);
+                    fmt[j] = 1 << 16 | w << 8;
                 }
                 else
-                {
-                    int d = 0, w = 8;
-                    foreach (var r in rows)
-                    {
-                        double x = Num(Cell(r, j));
-                        if (x == SysMis) continue;
-                        while (d < 6 && Math.Round(x, d) != x) d++;
-                    }
-                    foreach (var r in rows)
-                    {
-                        double x = Num(Cell(r, j));
-                        if (x != SysMis) w = Math.Max(w, Math.Min(40, Math.Round(x, d).ToString("F" + d, Inv).Length));
-                    }
-                    fmt[j] = (5 << 16) | (w << 8) | d;
+                {   // F<w>.<d>, up to 6 decimals
+                    var xs = new List<double>();
+                    foreach (var r in rows) xs.Add(Num(Cell(r, j)));
+                    if (v.ValueLabels != null) foreach (var k in v.ValueLabels.Keys) xs.Add(Num(k));
+                    xs.RemoveAll(x => x == SysMis);
+                    foreach (var x in xs) while (d < 6 && Math.Round(x, d) != x) d++;
+                    foreach (var x in xs) w = Math.Max(w, Math.Min(40, Math.Round(x, d).ToString("F" + d, Inv).Length));
+                    fmt[j] = 5 << 16 | w << 8 | d;
                 }
                 index[j] = segs + 1;
                 segs += Segs(width[j]);
             }
 
-            using (var bw = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536)))
+            using (var bw = new BinaryWriter(File.Create(path)))
             {
                 Action<int> I = bw.Write;
                 Action<double> D = bw.Write;
                 Action<string, int, int> Pad = (s, max, len) =>
                 {
                     byte[] b = Trunc(s, max);
-                    bw.Write(b);
-                    for (int k = b.Length; k < len; k++) bw.Write((byte)' ');
+                    bw.Write(b); bw.Write(Utf8.GetBytes(new string(' ', len - b.Length)));
                 };
-                Action<int> Zeros = k => { for (; k > 0; k--) bw.Write((byte)0); };
 
-                // File header record.
-                Pad("$FL2", 4, 4);
-                Pad("@(#) SPSS DATA FILE PollStudio", 60, 60);
+                // File header
+                Pad("$FL2@(#) SPSS DATA FILE PollStudio", 64, 64);
                 I(2); I(segs); I(0); I(0); I(rows.Count); D(100.0);
-                DateTime now = DateTime.Now;
-                Pad(now.ToString("dd MMM yy", Inv), 9, 9);
-                Pad(now.ToString("HH:mm:ss", Inv), 8, 8);
-                Pad("", 64, 64);
-                Zeros(3);
+                Pad(DateTime.Now.ToString("dd MMM yyHH:mm:ss", Inv), 17, 17 + 64); // date, time, label
+                bw.Write(new byte[3]);
 
-                // Variable records, plus a continuation record for each further 8 bytes of a long string.
+                // Variable records, plus one (type -1) per further 8 bytes of a string
                 for (int j = 0; j < n; j++)
                 {
                     byte[] label = Trunc(variables[j].Label, 255);
                     I(2); I(width[j]); I(label.Length > 0 ? 1 : 0); I(0); I(fmt[j]); I(fmt[j]);
-                    Pad(shortNames[j], 8, 8);
-                    if (label.Length > 0) { I(label.Length); bw.Write(label); Zeros((4 - label.Length % 4) % 4); }
-                    for (int k = 1; k < Segs(width[j]); k++) { I(2); I(-1); I(0); I(0); I(0); I(0); Pad("", 8, 8); }
+                    Pad(shortName[j], 8, 8);
+                    if (label.Length > 0) { I(label.Length); bw.Write(label); bw.Write(new byte[3 - (label.Length + 3) % 4]); }
+                    for (int k = 1; k < Segs(width[j]); k++) { I(2); I(-1); I(0); I(0); I(0); I(0); Pad("", 0, 8); }
                 }
 
-                // Value labels records (type 3) each followed by its variable index record (type 4).
+                // Value labels (type 3) and their variable (type 4)
                 for (int j = 0; j < n; j++)
                 {
-                    var vl = variables[j].ValueLabels;
-                    if (vl == null || vl.Count == 0 || width[j] > 8) continue;
-                    var values = new List<byte[]>(); var labels = new List<byte[]>();
-                    var seen = new HashSet<string>();
-                    foreach (var kv in vl)
+                    if (variables[j].ValueLabels == null || width[j] > 8) continue;
+                    var labels = new Dictionary<string, byte[]>(); // base64(value) -> label
+                    foreach (var kv in variables[j].ValueLabels)
                     {
-                        if (kv.Key == null) continue;
-                        byte[] v;
-                        if (width[j] == 0)
-                        {
-                            double x = Num(kv.Key);
-                            if (x == SysMis) continue;
-                            v = BitConverter.GetBytes(x);
-                            if (!BitConverter.IsLittleEndian) Array.Reverse(v);
-                        }
-                        else
-                        {
-                            byte[] k = Utf8.GetBytes(kv.Key.TrimEnd(' '));
-                            if (k.Length > width[j]) continue;
-                            v = new byte[8];
-                            for (int i = 0; i < 8; i++) v[i] = i < k.Length ? k[i] : (byte)' ';
-                        }
-                        if (!seen.Add(Convert.ToBase64String(v))) continue;
-                        values.Add(v); labels.Add(Trunc(kv.Value, 120));
+                        double x = Num(kv.Key);
+                        string key = kv.Key.TrimEnd(' ');
+                        if (width[j] == 0 ? x == SysMis : Utf8.GetByteCount(key) > width[j]) continue;
+                        byte[] v = width[j] == 0 ? BitConverter.GetBytes(x) : Utf8.GetBytes(key.PadRight(8));
+                        Array.Resize(ref v, 8);
+                        key = Convert.ToBase64String(v);
+                        if (!labels.ContainsKey(key)) labels[key] = Trunc(kv.Value, 120);
                     }
-                    if (values.Count == 0) continue;
-                    I(3); I(values.Count);
-                    for (int i = 0; i < values.Count; i++)
+                    if (labels.Count == 0) continue;
+                    I(3); I(labels.Count);
+                    foreach (var e in labels)
                     {
-                        bw.Write(values[i]); bw.Write((byte)labels[i].Length); bw.Write(labels[i]);
-                        Zeros((8 - (labels[i].Length + 1) % 8) % 8);
+                        bw.Write(Convert.FromBase64String(e.Key)); bw.Write((byte)e.Value.Length);
+                        bw.Write(e.Value); bw.Write(new byte[7 - e.Value.Length % 8]);
                     }
                     I(4); I(1); I(index[j]);
                 }
 
-                // Machine integer info: version 1.0.0, machine -1, IEEE 754, compression 1, little-endian, UTF-8.
+                // Machine integer info (IEEE 754, little-endian, UTF-8), floating-point info
                 I(7); I(3); I(4); I(8); I(1); I(0); I(0); I(-1); I(1); I(1); I(2); I(65001);
-                // Machine floating-point info: sysmis, highest, lowest.
-                I(7); I(4); I(8); I(3); D(SysMis); D(double.MaxValue); D(BitConverter.Int64BitsToDouble(unchecked((long)0xFFEFFFFFFFFFFFFEUL)));
-                // Long variable names: SHORT=Long pairs separated by tabs.
-                var names = new StringBuilder();
-                for (int j = 0; j < n; j++) names.Append(j > 0 ? "\t" : "").Append(shortNames[j]).Append('=').Append(longNames[j]);
-                byte[] nb = Utf8.GetBytes(names.ToString());
+                I(7); I(4); I(8); I(3); D(SysMis); D(double.MaxValue);
+                D(BitConverter.Int64BitsToDouble(unchecked((long)0xFFEFFFFFFFFFFFFEUL)));
+                // Long variable names
+                var names = new string[n];
+                for (int j = 0; j < n; j++) names[j] = shortName[j] + "=" + longName[j];
+                byte[] nb = Utf8.GetBytes(string.Join("\t", names));
                 I(7); I(13); I(1); I(nb.Length); bw.Write(nb);
-                // Character encoding.
+                // Character encoding, end of dictionary
                 I(7); I(20); I(1); I(5); Pad("UTF-8", 5, 5);
-                // Dictionary termination.
                 I(999); I(0);
 
-                // Data: 8 bytes per numeric value, strings padded with spaces to whole 8-byte segments.
+                // Data
                 foreach (var r in rows)
                     for (int j = 0; j < n; j++)
-                    {
                         if (width[j] == 0) D(Num(Cell(r, j)));
                         else Pad(Str(Cell(r, j)), width[j], Segs(width[j]) * 8);
-                    }
             }
         }
 
-        static int Segs(int width) { return width == 0 ? 1 : (width + 7) / 8; }
+        static int Segs(int width) => width == 0 ? 1 : (width + 7) / 8;
 
-        static object Cell(object[] r, int j) { return r == null || j >= r.Length ? null : r[j]; }
+        static object Cell(object[] r, int j) => r != null && j < r.Length ? r[j] : null;
 
-        static string Str(object o)
-        {
-            if (o == null || o is DBNull) return "";
-            var f = o as IFormattable;
-            return f != null ? f.ToString(null, Inv) : o.ToString();
-        }
+        static string Str(object o) =>
+            o == null || o is DBNull ? "" : o is IFormattable ? ((IFormattable)o).ToString(null, Inv) : o.ToString();
 
         static double Num(object o)
         {
             double x;
             if (o == null || o is DBNull) return SysMis;
-            var s = o as string;
-            if (s != null) { if (!double.TryParse(s, NumberStyles.Float, Inv, out x)) return SysMis; }
+            if (o is string) { if (!double.TryParse((string)o, NumberStyles.Float, Inv, out x)) return SysMis; }
             else try { x = Convert.ToDouble(o, Inv); } catch (Exception) { return SysMis; }
             return double.IsNaN(x) || double.IsInfinity(x) ? SysMis : x;
         }
 
-        // UTF-8 bytes of s, cut to at most max bytes without splitting a character.
+        // UTF-8 bytes, cut to max bytes on a character boundary
         static byte[] Trunc(string s, int max)
         {
             byte[] b = Utf8.GetBytes(s ?? "");
             if (b.Length <= max) return b;
-            int cut = max;
-            while (cut > 0 && (b[cut] & 0xC0) == 0x80) cut--;
-            Array.Resize(ref b, cut);
+            while (max > 0 && (b[max] & 0xC0) == 0x80) max--;
+            Array.Resize(ref b, max);
             return b;
         }
 
-        // A valid variable name: letters, digits and _ (short names: upper-case ASCII only; long names also . @ # $).
-        static string Clean(string name, int max, bool shortName)
+        // Valid name: a letter, then letters, digits, _ (long names also . @ # $)
+        static string Clean(string name, int max, bool isShort)
         {
             var sb = new StringBuilder();
             foreach (char c in (name ?? "").Trim())
-            {
-                bool ok = shortName ? c < 128 && (char.IsLetterOrDigit(c) || c == '_')
-                                    : char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == '@' || c == '#' || c == '$';
-                sb.Append(ok ? c : '_');
-            }
-            string s = shortName ? sb.ToString().ToUpperInvariant() : sb.ToString();
-            if (s.Length == 0 || !(char.IsLetter(s[0]) || s[0] == '@') || Array.IndexOf(Reserved, s.ToUpperInvariant()) >= 0) s = "V" + s;
+                sb.Append(char.IsLetterOrDigit(c) && (c < 128 || !isShort) || !isShort && "@#$.".IndexOf(c) >= 0 ? c : '_');
+            string s = isShort ? sb.ToString().ToUpperInvariant() : sb.ToString();
+            if (s == "" || !char.IsLetter(s[0]) || Reserved.Contains(" " + s.ToUpperInvariant() + " ")) s = "V" + s;
             s = Utf8.GetString(Trunc(s, max)).TrimEnd('.');
-            return shortName ? s.TrimEnd('_') : s;
+            return isShort ? s.TrimEnd('_') : s;
         }
 
         static string Unique(string s, int max, HashSet<string> used)
         {
             string r = s;
-            for (int i = 2; !used.Add(r); i++)
-            {
-                string suffix = "_" + i;
-                r = Utf8.GetString(Trunc(s, max - suffix.Length)) + suffix;
-            }
+            for (int i = 2; !used.Add(r); i++) r = Utf8.GetString(Trunc(s, max - 1 - i.ToString().Length)) + "_" + i;
             return r;
         }
     }
