@@ -18,16 +18,7 @@ namespace PollStudio.Tests
         public static readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/") };
         public static readonly IMongoDatabase Db = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("PollStudio");
 
-        public static string WebRoot
-        {
-            get
-            {
-                var dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(dir, "src", "Web.config")))
-                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                return Path.Combine(dir, "src");
-            }
-        }
+        public static readonly string WebRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "src"));
 
         public static string NewCode()
         {

@@ -29,7 +29,7 @@ namespace Owin
 
         public OwinMiddleware Build()
         {
-            OwinMiddleware next = new NotFoundMiddleware();
+            OwinMiddleware next = null;
             for (int i = middlewares.Count - 1; i >= 0; i--)
             {
                 var args = new List<object> { next };
@@ -38,25 +38,11 @@ namespace Owin
             }
             return next;
         }
-
-        private class NotFoundMiddleware : OwinMiddleware
-        {
-            public NotFoundMiddleware() : base(null) { }
-
-            public override Task Invoke(IOwinContext context)
-            {
-                context.Response.StatusCode = 404;
-                return Task.FromResult(0);
-            }
-        }
     }
 
     public static class AppBuilderUseExtensions
     {
-        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args)
-        {
-            return app.Use(typeof(T), args);
-        }
+        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args) => app.Use(typeof(T), args);
     }
 }
 
@@ -64,42 +50,26 @@ namespace Microsoft.Owin
 {
     public abstract class OwinMiddleware
     {
-        protected OwinMiddleware(OwinMiddleware next)
-        {
-            Next = next;
-        }
-
+        protected OwinMiddleware(OwinMiddleware next) { Next = next; }
         protected OwinMiddleware Next { get; set; }
-
         public abstract Task Invoke(IOwinContext context);
     }
 
     public interface IOwinContext
     {
         IOwinRequest Request { get; }
-        IOwinResponse Response { get; }
+        OwinContext Response { get; }
         HttpContext HttpContext { get; }
     }
 
     public interface IOwinRequest
     {
         string Method { get; }
-        Uri Uri { get; }
         IPrincipal User { get; set; }
         string GetHeader(string name);
     }
 
-    public interface IOwinResponse
-    {
-        int StatusCode { get; set; }
-        string ReasonPhrase { get; set; }
-        string ContentType { get; set; }
-        System.IO.Stream Body { get; }
-        void AppendHeader(string name, string value);
-        void Write(string text);
-    }
-
-    public class OwinContext : IOwinContext, IOwinRequest, IOwinResponse
+    public class OwinContext : IOwinContext, IOwinRequest
     {
         public OwinContext(HttpContext httpContext)
         {
@@ -107,52 +77,22 @@ namespace Microsoft.Owin
             User = httpContext.User ?? new ClaimsPrincipal(new ClaimsIdentity());
         }
 
-        public HttpContext HttpContext { get; private set; }
-        public IOwinRequest Request { get { return this; } }
-        public IOwinResponse Response { get { return this; } }
-
-        public string Method { get { return HttpContext.Request.HttpMethod; } }
-        public Uri Uri { get { return HttpContext.Request.Url; } }
+        public HttpContext HttpContext { get; }
+        public IOwinRequest Request => this;
+        public OwinContext Response => this;
+        public string Method => HttpContext.Request.HttpMethod;
+        public string GetHeader(string name) => HttpContext.Request.Headers[name];
 
         public IPrincipal User
         {
-            get { return HttpContext.User; }
+            get => HttpContext.User;
             set { HttpContext.User = value; Thread.CurrentPrincipal = value; }
         }
 
-        public string GetHeader(string name)
-        {
-            return HttpContext.Request.Headers[name];
-        }
-
-        public int StatusCode
-        {
-            get { return HttpContext.Response.StatusCode; }
-            set { HttpContext.Response.StatusCode = value; }
-        }
-
-        public string ReasonPhrase
-        {
-            get { return HttpContext.Response.StatusDescription; }
-            set { if (!string.IsNullOrEmpty(value)) HttpContext.Response.StatusDescription = value; }
-        }
-
-        public string ContentType
-        {
-            get { return HttpContext.Response.ContentType; }
-            set { HttpContext.Response.ContentType = value; }
-        }
-
-        public System.IO.Stream Body { get { return HttpContext.Response.OutputStream; } }
-
-        public void AppendHeader(string name, string value)
-        {
-            HttpContext.Response.AppendHeader(name, value);
-        }
-
-        public void Write(string text)
-        {
-            HttpContext.Response.Write(text);
-        }
+        public int StatusCode { set => HttpContext.Response.StatusCode = value; }
+        public string ReasonPhrase { set { if (!string.IsNullOrEmpty(value)) HttpContext.Response.StatusDescription = value; } }
+        public string ContentType { set => HttpContext.Response.ContentType = value; }
+        public void AppendHeader(string name, string value) => HttpContext.Response.AppendHeader(name, value);
+        public void Write(string text) => HttpContext.Response.Write(text);
     }
 }

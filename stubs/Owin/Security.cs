@@ -1,6 +1,6 @@
 // Stand-in (stubs/) for Microsoft.Owin.Cors, Microsoft.Owin.Security.Jwt and System.Web.Http.Cors, not served here:
-// only the members PollStudio calls. CORS allows every origin (the one policy PollStudio uses); JWT bearer
-// tokens are validated by the served JwtSecurityTokenHandler and the user is set for the request.
+// only the members PollStudio calls. CORS allows every origin (the one policy PollStudio uses); a JWT bearer token
+// is validated by the served JwtSecurityTokenHandler and its user set for the request.
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin;
 using Microsoft.Owin.Cors;
@@ -23,20 +23,14 @@ namespace Microsoft.Owin.Cors
         public override Task Invoke(IOwinContext context)
         {
             var origin = context.Request.GetHeader("Origin");
-            if (origin == null)
-                return Next.Invoke(context);
-
-            context.Response.AppendHeader("Access-Control-Allow-Origin", origin);
-            context.Response.AppendHeader("Access-Control-Allow-Credentials", "true");
             var preflight = context.Request.GetHeader("Access-Control-Request-Method");
-            if (context.Request.Method != "OPTIONS" || preflight == null)
+            if (origin != null)
+                context.Response.AppendHeader("Access-Control-Allow-Origin", origin);
+            if (origin == null || preflight == null || context.Request.Method != "OPTIONS")
                 return Next.Invoke(context);
 
             context.Response.AppendHeader("Access-Control-Allow-Methods", preflight);
-            var headers = context.Request.GetHeader("Access-Control-Request-Headers");
-            if (headers != null)
-                context.Response.AppendHeader("Access-Control-Allow-Headers", headers);
-            context.Response.StatusCode = 200;
+            context.Response.AppendHeader("Access-Control-Allow-Headers", context.Request.GetHeader("Access-Control-Request-Headers") ?? "");
             return Task.FromResult(0);
         }
     }
@@ -65,9 +59,7 @@ namespace Microsoft.Owin.Security.Jwt
             {
                 try
                 {
-                    SecurityToken token;
-                    context.Request.User = new JwtSecurityTokenHandler()
-                        .ValidateToken(header.Substring(7).Trim(), options.TokenValidationParameters, out token);
+                    context.Request.User = new JwtSecurityTokenHandler().ValidateToken(header.Substring(7).Trim(), options.TokenValidationParameters, out _);
                 }
                 catch (Exception)
                 {
@@ -83,15 +75,9 @@ namespace Owin
 {
     public static class SecurityAppBuilderExtensions
     {
-        public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options)
-        {
-            return app.Use(typeof(CorsMiddleware), options);
-        }
+        public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options) => app.Use(typeof(CorsMiddleware), options);
 
-        public static IAppBuilder UseJwtBearerAuthentication(this IAppBuilder app, JwtBearerAuthenticationOptions options)
-        {
-            return app.Use(typeof(JwtBearerMiddleware), options);
-        }
+        public static IAppBuilder UseJwtBearerAuthentication(this IAppBuilder app, JwtBearerAuthenticationOptions options) => app.Use(typeof(JwtBearerMiddleware), options);
     }
 }
 
@@ -100,8 +86,6 @@ namespace System.Web.Http
     public static class CorsHttpConfigurationExtensions
     {
         // no controller carries a CORS attribute: the OWIN CORS middleware answers every origin
-        public static void EnableCors(this HttpConfiguration config)
-        {
-        }
+        public static void EnableCors(this HttpConfiguration config) { }
     }
 }

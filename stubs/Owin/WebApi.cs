@@ -1,6 +1,6 @@
 // Stand-in (stubs/) for System.Web.Http.Owin (Microsoft.AspNet.WebApi.Owin), not served here: UseWebApi hands each
-// request to Web API's HttpServer and writes its answer back. The request body is opened only when Web API or the
-// action reads it, so an action may still take HttpContext's bufferless input stream itself.
+// request to Web API's HttpServer and writes its answer back. The request body is opened only when read, so an
+// action may still take HttpContext's bufferless input stream itself.
 using Microsoft.Owin;
 using System.IO;
 using System.Net;
@@ -27,22 +27,18 @@ namespace System.Web.Http.Owin
 
         public override async Task Invoke(IOwinContext context)
         {
-            var http = context.HttpContext;
-            var request = new HttpRequestMessage(new HttpMethod(http.Request.HttpMethod), http.Request.Url);
-            request.Content = new InputStreamContent(http.Request);
-            foreach (string name in http.Request.Headers)
-            {
-                var value = http.Request.Headers[name];
-                if (!request.Headers.TryAddWithoutValidation(name, value))
-                    request.Content.Headers.TryAddWithoutValidation(name, value);
-            }
+            var http = context.HttpContext.Request;
+            var request = new HttpRequestMessage(new HttpMethod(http.HttpMethod), http.Url) { Content = new InputContent(http) };
+            foreach (string name in http.Headers)
+                if (!request.Headers.TryAddWithoutValidation(name, http.Headers[name]))
+                    request.Content.Headers.TryAddWithoutValidation(name, http.Headers[name]);
             request.SetRequestContext(new HttpRequestContext
             {
                 Configuration = config,
                 Principal = context.Request.User,
                 Url = new UrlHelper(request),
-                VirtualPathRoot = http.Request.ApplicationPath,
-                IsLocal = http.Request.IsLocal
+                VirtualPathRoot = http.ApplicationPath,
+                IsLocal = http.IsLocal
             });
 
             using (var response = await invoker.SendAsync(request, CancellationToken.None))
@@ -51,35 +47,26 @@ namespace System.Web.Http.Owin
                 context.Response.ReasonPhrase = response.ReasonPhrase;
                 foreach (var header in response.Headers)
                     context.Response.AppendHeader(header.Key, string.Join(", ", header.Value));
-                if (response.Content != null)
-                {
-                    foreach (var header in response.Content.Headers)
-                    {
-                        if (header.Key == "Content-Type")
-                            context.Response.ContentType = string.Join(", ", header.Value);
-                        else if (header.Key != "Content-Length")
-                            context.Response.AppendHeader(header.Key, string.Join(", ", header.Value));
-                    }
-                    var body = await response.Content.ReadAsByteArrayAsync();
-                    if (body.Length > 0)
-                        context.Response.Body.Write(body, 0, body.Length);
-                }
+                if (response.Content == null)
+                    return;
+                foreach (var header in response.Content.Headers)
+                    if (header.Key == "Content-Type")
+                        context.Response.ContentType = string.Join(", ", header.Value);
+                    else if (header.Key != "Content-Length")
+                        context.Response.AppendHeader(header.Key, string.Join(", ", header.Value));
+                var body = await response.Content.ReadAsByteArrayAsync();
+                if (body.Length > 0) // Mono's response stream refuses an empty write
+                    context.HttpContext.Response.OutputStream.Write(body, 0, body.Length);
             }
         }
 
-        private class InputStreamContent : HttpContent
+        private class InputContent : HttpContent
         {
             private readonly HttpRequest request;
 
-            public InputStreamContent(HttpRequest request)
-            {
-                this.request = request;
-            }
+            public InputContent(HttpRequest request) { this.request = request; }
 
-            protected override Task<Stream> CreateContentReadStreamAsync()
-            {
-                return Task.FromResult(request.GetBufferlessInputStream(true));
-            }
+            protected override Task<Stream> CreateContentReadStreamAsync() => Task.FromResult(request.GetBufferlessInputStream(true));
 
             protected override Task SerializeToStreamAsync(Stream stream, TransportContext context)
             {
@@ -100,9 +87,6 @@ namespace Owin
 {
     public static class WebApiAppBuilderExtensions
     {
-        public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration configuration)
-        {
-            return app.Use(typeof(System.Web.Http.Owin.HttpMessageHandlerAdapter), configuration);
-        }
+        public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration configuration) => app.Use(typeof(System.Web.Http.Owin.HttpMessageHandlerAdapter), configuration);
     }
 }

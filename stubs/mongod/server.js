@@ -10,7 +10,7 @@ const portAt = process.argv.indexOf('--port'); // usage: node server.js [--port 
 const PORT = portAt > 0 ? Number(process.argv[portAt + 1]) : 27017;
 const AGG = { processingMode: mingo.ProcessingMode.CLONE_INPUT }; // stages must not change stored docs
 
-const dbs = new Map();     // db -> Map(collection -> array of docs, with .ids: Set of _id keys)
+const dbs = new Map();     // db -> Map(collection -> array of docs; its .ids: Set of _id keys)
 const cursors = new Map(); // cursor id -> { ns, docs, pos }
 let lastCursorId = 0, lastRequestId = 0, lastConnectionId = 0;
 
@@ -18,8 +18,8 @@ const fail = (code, message) => { throw Object.assign(new Error(message), { code
 const errorOf = e => ({ code: typeof e.code === 'number' ? e.code : 2, errmsg: e.message }); // 2: BadValue
 const isPlain = v => v?.constructor === Object;
 const hasOps = d => Object.keys(d).some(k => k[0] === '$');
-const idKey = v => (v instanceof ObjectId ? v.toHexString() : EJSON.stringify({ v }, { relaxed: false }));
-// A copy of d with _id first: the given id, else d's own, else a new ObjectId.
+const idKey = v => EJSON.stringify({ v }, { relaxed: false });
+// d with _id first: the given id, else d's own, else a new ObjectId.
 const withId = (d, id = d._id === undefined ? new ObjectId() : d._id) => Object.assign({ _id: id }, d, { _id: id });
 
 function coll(db, name, create) {
@@ -59,21 +59,25 @@ function insertUnique(ns, docs, d) {
   docs.push(d);
 }
 
-// Updates the docs matching q (only the first unless multi); upserts when none match.
+// Updates the docs matching q (only the first in sort order unless multi); upserts when none match.
 function modify(db, name, q, u, { multi, upsert, sort }) {
-  const docs = coll(db, name, true), changes = [];
-  for (const old of find(db, name, q, { sort, limit: multi ? 0 : 1 })) {
-    const next = applyUpdate(old, u, q);
-    docs[docs.indexOf(old)] = next;
-    changes.push([old, next]);
+  const docs = coll(db, name, true), r = { matched: 0, modified: 0 };
+  if (multi) {
+    const { $setOnInsert, ...mod } = u;
+    ({ matchedCount: r.matched, modifiedCount: r.modified } = mingo.updateMany(docs, q || {}, Array.isArray(u) ? u : mod));
+  } else for (const old of find(db, name, q, { sort, limit: 1 })) {
+    const next = docs[docs.indexOf(old)] = applyUpdate(old, u, q);
+    Object.assign(r, { matched: 1, modified: serialize(old).equals(serialize(next)) ? 0 : 1, old, next });
   }
-  const upserted = !changes.length && upsert ? upsertDoc(q, u) : undefined;
-  if (upserted) insertUnique(`${db}.${name}`, docs, upserted);
-  return { changes, upserted };
+  if (!r.matched && upsert) insertUnique(`${db}.${name}`, docs, r.upserted = upsertDoc(q, u));
+  return r;
 }
 
-function remove(docs, gone) {
-  for (const d of gone) { docs.splice(docs.indexOf(d), 1); docs.ids.delete(idKey(d._id)); }
+function remove(docs = [], gone) {
+  const set = new Set(gone);
+  let kept = 0;
+  for (const d of docs) if (!set.has(d)) docs[kept++] = d; else docs.ids.delete(idKey(d._id));
+  docs.length = kept;
   return gone.length;
 }
 
@@ -90,17 +94,12 @@ function writes(cmd, items, fn, counts = {}) {
   return { n, ...counts, ...(writeErrors.length && { writeErrors }), ok: 1 };
 }
 
-function takeBatch(c, size) { // up to size docs, keeping the reply under maxBsonObjectSize
-  const out = [];
-  for (let bytes = 0; c.pos < c.docs.length && out.length < size; out.push(c.docs[c.pos++])) {
-    if ((bytes += calculateObjectSize(c.docs[c.pos])) > 15e6 && out.length) break;
-  }
-  return out;
-}
-
-// The next batch of cursor c; a drained cursor is forgotten and answered with id 0.
+// The next batch of cursor c, under maxBsonObjectSize; a drained cursor is forgotten (id 0).
 function batch(c, size, key) {
-  const docs = takeBatch(c, size);
+  const docs = [];
+  for (let bytes = 0; c.pos < c.docs.length && docs.length < size; docs.push(c.docs[c.pos++])) {
+    if ((bytes += calculateObjectSize(c.docs[c.pos])) > 15e6 && docs.length) break;
+  }
   if (c.pos >= c.docs.length) cursors.delete(c.id);
   return { cursor: { [key]: docs, id: Long.fromNumber(cursors.has(c.id) ? c.id : 0), ns: c.ns }, ok: 1 };
 }
@@ -142,10 +141,10 @@ const commands = {
   update(db, cmd) {
     const counts = { nModified: 0, upserted: [] };
     return writes(cmd, cmd.updates, (s, index) => {
-      const { changes, upserted } = modify(db, cmd.update, s.q, s.u, s);
-      counts.nModified += changes.filter(([old, next]) => !serialize(old).equals(serialize(next))).length;
+      const { matched, modified, upserted } = modify(db, cmd.update, s.q, s.u, s);
+      counts.nModified += modified;
       if (upserted) counts.upserted.push({ index, _id: upserted._id });
-      return changes.length + (upserted ? 1 : 0);
+      return matched + (upserted ? 1 : 0);
     }, counts);
   },
   findAndModify(db, cmd) {
@@ -154,7 +153,7 @@ const commands = {
       const value = find(db, name, cmd.query, { sort: cmd.sort, limit: 1 })[0] || null;
       return { lastErrorObject: { n: remove(coll(db, name), value ? [value] : []) }, value, ok: 1 };
     }
-    const { changes: [[old, next] = []], upserted } = modify(db, name, cmd.query, cmd.update, { ...cmd, multi: false });
+    const { old, next, upserted } = modify(db, name, cmd.query, cmd.update, { ...cmd, multi: false });
     const value = (cmd.new ? next || upserted : old) || null;
     const lastErrorObject = { n: old || upserted ? 1 : 0, updatedExisting: !!old, ...(upserted && { upserted: upserted._id }) };
     return { lastErrorObject, value: value && cmd.fields ? mingo.find([value], {}, cmd.fields).all()[0] : value, ok: 1 };
@@ -227,7 +226,7 @@ net.createServer(sock => {
     while (have >= 4 && have >= (chunks[0].length >= 4 ? chunks[0] : Buffer.concat(chunks)).readInt32LE(0)) {
       const all = Buffer.concat(chunks), len = all.readInt32LE(0);
       [chunks, have] = [[all.subarray(len)], have - len];
-      try { onMessage(conn, all.subarray(0, len)); } catch (e) { return sock.destroy(e); } // unreadable message
+      try { onMessage(conn, all.subarray(0, len)); } catch (e) { return sock.destroy(e); }
     }
   });
 }).listen(PORT, '127.0.0.1', () => console.log(`mongod stand-in listening on 127.0.0.1:${PORT}`));

@@ -3,30 +3,24 @@ using Aldabex.PollStudio.Helpers;
 using Aspose.Cells;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using MongoDB.Driver.Linq;
 using System.IO;
 using System.Linq;
 
 namespace Aldabex.PollStudio.DAL
 {
     // the responses of a survey, a document each, in Data_<surveyCode>; deleted ones wait in DataDeleted_<surveyCode>
-    public partial class DataDAL
+    public partial class DataDAL : SurveyCollectionDAL<BsonDocument>
     {
-        private readonly string surveyCode;
         private readonly IMongoCollection<BsonDocument> deleted;
 
-        public DataDAL(string surveyCode)
+        public DataDAL(string surveyCode) : base(surveyCode, "Data")
         {
-            this.surveyCode = surveyCode;
-            Collection = MongoContext.Collection<BsonDocument>(surveyCode, "Data");
             deleted = MongoContext.Collection<BsonDocument>(surveyCode, "DataDeleted");
         }
 
-        public IMongoCollection<BsonDocument> Collection { get; private set; }
-
-        public IQueryable<BsonDocument> GetQueryable()
+        public IMongoCollection<BsonDocument> Collection
         {
-            return Collection.AsQueryable();
+            get { return collection; }
         }
 
         public int NextRespId()

@@ -21,12 +21,16 @@ namespace Aldabex.PollStudio.DAL
             var fields = list.SelectMany(x => x.Names).Where(x => x != "_id").Distinct().ToList();
             using (var wb = new Workbook())
             {
-                var rows = list.Select(doc => (IList<object>)fields.Select(f =>
+                var cells = wb.Worksheets[0].Cells;
+                for (int c = 0; c < fields.Count; c++)
                 {
-                    var value = doc.GetValue(f, BsonNull.Value);
-                    return label != null ? label(f, value) : value.IsBsonNull ? null : BsonTypeMapper.MapToDotNetValue(value);
-                }).ToList());
-                ExcelUtil.WriteRows(wb.Worksheets[0], fields, rows);
+                    cells[0, c].PutValue(fields[c]);
+                    for (int r = 0; r < list.Count; r++)
+                    {
+                        var value = list[r].GetValue(fields[c], BsonNull.Value);
+                        cells[r + 1, c].PutValue(label != null ? label(fields[c], value) : value.IsBsonNull ? null : BsonTypeMapper.MapToDotNetValue(value));
+                    }
+                }
                 wb.Save(ExcelUtil.TempPath(fileName));
             }
             return fileName;
@@ -79,18 +83,13 @@ namespace Aldabex.PollStudio.DAL
         }
     }
 
-    public class SpssDAL
+    public class SpssDAL : SurveyCollectionDAL<VariableLabel>
     {
-        private readonly string surveyCode;
-
-        public SpssDAL(string surveyCode)
-        {
-            this.surveyCode = surveyCode;
-        }
+        public SpssDAL(string surveyCode) : base(surveyCode) { }
 
         private List<VariableLabel> Variables()
         {
-            return new VariableLabelDAL(surveyCode).GetQueryable().ToList().GroupBy(x => x.Name).Select(x => x.First()).ToList();
+            return collection.Find(x => true).ToList().GroupBy(x => x.Name).Select(x => x.First()).ToList();
         }
 
         private static string ValueLabel(VariableLabel vl, string value)

@@ -11,16 +11,9 @@ using System.Linq;
 namespace Aldabex.PollStudio.DAL
 {
     // the files uploaded during interviews (Files/{code}/InterviewFiles), recorded in InterviewFile_<surveyCode>
-    public class InterviewFileDAL
+    public class InterviewFileDAL : SurveyCollectionDAL<InterviewFile>
     {
-        private readonly string surveyCode;
-        private readonly IMongoCollection<InterviewFile> collection;
-
-        public InterviewFileDAL(string surveyCode)
-        {
-            this.surveyCode = surveyCode;
-            collection = MongoContext.Collection<InterviewFile>(surveyCode);
-        }
+        public InterviewFileDAL(string surveyCode) : base(surveyCode) { }
 
         private string RenamedDir
         {

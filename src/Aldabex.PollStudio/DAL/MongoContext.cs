@@ -1,3 +1,4 @@
+using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Driver;
 using System;
 using System.Configuration;
@@ -10,6 +11,7 @@ namespace Aldabex.PollStudio.DAL
     {
         private static readonly Lazy<IMongoDatabase> database = new Lazy<IMongoDatabase>(() =>
         {
+            ConventionRegistry.Register("PollStudio", new ConventionPack { new IgnoreExtraElementsConvention(true) }, t => true);
             var url = new MongoUrl(ConfigurationManager.ConnectionStrings["PollStudio"].ConnectionString);
             return new MongoClient(url).GetDatabase(url.DatabaseName);
         });

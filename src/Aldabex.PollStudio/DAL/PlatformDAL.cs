@@ -119,19 +119,9 @@ namespace Aldabex.PollStudio.DAL
         }
     }
 
-    public class OtpLogDAL
+    public class OtpLogDAL : SurveyCollectionDAL<OtpLog>
     {
-        private readonly IMongoCollection<OtpLog> collection;
-
-        public OtpLogDAL(string surveyCode)
-        {
-            collection = MongoContext.Collection<OtpLog>(surveyCode);
-        }
-
-        public IQueryable<OtpLog> GetQueryable()
-        {
-            return collection.AsQueryable();
-        }
+        public OtpLogDAL(string surveyCode) : base(surveyCode) { }
 
         public void Save(OtpLog otpLog)
         {

@@ -1,3 +1,4 @@
+using Aldabex.PollStudio.Common;
 using Aldabex.PollStudio.Helpers;
 using Aldabex.PollStudio.Models;
 using Aspose.Cells;
@@ -11,6 +12,24 @@ using System.Linq;
 
 namespace Aldabex.PollStudio.DAL
 {
+    // a survey's own collection, <Model>_<surveyCode>
+    public abstract class SurveyCollectionDAL<T>
+    {
+        protected readonly string surveyCode;
+        protected readonly IMongoCollection<T> collection;
+
+        protected SurveyCollectionDAL(string surveyCode, string model = null)
+        {
+            this.surveyCode = surveyCode;
+            collection = MongoContext.Collection<T>(surveyCode, model);
+        }
+
+        public IQueryable<T> GetQueryable()
+        {
+            return collection.AsQueryable();
+        }
+    }
+
     public class SurveyDAL
     {
         private readonly IMongoCollection<Survey> collection = MongoContext.Collection<Survey>();
@@ -18,10 +37,9 @@ namespace Aldabex.PollStudio.DAL
         // every survey for an admin, else the user's own
         public List<Survey> GetList(AuthUser user)
         {
-            if (user.Role != null && user.Role.Name == "Admin")
-                return collection.Find(x => true).ToList();
             var codes = user.Surveys ?? new List<string>();
-            return collection.Find(x => codes.Contains(x.Code)).ToList();
+            var admin = user.Role != null && user.Role.Name == "Admin";
+            return collection.Find(x => admin || codes.Contains(x.Code)).ToList();
         }
 
         public Survey GetDetails(string code, AuthUser user = null)
@@ -33,28 +51,14 @@ namespace Aldabex.PollStudio.DAL
         public List<FileInfo> GetFilesInfo(string code, string dir, string extension, DateTime? lastAccessTimeUtc)
         {
             var folder = new DirectoryInfo(FileUtil.JoinPaths(FileUtil.FilesDir, code, dir));
-            if (!folder.Exists)
-                return new List<FileInfo>();
-            var pattern = string.IsNullOrEmpty(extension) ? "*" : "*." + extension.TrimStart('.');
-            return folder.GetFiles(pattern, SearchOption.AllDirectories)
-                .Where(x => lastAccessTimeUtc == null || x.LastWriteTimeUtc > lastAccessTimeUtc.Value.ToUniversalTime())
-                .ToList();
+            return !folder.Exists ? new List<FileInfo>() : folder.GetFiles("*" + (extension == null ? "" : "." + extension.TrimStart('.')), SearchOption.AllDirectories)
+                .Where(x => lastAccessTimeUtc == null || x.LastWriteTimeUtc > lastAccessTimeUtc.Value.ToUniversalTime()).ToList();
         }
     }
 
-    public class QuestionDAL
+    public class QuestionDAL : SurveyCollectionDAL<Quest>
     {
-        private readonly IMongoCollection<Quest> collection;
-
-        public QuestionDAL(string surveyCode)
-        {
-            collection = MongoContext.Collection<Quest>(surveyCode);
-        }
-
-        public IQueryable<Quest> GetQueryable()
-        {
-            return collection.AsQueryable();
-        }
+        public QuestionDAL(string surveyCode) : base(surveyCode) { }
 
         // sheet Questions: Code, Text, Type; a question imported again is replaced
         public void Import(string path, string dirName)
@@ -62,13 +66,12 @@ namespace Aldabex.PollStudio.DAL
             using (var wb = new Workbook(path))
             {
                 var quests = ExcelUtil.ReadRows(wb.Worksheets["Questions"])
-                    .Select(x => new Quest() { Code = x.GetValue("Code", "").ToString(), Text = x.GetValue("Text", "").ToString(), Type = x.GetValue("Type", "").ToString() })
-                    .ToList();
+                    .Select(x => new Quest() { Code = x.GetString("Code"), Text = x.GetString("Text"), Type = x.GetString("Type") }).ToList();
                 var codes = quests.Select(x => x.Code).ToList();
                 collection.DeleteMany(x => codes.Contains(x.Code));
                 if (quests.Count > 0)
                     collection.InsertMany(quests);
-                Logger.Log(quests.Count + " questions imported from " + Path.GetFileName(path), 1, null, dirName);
+                Logger.Log(quests.Count + " questions imported from " + path, 1, null, dirName);
             }
         }
 
@@ -84,21 +87,11 @@ namespace Aldabex.PollStudio.DAL
         }
     }
 
-    public class VariableLabelDAL
+    public class VariableLabelDAL : SurveyCollectionDAL<VariableLabel>
     {
         public static readonly string[] SysVars = { "sys_resp_id", "sys_uid", "sys_survey_status", "sys_start_device", "sys_end_device", "sys_last_quest", "sys_version" };
 
-        private readonly IMongoCollection<VariableLabel> collection;
-
-        public VariableLabelDAL(string surveyCode)
-        {
-            collection = MongoContext.Collection<VariableLabel>(surveyCode);
-        }
-
-        public IQueryable<VariableLabel> GetQueryable()
-        {
-            return collection.AsQueryable();
-        }
+        public VariableLabelDAL(string surveyCode) : base(surveyCode) { }
 
         // sheet Variables: Name, Label, QuestCode, Type
         public void Import(string path, string dirName)
@@ -107,15 +100,9 @@ namespace Aldabex.PollStudio.DAL
             {
                 var rows = ExcelUtil.ReadRows(wb.Worksheets["Variables"]);
                 foreach (var row in rows)
-                {
-                    var name = row.GetValue("Name", "").ToString();
-                    var update = Builders<VariableLabel>.Update
-                        .Set(x => x.Label, row.GetValue("Label", "").ToString())
-                        .Set(x => x.QuestCode, row.GetValue("QuestCode", "").ToString())
-                        .Set(x => x.Type, row.GetValue("Type", "").ToString());
-                    collection.UpdateOne(x => x.Name == name, update, new UpdateOptions { IsUpsert = true });
-                }
-                Logger.Log(rows.Count + " variables imported from " + Path.GetFileName(path), 1, null, dirName);
+                    collection.UpdateOne(x => x.Name == row.GetString("Name"), Builders<VariableLabel>.Update.Set(x => x.Label, row.GetString("Label"))
+                        .Set(x => x.QuestCode, row.GetString("QuestCode")).Set(x => x.Type, row.GetString("Type")), new UpdateOptions { IsUpsert = true });
+                Logger.Log(rows.Count + " variables imported from " + path, 1, null, dirName);
             }
         }
 
@@ -124,13 +111,11 @@ namespace Aldabex.PollStudio.DAL
         {
             using (var wb = new Workbook(path))
             {
-                var groups = ExcelUtil.ReadRows(wb.Worksheets["ValueLabels"]).GroupBy(x => x.GetValue("Name", "").ToString()).ToList();
+                var groups = ExcelUtil.ReadRows(wb.Worksheets["ValueLabels"]).GroupBy(x => x.GetString("Name")).ToList();
                 foreach (var g in groups)
-                {
-                    var values = g.Select(x => new ValueLabel() { Value = x.GetValue("Value", "").ToString(), Label = x.GetValue("Label", "").ToString() }).ToList();
-                    collection.UpdateOne(x => x.Name == g.Key, Builders<VariableLabel>.Update.Set(x => x.Values, values));
-                }
-                Logger.Log(groups.Count + " value label sets imported from " + Path.GetFileName(path), 1, null, dirName);
+                    collection.UpdateOne(x => x.Name == g.Key, Builders<VariableLabel>.Update.Set(x => x.Values,
+                        g.Select(x => new ValueLabel() { Value = x.GetString("Value"), Label = x.GetString("Label") }).ToList()));
+                Logger.Log(groups.Count + " value label sets imported from " + path, 1, null, dirName);
             }
         }
 
@@ -143,8 +128,7 @@ namespace Aldabex.PollStudio.DAL
             {
                 var options = (q.Options ?? new List<Option>()).Select(o => new ValueLabel() { Value = o.Code, Label = o.Text }).ToList();
                 if (q.Type == "MultiSelect")
-                    vars.AddRange(q.Options.Select(o => NewVar(q.Code + "_" + o.Code, q.Text + " - " + o.Text, q,
-                        new List<ValueLabel> { new ValueLabel() { Value = "1", Label = o.Text } })));
+                    vars.AddRange(q.Options.Select(o => NewVar(q.Code + "_" + o.Code, q.Text + " - " + o.Text, q, new List<ValueLabel> { new ValueLabel() { Value = "1", Label = o.Text } })));
                 else if (q.Type == "Grid")
                     vars.AddRange(q.Rows.Select(r => NewVar(q.Code + "_" + r.Code, q.Text + " - " + r.Text, q, options)));
                 else
@@ -164,80 +148,42 @@ namespace Aldabex.PollStudio.DAL
         // the sys_ variables, tagged with that version
         public void AddVersionedSysVars(int version)
         {
-            foreach (var name in SysVars)
-                if (!collection.Find(x => x.Name == name && x.Version == version).Any())
-                    collection.InsertOne(new VariableLabel() { Name = name, Label = name, QuestCode = name, Type = "System", Values = new List<ValueLabel>(), Version = version });
+            foreach (var name in SysVars.Where(n => !collection.Find(x => x.Name == n && x.Version == version).Any()))
+                collection.InsertOne(new VariableLabel() { Name = name, Label = name, QuestCode = name, Type = "System", Values = new List<ValueLabel>(), Version = version });
         }
     }
 
-    public class TranslationDAL
+    public class TranslationDAL : SurveyCollectionDAL<Translation>
     {
-        private readonly string surveyCode;
-        private readonly IMongoCollection<Translation> collection;
-
-        public TranslationDAL(string surveyCode)
-        {
-            this.surveyCode = surveyCode;
-            collection = MongoContext.Collection<Translation>(surveyCode);
-        }
-
-        public IQueryable<Translation> GetQueryable()
-        {
-            return collection.AsQueryable();
-        }
+        public TranslationDAL(string surveyCode) : base(surveyCode) { }
 
         // a workbook of Code, Language, Text; a text imported again replaces the stored one
         public void Import(FileToUpload file)
         {
-            using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+            foreach (var row in ExcelUtil.ReadRows(file))
             {
-                foreach (var row in ExcelUtil.ReadRows(wb.Worksheets[0]))
-                {
-                    var t = new Translation() { Code = row.GetValue("Code", "").ToString(), Language = row.GetValue("Language", "").ToString(), Text = row.GetValue("Text", "").ToString() };
-                    collection.DeleteMany(x => x.Code == t.Code && x.Language == t.Language);
-                    collection.InsertOne(t);
-                }
+                var t = new Translation() { Code = row.GetString("Code"), Language = row.GetString("Language"), Text = row.GetString("Text") };
+                collection.DeleteMany(x => x.Code == t.Code && x.Language == t.Language);
+                collection.InsertOne(t);
             }
         }
 
         public string ExportToExcel()
         {
-            var fileName = ExcelUtil.TempFile("Translation_" + surveyCode, null, ".xlsx");
-            using (var wb = new Workbook())
-            {
-                var rows = collection.Find(x => true).ToList().Select(x => (IList<object>)new object[] { x.Code, x.Language, x.Text });
-                ExcelUtil.WriteRows(wb.Worksheets[0], new[] { "Code", "Language", "Text" }, rows);
-                wb.Save(ExcelUtil.TempPath(fileName));
-            }
-            return fileName;
+            var rows = collection.Find(x => true).ToList().Select(x => new BsonDocument { { "Code", x.Code }, { "Language", x.Language }, { "Text", x.Text } });
+            return DataDAL.WriteWorkbook(ExcelUtil.TempFile("Translation_" + surveyCode, null, ".xlsx"), rows.ToList());
         }
     }
 
-    public class ExternalDataDAL
+    public class ExternalDataDAL : SurveyCollectionDAL<BsonDocument>
     {
-        private readonly IMongoCollection<BsonDocument> collection;
-
-        public ExternalDataDAL(string surveyCode)
-        {
-            collection = MongoContext.Collection<BsonDocument>(surveyCode, "ExternalData");
-        }
-
-        public IQueryable<BsonDocument> GetQueryable()
-        {
-            return collection.AsQueryable();
-        }
+        public ExternalDataDAL(string surveyCode) : base(surveyCode, "ExternalData") { }
 
         // by the first column
         public BsonDocument GetDetails(string id)
         {
-            var key = GetFields().FirstOrDefault();
-            if (key == null)
-                return null;
-            var ids = new BsonArray { id };
-            double number;
-            if (double.TryParse(id, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
-                ids.Add(ExcelUtil.ToBson(number));
-            return collection.Find(new BsonDocument(key, new BsonDocument("$in", ids))).Project("{ _id: 0 }").FirstOrDefault();
+            var key = GetFields().FirstOrDefault() ?? "_id";
+            return collection.Find(new BsonDocument(key, new BsonDocument("$in", new BsonArray { id, ResponseDAL.ToBson(id) }))).Project("{ _id: 0 }").FirstOrDefault();
         }
 
         public List<string> GetFields()
@@ -249,17 +195,13 @@ namespace Aldabex.PollStudio.DAL
         // a header row of field names, then a row a record; a record whose first column is stored already replaces it
         public void Import(FileToUpload file, string dirName)
         {
-            using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+            var rows = ExcelUtil.ReadRows(file);
+            foreach (var row in rows)
             {
-                var rows = ExcelUtil.ReadRows(wb.Worksheets[0]);
-                foreach (var row in rows)
-                {
-                    var key = row.GetElement(0);
-                    collection.DeleteMany(new BsonDocument(key.Name, key.Value));
-                    collection.InsertOne(row);
-                }
-                Logger.Log(rows.Count + " external records imported from " + file.FileName, 1, null, dirName);
+                collection.DeleteMany(new BsonDocument(row.GetElement(0)));
+                collection.InsertOne(row);
             }
+            Logger.Log(rows.Count + " external records imported from " + file.FileName, 1, null, dirName);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Aldabex.PollStudio.Models;
 using Aspose.Cells;
 using MongoDB.Bson;
 using System;
@@ -36,17 +37,11 @@ namespace Aldabex.PollStudio.Helpers
             return BsonValue.Create(value);
         }
 
-        public static void WriteRows(Worksheet sheet, IList<string> headers, IEnumerable<IList<object>> rows)
+        // the first sheet of an uploaded workbook
+        public static List<BsonDocument> ReadRows(FileToUpload file)
         {
-            for (int c = 0; c < headers.Count; c++)
-                sheet.Cells[0, c].PutValue(headers[c]);
-            int r = 1;
-            foreach (var row in rows)
-            {
-                for (int c = 0; c < row.Count; c++)
-                    sheet.Cells[r, c].PutValue(row[c]);
-                r++;
-            }
+            using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+                return ReadRows(wb.Worksheets[0]);
         }
 
         // a new file in Temp/ under the web root; returns its name for download-excel / download-file

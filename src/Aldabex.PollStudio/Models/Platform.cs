@@ -5,14 +5,12 @@ using System.Collections.Generic;
 
 namespace Aldabex.PollStudio.Models
 {
-    [BsonIgnoreExtraElements]
     public class AppSetting
     {
         public string Name { get; set; }
         public string Value { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class AuthRole
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -20,7 +18,6 @@ namespace Aldabex.PollStudio.Models
         public string Name { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class AuthUser
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -33,7 +30,6 @@ namespace Aldabex.PollStudio.Models
         public List<string> Surveys { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class AuthRefreshToken
     {
         [BsonId]
@@ -44,7 +40,6 @@ namespace Aldabex.PollStudio.Models
         public DateTime ExpiresOn { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Log
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -61,7 +56,6 @@ namespace Aldabex.PollStudio.Models
         public DateTime? CreatedOnDevice { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class EmailLog
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]

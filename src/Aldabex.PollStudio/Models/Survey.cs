@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 namespace Aldabex.PollStudio.Models
 {
-    [BsonIgnoreExtraElements]
     public class Survey
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -17,7 +16,6 @@ namespace Aldabex.PollStudio.Models
         public List<Translation> Translations { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Questionnaire
     {
         public List<Question> Questions { get; set; }
@@ -31,7 +29,6 @@ namespace Aldabex.PollStudio.Models
         public object CssRules { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Question
     {
         public string Code { get; set; }
@@ -42,14 +39,12 @@ namespace Aldabex.PollStudio.Models
         public List<Option> Rows { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Option
     {
         public string Code { get; set; }
         public string Text { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Quest
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -59,7 +54,6 @@ namespace Aldabex.PollStudio.Models
         public string Type { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class VariableLabel
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -78,7 +72,6 @@ namespace Aldabex.PollStudio.Models
         public string Label { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class Translation
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -88,7 +81,6 @@ namespace Aldabex.PollStudio.Models
         public string Text { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class InterviewFile
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
@@ -106,7 +98,6 @@ namespace Aldabex.PollStudio.Models
         public string Base64 { get; set; }
     }
 
-    [BsonIgnoreExtraElements]
     public class OtpLog
     {
         [BsonId, BsonRepresentation(BsonType.ObjectId)]
