@@ -11,7 +11,7 @@ const PORT = portAt > 0 ? Number(process.argv[portAt + 1]) : 27017;
 const AGG = { processingMode: mingo.ProcessingMode.CLONE_INPUT }; // stages must not change stored docs
 
 const dbs = new Map();     // db -> Map(collection -> array of docs; its .ids: Set of _id keys)
-const cursors = new Map(); // cursor id -> { ns, docs, pos }
+const cursors = new Map(); // cursor id -> { id, ns, docs, pos }
 let lastCursorId = 0, lastRequestId = 0, lastConnectionId = 0;
 
 const fail = (code, message) => { throw Object.assign(new Error(message), { code }); };
