@@ -9,110 +9,98 @@ using System.Linq;
 
 namespace PollStudioHelpers.Helpers
 {
-    // counts and percentages over a survey's responses, for cross tabs and the topline report
-    public class DataHelper
-    {
-        private readonly IMongoCollection<BsonDocument> collection;
+	// counts and percentages over a survey's responses, for cross tabs and the topline report
+	public class DataHelper
+	{
+		private readonly IMongoCollection<BsonDocument> collection;
 
-        public DataHelper(string surveyCode)
-        {
-            collection = new DataDAL(surveyCode).Collection;
-        }
+		public DataHelper(string surveyCode)
+		{
+			collection = new DataDAL(surveyCode).Collection;
+		}
 
-        private List<BsonDocument> Docs(BsonDocument filter)
-        {
-            return collection.Find(filter ?? new BsonDocument()).ToList();
-        }
+		private List<BsonDocument> Docs(BsonDocument filter) => collection.Find(filter ?? new BsonDocument()).ToList();
 
-        public long CountAll(BsonDocument filter)
-        {
-            return collection.CountDocuments(filter ?? new BsonDocument());
-        }
+		public long CountAll(BsonDocument filter) => collection.CountDocuments(filter ?? new BsonDocument());
 
-        private static double Perc(long count, long total)
-        {
-            return total == 0 ? 0 : Math.Round(100.0 * count / total, 2);
-        }
+		private static double Perc(long count, long total) => total == 0 ? 0 : Math.Round(100.0 * count / total, 2);
 
-        // value -> label: the variable's value labels, or the distinct answers where it has none
-        private Dictionary<string, string> Values(VariableLabel vl, List<BsonDocument> docs, bool labelled = true)
-        {
-            if (labelled && vl.Values != null && vl.Values.Count > 0)
-                return vl.Values.GroupBy(x => x.Value).ToDictionary(x => x.Key, x => x.First().Label);
-            return docs.Select(x => x.GetString(vl.Name)).Where(x => !string.IsNullOrEmpty(x))
-                .Distinct().OrderBy(x => x).ToDictionary(x => x, x => x);
-        }
+		// value -> label: the variable's value labels, or the distinct answers where it has none
+		private Dictionary<string, string> Values(VariableLabel vl, List<BsonDocument> docs, bool labelled = true)
+		{
+			if (labelled && vl.Values != null && vl.Values.Count > 0)
+				return vl.Values.GroupBy(x => x.Value).ToDictionary(x => x.Key, x => x.First().Label);
+			return docs.Select(x => x.GetString(vl.Name)).Where(x => !string.IsNullOrEmpty(x))
+				.Distinct().OrderBy(x => x).ToDictionary(x => x, x => x);
+		}
 
-        private static long Count(List<BsonDocument> docs, string name, string value)
-        {
-            return docs.LongCount(x => x.GetString(name) == value);
-        }
+		private static long Count(List<BsonDocument> docs, string name, string value) => docs.LongCount(x => x.GetString(name) == value);
 
-        private Table FreqTable(VariableLabel vl, BsonDocument filter, bool showLabels, bool labelled)
-        {
-            var docs = Docs(filter);
-            var values = Values(vl, docs, labelled);
-            return new Table()
-            {
-                QuestText = vl.Label,
-                Type = vl.Type,
-                Stubs = values.Select(x => showLabels ? x.Value : x.Key).ToList(),
-                Banners = new List<Banner> { new Banner() { Id = vl.Name, Name = vl.Label, Base = docs.Count,
-                    Values = values.Keys.Select(v => (double)Count(docs, vl.Name, v)).ToList() } }
-            };
-        }
+		private Table FreqTable(VariableLabel vl, BsonDocument filter, bool showLabels, bool labelled)
+		{
+			var docs = Docs(filter);
+			var values = Values(vl, docs, labelled);
+			return new Table()
+			{
+				QuestText = vl.Label,
+				Type = vl.Type,
+				Stubs = values.Select(x => showLabels ? x.Value : x.Key).ToList(),
+				Banners = new List<Banner> { new Banner() { Id = vl.Name, Name = vl.Label, Base = docs.Count,
+					Values = values.Keys.Select(v => (double)Count(docs, vl.Name, v)).ToList() } }
+			};
+		}
 
-        public Table FreqSingleRespTable(VariableLabel vl, BsonDocument filter, VariableLabel banner, bool showLabels)
-        {
-            return FreqTable(vl, filter, showLabels, true);
-        }
+		public Table FreqSingleRespTable(VariableLabel vl, BsonDocument filter, VariableLabel banner, bool showLabels)
+		{
+			return FreqTable(vl, filter, showLabels, true);
+		}
 
-        public Table FreqOpenEndRespTable(VariableLabel vl, BsonDocument filter, VariableLabel banner, bool showLabels)
-        {
-            return FreqTable(vl, filter, showLabels, false);
-        }
+		public Table FreqOpenEndRespTable(VariableLabel vl, BsonDocument filter, VariableLabel banner, bool showLabels)
+		{
+			return FreqTable(vl, filter, showLabels, false);
+		}
 
-        // a stub per variable (Code_Option = 1 when chosen)
-        public Table FreqMultiRespTable(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, List<VariableLabel> banners, bool showLabels)
-        {
-            var docs = Docs(filter);
-            return new Table()
-            {
-                QuestText = vls.Select(x => x.Label).FirstOrDefault(),
-                Type = vls.Select(x => x.Type).FirstOrDefault(),
-                Stubs = vls.Select(x => showLabels ? x.Label : x.Name).ToList(),
-                Banners = new List<Banner> { new Banner() { Base = docs.Count, Values = vls.Select(x => (double)Count(docs, x.Name, "1")).ToList() } }
-            };
-        }
+		// a stub per variable (Code_Option = 1 when chosen)
+		public Table FreqMultiRespTable(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, List<VariableLabel> banners, bool showLabels)
+		{
+			var docs = Docs(filter);
+			return new Table()
+			{
+				QuestText = vls.Select(x => x.Label).FirstOrDefault(),
+				Type = vls.Select(x => x.Type).FirstOrDefault(),
+				Stubs = vls.Select(x => showLabels ? x.Label : x.Name).ToList(),
+				Banners = new List<Banner> { new Banner() { Base = docs.Count, Values = vls.Select(x => (double)Count(docs, x.Name, "1")).ToList() } }
+			};
+		}
 
-        // keyed as the frequency table's stubs; percentages of all the (filtered) responses
-        public Dictionary<string, double> PercSingleResp(VariableLabel vl, BsonDocument filter, bool showLabels)
-        {
-            var docs = Docs(filter);
-            return Values(vl, docs, vl.Type != "OpenEnd").ToDictionary(x => showLabels ? x.Value : x.Key, x => Perc(Count(docs, vl.Name, x.Key), docs.Count));
-        }
+		// keyed as the frequency table's stubs; percentages of all the (filtered) responses
+		public Dictionary<string, double> PercSingleResp(VariableLabel vl, BsonDocument filter, bool showLabels)
+		{
+			var docs = Docs(filter);
+			return Values(vl, docs, vl.Type != "OpenEnd").ToDictionary(x => showLabels ? x.Value : x.Key, x => Perc(Count(docs, vl.Name, x.Key), docs.Count));
+		}
 
-        public Dictionary<string, double> PercMultiResp(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, bool showLabels)
-        {
-            var docs = Docs(filter);
-            return vls.ToDictionary(x => showLabels ? x.Label : x.Name, x => Perc(Count(docs, x.Name, "1"), docs.Count));
-        }
+		public Dictionary<string, double> PercMultiResp(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, bool showLabels)
+		{
+			var docs = Docs(filter);
+			return vls.ToDictionary(x => showLabels ? x.Label : x.Name, x => Perc(Count(docs, x.Name, "1"), docs.Count));
+		}
 
-        // a banner per value of each banner variable (Base = respondents with it), over the stub variable's values
-        public Table CrossTabTable(VariableLabel stub, VariableLabel banner, List<VariableLabel> stubs, List<VariableLabel> banners, BsonDocument filter, object a, object b, bool showLabels)
-        {
-            var docs = Docs(filter);
-            var stubValues = Values(stub, docs);
-            var table = new Table() { QuestText = stub.Label, Type = stub.Type, bannerActive = true, stubActive = true, Banners = new List<Banner>(),
-                Stubs = stubValues.Select(x => showLabels ? x.Value : x.Key).ToList() };
-            foreach (var bv in banners)
-                foreach (var value in Values(bv, docs))
-                {
-                    var group = docs.Where(x => x.GetString(bv.Name) == value.Key).ToList();
-                    table.Banners.Add(new Banner() { Id = bv.Name + "_" + value.Key, Name = showLabels ? value.Value : value.Key, Base = group.Count,
-                        Values = stubValues.Keys.Select(s => Perc(Count(group, stub.Name, s), group.Count)).ToList() });
-                }
-            return table;
-        }
-    }
+		// a banner per value of each banner variable (Base = respondents with it), over the stub variable's values
+		public Table CrossTabTable(VariableLabel stub, VariableLabel banner, List<VariableLabel> stubs, List<VariableLabel> banners, BsonDocument filter, object a, object b, bool showLabels)
+		{
+			var docs = Docs(filter);
+			var stubValues = Values(stub, docs);
+			var table = new Table() { QuestText = stub.Label, Type = stub.Type, bannerActive = true, stubActive = true, Banners = new List<Banner>(),
+				Stubs = stubValues.Select(x => showLabels ? x.Value : x.Key).ToList() };
+			foreach (var bv in banners)
+				foreach (var value in Values(bv, docs))
+				{
+					var group = docs.Where(x => x.GetString(bv.Name) == value.Key).ToList();
+					table.Banners.Add(new Banner() { Id = bv.Name + "_" + value.Key, Name = showLabels ? value.Value : value.Key, Base = group.Count,
+						Values = stubValues.Keys.Select(s => Perc(Count(group, stub.Name, s), group.Count)).ToList() });
+				}
+			return table;
+		}
+	}
 }

@@ -1,29 +1,56 @@
-// Stand-in (stubs/) for Aspose.Cells, a paid package not used here: only the members PollStudio calls, reading and writing .xlsx through MiniExcel. The licence check stays in force: SetLicense always refuses, and a saved workbook carries an "Evaluation Warning" sheet as an unlicensed one does.
+// Stand-in (stubs/) for the paid Aspose.Cells, reading and writing .xlsx through MiniExcel: only what PollStudio calls.
+// No licence: SetLicense always refuses, and a saved workbook carries an "Evaluation Warning" sheet.
 using System;
-using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using MiniExcelLibs;
+using MiniExcelLibs.OpenXml;
 
 namespace Aspose.Cells
 {
-    public class WorksheetCollection : IEnumerable<Worksheet>
+    public class License
     {
-        readonly List<Worksheet> list = new List<Worksheet>();
+        public void SetLicense(string path) => throw Refused;
+        public void SetLicense(Stream stream) => throw Refused;
+        static Exception Refused => new InvalidOperationException("The license is not valid (stand-in: no licence can be set)");
+    }
 
-        public Worksheet this[int index] => list[index];
-        public Worksheet this[string name] =>
-            list.FirstOrDefault(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
-        public int Count => list.Count;
+    public class Workbook : IDisposable
+    {
+        public WorksheetCollection Worksheets { get; } = new WorksheetCollection();
+        public Workbook() => Worksheets.Add("Sheet1");
+        public Workbook(string path) { using (var s = File.OpenRead(path)) Load(s); }
+        public Workbook(Stream stream) => Load(stream);
+        public void Dispose() { }
 
-        public int Add(string name)
+        void Load(Stream stream)
         {
-            if (this[name] != null) throw new ArgumentException("A worksheet named '" + name + "' already exists.");
-            list.Add(new Worksheet { Name = name });
-            return list.Count - 1;
+            var ms = new MemoryStream();
+            stream.CopyTo(ms);
+            foreach (var name in MiniExcel.GetSheetNames(ms))
+            {
+                var cells = Worksheets[Worksheets.Add(name)].Cells;
+                ms.Position = 0;
+                var rows = MiniExcel.Query(ms, false, name, ExcelType.XLSX).Cast<IDictionary<string, object>>().ToList();
+                for (int r = 0; r < rows.Count; r++)
+                    foreach (var kv in rows[r].Where(kv => kv.Value != null)) cells[r, Cells.ColumnIndex(kv.Key)].Value = kv.Value;
+            }
         }
 
-        public IEnumerator<Worksheet> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Save(string path)
+        {
+            var sheets = Worksheets.ToDictionary(w => w.Name, w => (object)w.Cells.Rows(), StringComparer.OrdinalIgnoreCase);
+            sheets["Evaluation Warning"] = new[] { new Dictionary<string, object> { ["A"] = "Evaluation Only. Created with Aspose.Cells for .NET. (stand-in: no licence)" } };
+            var plain = new OpenXmlConfiguration { AutoFilter = false, FreezeRowCount = 0, TableStyles = TableStyles.None };
+            MiniExcel.SaveAs(path, sheets, false, excelType: ExcelType.XLSX, configuration: plain, overwriteFile: true);
+        }
+    }
+
+    public class WorksheetCollection : List<Worksheet>
+    {
+        public Worksheet this[string name] => Find(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
+        public int Add(string name) { Add(new Worksheet { Name = name }); return Count - 1; }
     }
 
     public class Worksheet
@@ -34,57 +61,29 @@ namespace Aspose.Cells
 
     public class Cells
     {
-        readonly Dictionary<(int, int), Cell> map = new Dictionary<(int, int), Cell>();
+        readonly Dictionary<(int r, int c), Cell> map = new Dictionary<(int, int), Cell>();
+        public Cell this[int row, int column] => row < 0 || column < 0 ? throw new ArgumentOutOfRangeException()
+            : map.TryGetValue((row, column), out var c) ? c : map[(row, column)] = new Cell();
+        public int MaxDataRow => Used.Select(k => k.r).DefaultIfEmpty(-1).Max();
+        public int MaxDataColumn => Used.Select(k => k.c).DefaultIfEmpty(-1).Max();
+        IEnumerable<(int r, int c)> Used => map.Where(p => p.Value.Value != null).Select(p => p.Key);
 
-        public Cell this[int row, int column]
-        {
-            get
-            {
-                if (row < 0 || column < 0) throw new ArgumentOutOfRangeException();
-                if (!map.TryGetValue((row, column), out var c)) map[(row, column)] = c = new Cell();
-                return c;
-            }
-        }
-
-        public int MaxDataRow => Used().Select(k => k.Item1).DefaultIfEmpty(-1).Max();
-        public int MaxDataColumn => Used().Select(k => k.Item2).DefaultIfEmpty(-1).Max();
-
-        IEnumerable<(int, int)> Used() => map.Where(p => p.Value.Value != null).Select(p => p.Key);
-
-        // Rows for MiniExcel: every row keyed by column letter, null for an empty cell.
+        // for MiniExcel: every row keyed by column letters
         internal List<Dictionary<string, object>> Rows()
         {
-            int rows = MaxDataRow, cols = MaxDataColumn;
-            var list = new List<Dictionary<string, object>>();
-            for (int r = 0; r <= rows; r++)
-            {
-                var d = new Dictionary<string, object>();
-                for (int c = 0; c <= cols; c++)
-                    d[ColumnName(c)] = map.TryGetValue((r, c), out var cell) ? cell.Value : null;
-                list.Add(d);
-            }
-            return list;
+            int rows = MaxDataRow + 1, cols = MaxDataColumn + 1;
+            return Enumerable.Range(0, rows).Select(r => Enumerable.Range(0, cols)
+                .ToDictionary(ColumnName, c => map.TryGetValue((r, c), out var x) ? x.Value : null)).ToList();
         }
 
-        internal static string ColumnName(int c)
-        {
-            string s = "";
-            for (c++; c > 0; c = (c - 1) / 26) s = (char)('A' + (c - 1) % 26) + s;
-            return s;
-        }
-
-        internal static int ColumnIndex(string letters)
-        {
-            int n = 0;
-            foreach (char ch in letters) n = n * 26 + char.ToUpperInvariant(ch) - 'A' + 1;
-            return n - 1;
-        }
+        static string ColumnName(int c) => c < 26 ? ((char)('A' + c)).ToString() : ColumnName(c / 26 - 1) + (char)('A' + c % 26);
+        internal static int ColumnIndex(string letters) => letters.Aggregate(0, (n, ch) => n * 26 + char.ToUpperInvariant(ch) - 'A' + 1) - 1;
     }
 
     public class Cell
     {
         public object Value { get; set; }
-        public void PutValue(object value) { Value = value; }
+        public void PutValue(object value) => Value = value;
         public string StringValue => Value?.ToString() ?? "";
     }
 }

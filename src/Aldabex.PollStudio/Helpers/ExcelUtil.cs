@@ -7,53 +7,50 @@ using System.IO;
 
 namespace Aldabex.PollStudio.Helpers
 {
-    // a sheet is a header row of names, then a row a record
-    public static class ExcelUtil
-    {
-        public static List<BsonDocument> ReadRows(Worksheet sheet)
-        {
-            var rows = new List<BsonDocument>();
-            var cells = sheet.Cells;
-            for (int r = 1; r <= cells.MaxDataRow; r++)
-            {
-                var row = new BsonDocument();
-                for (int c = 0; c <= cells.MaxDataColumn; c++)
-                {
-                    var name = Convert.ToString(cells[0, c].Value);
-                    var value = cells[r, c].Value;
-                    if (!string.IsNullOrEmpty(name) && value != null)
-                        row[name] = ToBson(value);
-                }
-                if (row.ElementCount > 0)
-                    rows.Add(row);
-            }
-            return rows;
-        }
+	// a sheet is a header row of names, then a row a record
+	public static class ExcelUtil
+	{
+		public static List<BsonDocument> ReadRows(Worksheet sheet)
+		{
+			var rows = new List<BsonDocument>();
+			var cells = sheet.Cells;
+			for (int r = 1; r <= cells.MaxDataRow; r++)
+			{
+				var row = new BsonDocument();
+				for (int c = 0; c <= cells.MaxDataColumn; c++)
+				{
+					var name = Convert.ToString(cells[0, c].Value);
+					var value = cells[r, c].Value;
+					if (!string.IsNullOrEmpty(name) && value != null)
+						row[name] = ToBson(value);
+				}
+				if (row.ElementCount > 0)
+					rows.Add(row);
+			}
+			return rows;
+		}
 
-        public static BsonValue ToBson(object value)
-        {
-            if (value is double && (double)value % 1 == 0 && Math.Abs((double)value) < int.MaxValue)
-                return (int)(double)value;
-            return BsonValue.Create(value);
-        }
+		public static BsonValue ToBson(object value)
+		{
+			if (value is double && (double)value % 1 == 0 && Math.Abs((double)value) < int.MaxValue)
+				return (int)(double)value;
+			return BsonValue.Create(value);
+		}
 
-        // the first sheet of an uploaded workbook
-        public static List<BsonDocument> ReadRows(FileToUpload file)
-        {
-            using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
-                return ReadRows(wb.Worksheets[0]);
-        }
+		// the first sheet of an uploaded workbook
+		public static List<BsonDocument> ReadRows(FileToUpload file)
+		{
+			using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+				return ReadRows(wb.Worksheets[0]);
+		}
 
-        // a new file in Temp/ under the web root; returns its name for download-excel / download-file
-        public static string TempFile(string prefix, string type, string extension)
-        {
-            Directory.CreateDirectory(FileUtil.JoinPaths(FileUtil.BaseDir, "Temp"));
-            return prefix + (string.IsNullOrEmpty(type) ? "" : "_" + type) + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + extension;
-        }
+		// a new file in Temp/ under the web root; returns its name for download-excel / download-file
+		public static string TempFile(string prefix, string type, string extension)
+		{
+			Directory.CreateDirectory(FileUtil.JoinPaths(FileUtil.BaseDir, "Temp"));
+			return prefix + (string.IsNullOrEmpty(type) ? "" : "_" + type) + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + extension;
+		}
 
-        public static string TempPath(string fileName)
-        {
-            return FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", fileName);
-        }
-    }
+		public static string TempPath(string fileName) => FileUtil.JoinPaths(FileUtil.BaseDir, "Temp", fileName);
+	}
 }
