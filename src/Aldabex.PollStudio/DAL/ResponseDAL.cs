@@ -67,7 +67,7 @@ namespace Aldabex.PollStudio.DAL
 
 			var uId = doc.GetString("sys_uid");
 			var filter = new BsonDocument("sys_uid", uId);
-			var respId = dataDAL.Collection.Find(filter).FirstOrDefault()?.GetIntOrNull("sys_resp_id");
+			var respId = uId == null ? null : dataDAL.Collection.Find(filter).FirstOrDefault()?.GetIntOrNull("sys_resp_id");
 			if (respId == null)
 			{
 				respId = dataDAL.NextRespId();

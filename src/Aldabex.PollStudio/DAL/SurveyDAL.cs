@@ -35,7 +35,7 @@ namespace Aldabex.PollStudio.DAL
 		public List<Survey> GetList(AuthUser user)
 		{
 			var codes = user.Surveys ?? new List<string>();
-			var admin = user.Role != null && user.Role.Name == "Admin";
+			var admin = user.IsAdmin();
 			return collection.Find(x => admin || codes.Contains(x.Code)).ToList();
 		}
 

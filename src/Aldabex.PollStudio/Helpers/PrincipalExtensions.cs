@@ -36,15 +36,11 @@ namespace Aldabex.PollStudio.Helpers
 			};
 		}
 
-		public static bool IsAdmin(this IPrincipal user)
-		{
-			var role = user.Identity.IsAuthenticated ? user.ToAuthUser().Role : null;
-			return role != null && role.Name == "Admin";
-		}
+		public static bool IsAdmin(this AuthUser user) => user.Role != null && user.Role.Name == "Admin";
 
 		public static void CheckAdmin(this IPrincipal user)
 		{
-			if (!user.IsAdmin())
+			if (!user.Identity.IsAuthenticated || !user.ToAuthUser().IsAdmin())
 				throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent("Admin only") });
 		}
 	}
