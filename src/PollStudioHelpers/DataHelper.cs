@@ -19,9 +19,18 @@ namespace PollStudioHelpers.Helpers
 			collection = new DataDAL(surveyCode).Collection;
 		}
 
-		private List<BsonDocument> Docs(BsonDocument filter) => collection.Find(filter ?? new BsonDocument()).ToList();
+		private readonly Dictionary<string, List<BsonDocument>> docs = new Dictionary<string, List<BsonDocument>>();
 
-		public long CountAll(BsonDocument filter) => collection.CountDocuments(filter ?? new BsonDocument());
+		// the (filtered) responses, read once for all the tables of a report
+		private List<BsonDocument> Docs(BsonDocument filter)
+		{
+			filter = filter ?? new BsonDocument();
+			if (!docs.ContainsKey(filter.ToJson()))
+				docs[filter.ToJson()] = collection.Find(filter).ToList();
+			return docs[filter.ToJson()];
+		}
+
+		public long CountAll(BsonDocument filter) => Docs(filter).Count;
 
 		private static double Perc(long count, long total) => total == 0 ? 0 : Math.Round(100.0 * count / total, 2);
 

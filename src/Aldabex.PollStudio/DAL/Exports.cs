@@ -113,7 +113,7 @@ namespace Aldabex.PollStudio.DAL
 			return DataDAL.WriteWorkbook(ExcelUtil.TempFile("Labeled_" + surveyCode, type, ".xlsx"), list, (name, value) =>
 			{
 				VariableLabel vl;
-				var text = value.IsBsonNull ? null : new BsonDocument("v", value).GetString("v");
+				var text = value.Text();
 				return labels && vars.TryGetValue(name, out vl) ? ValueLabel(vl, text) ?? text : text;
 			});
 		}

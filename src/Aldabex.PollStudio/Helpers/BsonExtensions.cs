@@ -20,7 +20,13 @@ namespace Aldabex.PollStudio.Common
 		public static string GetString(this BsonDocument doc, string name)
 		{
 			BsonValue value;
-			if (!doc.TryGetValue(name, out value) || value.IsBsonNull)
+			return doc.TryGetValue(name, out value) ? value.Text() : null;
+		}
+
+		// null for BsonNull, dates in ISO 8601
+		public static string Text(this BsonValue value)
+		{
+			if (value.IsBsonNull)
 				return null;
 			return value.IsValidDateTime ? value.ToUniversalTime().ToString("o") : value.ToString();
 		}
