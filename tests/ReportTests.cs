@@ -75,6 +75,13 @@ namespace PollStudio.Tests
 			Assert.Equal(3, (int)freq["Banners"][0]["Base"]);
 			Assert.Equal(new[] { 66.67, 33.33 }, freq["Banners"][0]["Values"].Select(x => (double)x));
 
+			// no responses: bases and percentages are 0
+			var empty = SurveyTests.SeedSurvey();
+			Json(Get("survey/update-questionnaire?surveyCode=" + empty));
+			var none = Json(Get("crosstab?surveyCode=" + empty + "&stubQuest=Q1")).Single()["Banners"][0];
+			Assert.Equal(0, (int)none["Base"]);
+			Assert.Equal(new[] { 0.0, 0.0 }, none["Values"].Select(x => (double)x));
+
 			var csv = Download((string)Json(Get("response/crossexcel?surveyCode=" + code + "&bannerQuest=Q1&stubQuest=Q4", Token())));
 			Assert.Contains("Base,2,1", csv);
 		}

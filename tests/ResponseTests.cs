@@ -114,6 +114,8 @@ namespace PollStudio.Tests
 
 			Assert.Equal("2 records deleted successfully", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code)));
 			Assert.Equal("No records found to delete", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code)));
+			// a deleted response keeps its number: the next interview gets a new one
+			Assert.Equal(4, (int)Json(Post("response/save?surveyCode=" + code, Interview("u4", 0, "1"))));
 			Assert.Equal("2 records undeleted successfully", (string)Json(Get("abc/undelete?ids=2,3&surveyCode=" + code)));
 			Json(Get("abc/change-status?ids=2&status=1&surveyCode=" + code));
 			Assert.Equal(1, Stored(code, "u2")["sys_survey_status"].AsInt32);
