@@ -14,16 +14,16 @@ namespace Aldabex.PollStudio.Helpers
 		{
 			var rows = new List<BsonDocument>();
 			var cells = sheet.Cells;
-			for (int r = 1; r <= cells.MaxDataRow; r++)
+			int maxRow = cells.MaxDataRow, maxColumn = cells.MaxDataColumn;
+			var names = new List<string>();
+			for (int c = 0; c <= maxColumn; c++)
+				names.Add(Convert.ToString(cells[0, c].Value));
+			for (int r = 1; r <= maxRow; r++)
 			{
 				var row = new BsonDocument();
-				for (int c = 0; c <= cells.MaxDataColumn; c++)
-				{
-					var name = Convert.ToString(cells[0, c].Value);
-					var value = cells[r, c].Value;
-					if (!string.IsNullOrEmpty(name) && value != null)
-						row[name] = ToBson(value);
-				}
+				for (int c = 0; c <= maxColumn; c++)
+					if (!string.IsNullOrEmpty(names[c]) && cells[r, c].Value != null)
+						row[names[c]] = ToBson(cells[r, c].Value);
 				if (row.ElementCount > 0)
 					rows.Add(row);
 			}
