@@ -35,11 +35,12 @@ namespace Aldabex.PollStudio.DAL
 		{
 			var dir = FileUtil.GetInterviewFilesDir(surveyCode);
 			var names = Directory.GetFiles(dir).Select(Path.GetFileName).ToList();
+			var recorded = collection.Find(x => true).ToList().ToLookup(x => x.RespId);
 			foreach (var doc in list)
 			{
 				var uId = doc.GetString("sys_uid");
 				var respId = doc.GetIntOrNull("sys_resp_id") ?? 0;
-				foreach (var file in collection.Find(x => x.RespId == respId).ToList())
+				foreach (var file in recorded[respId])
 					yield return file;
 				if (!string.IsNullOrEmpty(uId))
 					foreach (var name in names.Where(x => x.Contains(uId)))
