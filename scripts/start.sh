@@ -5,7 +5,7 @@
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=/tmp/pollstudio
-mkdir -p "$run/nginx" /tmp/PollStudio/Mail
+mkdir -p "$run/nginx" /tmp/PollStudio/Mail "$root/src/Temp"
 for pid in "$run"/*.pid "$run/nginx/nginx.pid"; do
   [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
   rm -f "$pid"

@@ -61,6 +61,7 @@ namespace Aldabex.PollStudio.DAL
 		// the renamed files of the listed responses; filters, when given, keeps those whose name, question or type holds it
 		public List<InterviewFile> GetMediaFiles(List<BsonDocument> list, string filters)
 		{
+			Directory.CreateDirectory(RenamedDir);
 			return FilesOf(list)
 				.Select(x => { x.Name = x.Name.Replace(x.UId, x.RespId.ToString()); return x; })
 				.Where(x => File.Exists(Path.Combine(RenamedDir, x.Name)))
