@@ -30,7 +30,7 @@ namespace Aldabex.PollStudio.DAL
 			return (int)dataDAL.Collection.CountDocuments(new BsonDocument("sys_survey_status", 1));
 		}
 
-		// numbers as numbers, ISO date-times as dates, other answers as text
+		// numbers as numbers (where they write back as the same text), ISO date-times as dates, other answers as text
 		public static BsonValue ToBson(string answer)
 		{
 			int i;
@@ -38,9 +38,9 @@ namespace Aldabex.PollStudio.DAL
 			DateTime t;
 			if (answer == null)
 				return BsonNull.Value;
-			if (int.TryParse(answer, NumberStyles.Integer, CultureInfo.InvariantCulture, out i))
+			if (int.TryParse(answer, NumberStyles.Integer, CultureInfo.InvariantCulture, out i) && i.ToString(CultureInfo.InvariantCulture) == answer)
 				return i;
-			if (double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+			if (double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out d) && d.ToString(CultureInfo.InvariantCulture) == answer)
 				return d;
 			if (answer.Length > 10 && answer[10] == 'T' && DateTime.TryParse(answer, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out t))
 				return t;
@@ -66,7 +66,7 @@ namespace Aldabex.PollStudio.DAL
 			}
 
 			var uId = doc.GetString("sys_uid");
-			var filter = new BsonDocument("sys_uid", uId);
+			var filter = new BsonDocument("sys_uid", doc.GetValue("sys_uid", BsonNull.Value));
 			var respId = uId == null ? null : dataDAL.Collection.Find(filter).FirstOrDefault()?.GetIntOrNull("sys_resp_id");
 			if (respId == null)
 			{
@@ -87,7 +87,7 @@ namespace Aldabex.PollStudio.DAL
 
 		public int? GetRespIdByUId(string uId)
 		{
-			var doc = dataDAL.Collection.Find(new BsonDocument("sys_uid", uId)).FirstOrDefault();
+			var doc = dataDAL.Collection.Find(new BsonDocument("sys_uid", new BsonDocument("$in", new BsonArray { uId, ToBson(uId) }))).FirstOrDefault();
 			return doc == null ? null : doc.GetIntOrNull("sys_resp_id");
 		}
 
