@@ -70,7 +70,7 @@ namespace Aldabex.PollStudio.DAL
 				lines.Add(new object[] { "" }.Concat(t.Banners.Select(b => b.Name ?? b.Id)));
 				lines.Add(new object[] { "Base" }.Concat(t.Banners.Select(b => (object)b.Base)));
 				for (int i = 0; i < t.Stubs.Count; i++)
-					lines.Add(new object[] { t.Stubs[i] }.Concat(t.Banners.Select(b => i < b.Values.Count ? (object)b.Values[i] : null)));
+					lines.Add(new object[] { t.Stubs[i] }.Concat(t.Banners.Select(b => i < b.Values.Count ? (object)b.Values[i] : null)).ToList());
 				lines.Add(new object[0]);
 			}
 			return WriteCsv("CrossTab", lines);
