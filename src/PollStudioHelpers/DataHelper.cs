@@ -69,15 +69,16 @@ namespace PollStudioHelpers.Helpers
 			return FreqTable(vl, filter, showLabels, false);
 		}
 
-		// a stub per variable (Code_Option = 1 when chosen)
+		// a stub per variable (Code_Option = 1 when chosen); for a Grid's rows, a stub per option as each row's table has
 		public Table FreqMultiRespTable(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, List<VariableLabel> banners, bool showLabels)
 		{
 			var docs = Docs(filter);
+			var type = vls.Select(x => x.Type).FirstOrDefault();
 			return new Table()
 			{
 				QuestText = vls.Select(x => x.Label).FirstOrDefault(),
-				Type = vls.Select(x => x.Type).FirstOrDefault(),
-				Stubs = vls.Select(x => showLabels ? x.Label : x.Name).ToList(),
+				Type = type,
+				Stubs = type == "Grid" ? FreqTable(vls[0], filter, showLabels, true).Stubs : vls.Select(x => showLabels ? x.Label : x.Name).ToList(),
 				Banners = new List<Banner> { new Banner() { Base = docs.Count, Values = vls.Select(x => (double)Count(docs, x.Name, "1")).ToList() } }
 			};
 		}
