@@ -18,7 +18,10 @@ namespace System.Web.Http.OData
 	public class EnableQueryAttribute : ActionFilterAttribute
 	{
 		public override void OnActionExecuted(HttpActionExecutedContext context)
-		{ if (context.Response?.Content is ObjectContent c && c.Value is IQueryable q) c.Value = ODataQuery.Apply(q, q.ElementType, context.Request); }
+		{
+			try { if (context.Response?.Content is ObjectContent c && c.Value is IQueryable q) c.Value = ODataQuery.Apply(q, q.ElementType, context.Request); }
+			catch (HttpResponseException e) { context.Response = e.Response; }
+		}
 	}
 
 	public class PageResult<T> // JSON: {Items, NextPageLink, Count}
