@@ -125,9 +125,9 @@ namespace Aldabex.PollStudio.DAL
 			{
 				var options = (q.Options ?? new List<Option>()).Select(o => new ValueLabel() { Value = o.Code, Label = o.Text }).ToList();
 				if (q.Type == "MultiSelect")
-					vars.AddRange(q.Options.Select(o => NewVar(q.Code + "_" + o.Code, q.Text + " - " + o.Text, q, new List<ValueLabel> { new ValueLabel() { Value = "1", Label = o.Text } })));
+					vars.AddRange((q.Options ?? new List<Option>()).Select(o => NewVar(q.Code + "_" + o.Code, q.Text + " - " + o.Text, q, new List<ValueLabel> { new ValueLabel() { Value = "1", Label = o.Text } })));
 				else if (q.Type == "Grid")
-					vars.AddRange(q.Rows.Select(r => NewVar(q.Code + "_" + r.Code, q.Text + " - " + r.Text, q, options)));
+					vars.AddRange((q.Rows ?? new List<Option>()).Select(r => NewVar(q.Code + "_" + r.Code, q.Text + " - " + r.Text, q, options)));
 				else
 					vars.Add(NewVar(q.Code, q.Text, q, q.Type == "OpenEnd" ? new List<ValueLabel>() : options));
 			}
@@ -193,9 +193,13 @@ namespace Aldabex.PollStudio.DAL
 		public void Import(FileToUpload file, string dirName)
 		{
 			var rows = ExcelUtil.ReadRows(file);
+			string key;
+			using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+				key = Convert.ToString(wb.Worksheets[0].Cells[0, 0].Value);
 			foreach (var row in rows)
 			{
-				collection.DeleteMany(new BsonDocument(row.GetElement(0)));
+				if (!string.IsNullOrEmpty(key) && row.Contains(key))
+					collection.DeleteMany(new BsonDocument(key, row[key]));
 				collection.InsertOne(row);
 			}
 			Logger.Log(rows.Count + " external records imported from " + file.FileName, 1, null, dirName);
