@@ -68,7 +68,7 @@ namespace PollStudio.Tests
 		public static byte[] Xlsx(params string[][] sheets)
 		{
 			var book = sheets.ToDictionary(x => x[0], x => (object)x.Skip(2).Select(row => x[1].Split(',').Zip(row.Split(','), (h, v) =>
-				new { h, v = double.TryParse(v, out var d) ? d : (object)v }).ToDictionary(c => c.h, c => c.v)).ToList());
+				new { h, v = v == "" ? null : double.TryParse(v, out var d) ? d : (object)v }).ToDictionary(c => c.h, c => c.v)).ToList());
 			var stream = new MemoryStream();
 			MiniExcelLibs.MiniExcel.SaveAs(stream, book);
 			return stream.ToArray();

@@ -44,6 +44,7 @@ namespace PollStudio.Tests
 			Assert.Equal("two", (string)Json(Get("appSetting/details?name=" + name, token))["Value"]);
 			var list = Json(Get("appSetting/list?$filter=startswith(Name,'" + name + "')&$orderby=Name desc&$top=1", token));
 			Assert.Equal(name + "b", (string)list.Single()["Name"]);
+			Assert.Equal(HttpStatusCode.BadRequest, Get("appSetting/list?$filter=Colour eq 'red'", token).StatusCode);
 		}
 
 		[Fact]
@@ -91,7 +92,6 @@ namespace PollStudio.Tests
 		public void Files_DownloadViewAndFtpCredentials()
 		{
 			var name = NewCode();
-			Directory.CreateDirectory(Path.Combine(WebRoot, "Temp"));
 			File.WriteAllText(Path.Combine(WebRoot, "Temp", name + ".xlsx"), "excel");
 			Assert.Equal("excel", Text(Get("download-excel?fileName=" + name + ".xlsx")));
 

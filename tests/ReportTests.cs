@@ -83,7 +83,7 @@ namespace PollStudio.Tests
 			Assert.Equal(new[] { 0.0, 0.0 }, none["Values"].Select(x => (double)x));
 
 			var csv = Download((string)Json(Get("response/crossexcel?surveyCode=" + code + "&bannerQuest=Q1&stubQuest=Q4", Token())));
-			Assert.Contains("Base,2,1", csv);
+			Assert.Contains("Base,2,1\nfine,100,100", csv);
 		}
 
 		[Fact]
@@ -94,7 +94,8 @@ namespace PollStudio.Tests
 			Assert.Equal(2, (int)tables[0]["Banners"][0]["Base"]);
 			Assert.Equal(new[] { 50.0, 50.0 }, tables[0]["Banners"][0]["Values"].Select(x => (double)x));
 			Assert.Equal(new[] { 100.0, 0, 100.0 }, tables[1]["Banners"][0]["Values"].Select(x => (double)x));
-			Assert.Equal(2, tables[2]["Banners"].Count());
+			Assert.Equal(new[] { "Bad", "Good" }, tables[2]["Stubs"].Select(x => (string)x));
+			Assert.Equal(new[] { 0, 100.0 }, tables[2]["Banners"][0]["Values"].Select(x => (double)x));
 		}
 	}
 }

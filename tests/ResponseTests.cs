@@ -13,10 +13,10 @@ namespace PollStudio.Tests
 {
 	public class ResponseTests
 	{
-		public static object Interview(string uId, int status, string q1, string start = "2024-03-01T10:00:00Z")
+		public static object Interview(string uId, int status, string q1, string start = "2024-03-01T10:00:00Z", string q4 = "fine")
 		{
 			var answers = new Dictionary<string, string> { { "sys_uid", uId }, { "sys_survey_status", status.ToString() }, { "sys_start_device", start },
-				{ "sys_end_device", start }, { "sys_last_quest", "Q4" }, { "sys_version", "1" }, { "Q1", q1 }, { "Q2", "1,3" }, { "Q3", "r1:2,r2:1" }, { "Q4", "fine" } };
+				{ "sys_end_device", start }, { "sys_last_quest", "Q4" }, { "sys_version", "1" }, { "Q1", q1 }, { "Q2", "1,3" }, { "Q3", "r1:2,r2:1" }, { "Q4", q4 } };
 			var options = new[] { new { Code = "1" }, new { Code = "2" }, new { Code = "3" } };
 			return answers.ToDictionary(x => x.Key, x => new { Type = x.Key == "Q2" ? "MultiSelect" : x.Key == "Q3" ? "Grid" : null, Answer = x.Value, Options = options });
 		}
@@ -30,7 +30,7 @@ namespace PollStudio.Tests
 			return code;
 		}
 
-		static BsonDocument Stored(string code, string uId)
+		static BsonDocument Stored(string code, BsonValue uId)
 		{
 			return Db.GetCollection<BsonDocument>("Data_" + code).Find(new BsonDocument("sys_uid", uId)).First();
 		}
@@ -39,12 +39,15 @@ namespace PollStudio.Tests
 		public void Save_StoresAnswersAndNumbersInterviews()
 		{
 			var code = SurveyTests.SeedSurvey();
-			Assert.Equal(1, (int)Json(Post("response/save?surveyCode=" + code + "&prev=false", Interview("a", 0, "1"))));
-			Assert.Equal(1, (int)Json(Post("response/save?surveyCode=" + code + "&prev=false", Interview("a", 1, "2"))));
+			// a number-like sys_uid is stored as a number and found again; leading zeros keep an answer text
+			Assert.Equal(1, (int)Json(Post("response/save?surveyCode=" + code + "&prev=false", Interview("111951014", 0, "1"))));
+			Assert.Equal(1, (int)Json(Post("response/save?surveyCode=" + code + "&prev=false", Interview("111951014", 1, "2", q4: "09876543210"))));
 			Json(Post("response/sync?surveyCode=" + code, new[] { Interview("b", 1, "1"), Interview("c", 0, "1") }));
+			Json(Upload(code, "111951014", "111951014_Q9.m4a", "sound"));
+			Assert.True(File.Exists(Path.Combine(WebRoot, "Files", code, "InterviewFiles", "1_Q9.m4a")));
 
-			var doc = Stored(code, "a");
-			Assert.Equal(new BsonValue[] { 2, 1, "fine", 1, 0, 1, 2 }, new[] { "Q1", "sys_survey_status", "Q4", "Q2_1", "Q2_2", "Q2_3", "Q3_r1" }.Select(x => doc[x]));
+			var doc = Stored(code, 111951014);
+			Assert.Equal(new BsonValue[] { 2, 1, "09876543210", 1, 0, 1, 2 }, new[] { "Q1", "sys_survey_status", "Q4", "Q2_1", "Q2_2", "Q2_3", "Q3_r1" }.Select(x => doc[x]));
 			Assert.True(doc["sys_start_device"].IsValidDateTime);
 			Assert.Equal(3, Stored(code, "c")["sys_resp_id"].AsInt32);
 		}
@@ -144,6 +147,7 @@ namespace PollStudio.Tests
 			var images = Json(Get("response/interview-image?surveycode=" + code));
 			Assert.Contains(images, x => (string)x["Name"] == "u1_photo.jpg" && (string)x["Base64"] == "cGhvdG8=");
 
+			Assert.Equal(HttpStatusCode.OK, Get("interview-file/download?surveyCode=" + code).StatusCode);
 			var page = Json(Get("interview-file/list-with-count?surveyCode=" + code));
 			Assert.Equal(new[] { "1_photo.jpg", "3_Q9.m4a" }, page["Data"].Select(x => (string)x["Name"]));
 			using (var zip = new ZipArchive(Get("interview-file/download?surveyCode=" + code + "&filters=m4a").Content.ReadAsStreamAsync().Result))

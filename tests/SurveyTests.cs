@@ -74,6 +74,8 @@ namespace PollStudio.Tests
 			var code = SeedSurvey();
 			Json(Get("survey/update-questionnaire?surveyCode=" + code));
 			Json(Post("survey/updateQuestionnaire?surveyCode=" + code, Json(Get("survey/details?code=" + code))["Questionnaire"], Token()));
+			// a MultiSelect without options and a Grid without rows give no variables
+			Json(Post("survey/updateQuestionnaire?surveyCode=" + code, new { Questions = new[] { new { Code = "Q5", Type = "MultiSelect" }, new { Code = "Q6", Type = "Grid" } } }, Token()));
 
 			var vars = Json(Get("variable-label/list?surveyCode=" + code + "&$orderby=Name"));
 			Assert.Equal(new[] { "Q1", "Q2_1", "Q2_2", "Q2_3", "Q3_r1", "Q3_r2", "Q4" }, vars.Select(x => (string)x["Name"]));
@@ -142,6 +144,9 @@ namespace PollStudio.Tests
 			Assert.Equal(1, (long)page["Count"]);
 			Assert.Equal("Asha", (string)Json(Get("external-data/details?surveyCode=" + code + "&id=98765"))["Name"]);
 			Assert.Equal(new[] { "Mobile", "Name" }, Json(Get("external-data/fields?surveyCode=" + code, token)).Select(x => (string)x));
+			// a row without the first column replaces nothing
+			Json(Post("external-data/upload?surveyCode=" + code, Upload("E", "Mobile,Name", ",Asha"), token));
+			Assert.Equal("Asha", (string)Json(Get("external-data/details?surveyCode=" + code + "&id=98765"))["Name"]);
 		}
 	}
 }
