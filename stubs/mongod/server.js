@@ -33,14 +33,11 @@ function find(db, name, filter, { projection, sort, skip, limit } = {}) {
   return (sort ? cur.sort(sort) : cur).skip(skip || 0).limit(Math.abs(limit || 0) || Infinity).all();
 }
 
-// A new doc: doc changed by u (a replacement, an operator doc or a pipeline).
-function applyUpdate(doc, u, query, inserting) {
-  if (Array.isArray(u)) return withId(mingo.aggregate([doc], u, AGG)[0] || {}, doc._id);
+// A new doc: doc changed by u (a replacement or an operator doc).
+function applyUpdate(doc, u, query) {
   if (!hasOps(u)) return withId(u, doc._id);
-  const { $setOnInsert, ...mod } = u;
-  if ($setOnInsert && inserting) mod.$set = { ...mod.$set, ...$setOnInsert };
   const next = deserialize(serialize(doc));
-  if (Object.keys(mod).length) mingo.update(next, mod, undefined, query);
+  mingo.update(next, u, undefined, query);
   return next;
 }
 
@@ -49,7 +46,7 @@ function upsertDoc(q, u) {
   const fields = Object.entries(q || {}).filter(([k, v]) => k[0] !== '$' && !(isPlain(v) && hasOps(v)));
   const { _id, ...rest } = Object.fromEntries(fields), seed = _id === undefined ? {} : { _id };
   mingo.update(seed, { $set: rest }); // mingo refuses to $set an _id
-  return withId(applyUpdate(seed, u, undefined, true), _id);
+  return withId(applyUpdate(seed, u), _id);
 }
 
 function insertUnique(ns, docs, d) {
@@ -62,12 +59,10 @@ function insertUnique(ns, docs, d) {
 // Updates the docs matching q (only the first in sort order unless multi); upserts when none match.
 function modify(db, name, q, u, { multi, upsert, sort }) {
   const docs = coll(db, name, true), r = { matched: 0, modified: 0 };
-  if (multi) {
-    const { $setOnInsert, ...mod } = u;
-    ({ matchedCount: r.matched, modifiedCount: r.modified } = mingo.updateMany(docs, q || {}, Array.isArray(u) ? u : mod));
-  } else for (const old of find(db, name, q, { sort, limit: 1 })) {
+  if (multi) ({ matchedCount: r.matched, modifiedCount: r.modified } = mingo.updateMany(docs, q || {}, u));
+  else for (const old of find(db, name, q, { sort, limit: 1 })) {
     const next = docs[docs.indexOf(old)] = applyUpdate(old, u, q);
-    Object.assign(r, { matched: 1, modified: serialize(old).equals(serialize(next)) ? 0 : 1, old, next });
+    Object.assign(r, { matched: 1, modified: serialize(old).equals(serialize(next)) ? 0 : 1 });
   }
   if (!r.matched && upsert) insertUnique(`${db}.${name}`, docs, r.upserted = upsertDoc(q, u));
   return r;
@@ -115,27 +110,17 @@ const hello = (db, cmd, conn) => ({
   maxMessageSizeBytes: 48000000, maxWriteBatchSize: 100000, localTime: new Date(),
   minWireVersion: 0, maxWireVersion: 17, connectionId: conn.id, ok: 1,
 });
-const ok = () => ({ ok: 1 });
 
 const commands = {
-  hello, isMaster: hello, ismaster: hello, ping: ok, endSessions: ok, killAllSessions: ok,
-  buildInfo: () => ({ version: '6.0.0', versionArray: [6, 0, 0, 0], ok: 1 }),
-  getLastError: () => ({ err: null, n: 0, ok: 1 }),
+  hello, isMaster: hello, ismaster: hello,
 
   find: (db, cmd) => openCursor(`${db}.${cmd.find}`, find(db, cmd.find, cmd.filter, cmd),
     cmd.batchSize, cmd.singleBatch || cmd.limit < 0),
   getMore: (db, cmd) => batch(cursors.get(Number(cmd.getMore)) || fail(43, `cursor id ${cmd.getMore} not found`),
     cmd.batchSize || Infinity, 'nextBatch'),
-  killCursors: (db, cmd) => (cmd.cursors.forEach(id => cursors.delete(Number(id))), { ok: 1 }),
   aggregate: (db, cmd) => openCursor(`${db}.${cmd.aggregate}`,
     mingo.aggregate(coll(db, cmd.aggregate) || [], cmd.pipeline, { ...AGG, collectionResolver: n => coll(db, n) || [] }),
     cmd.cursor?.batchSize),
-  count: (db, cmd) => ({ n: find(db, cmd.count, cmd.query, cmd).length, ok: 1 }),
-  distinct(db, cmd) {
-    const pipeline = [{ $match: cmd.query || {} }, { $unwind: `$${cmd.key}` }, { $group: { _id: `$${cmd.key}` } }];
-    return { values: mingo.aggregate(coll(db, cmd.distinct) || [], pipeline, AGG).map(g => g._id), ok: 1 };
-  },
-
   insert: (db, cmd) => writes(cmd, cmd.documents, d => (insertUnique(`${db}.${cmd.insert}`, coll(db, cmd.insert, true), withId(d)), 1)),
   delete: (db, cmd) => writes(cmd, cmd.deletes, s => remove(coll(db, cmd.delete), find(db, cmd.delete, s.q, s))),
   update(db, cmd) {
@@ -147,28 +132,6 @@ const commands = {
       return matched + (upserted ? 1 : 0);
     }, counts);
   },
-  findAndModify(db, cmd) {
-    const name = cmd.findAndModify;
-    if (cmd.remove) {
-      const value = find(db, name, cmd.query, { sort: cmd.sort, limit: 1 })[0] || null;
-      return { lastErrorObject: { n: remove(coll(db, name), value ? [value] : []) }, value, ok: 1 };
-    }
-    const { old, next, upserted } = modify(db, name, cmd.query, cmd.update, { ...cmd, multi: false });
-    const value = (cmd.new ? next || upserted : old) || null;
-    const lastErrorObject = { n: old || upserted ? 1 : 0, updatedExisting: !!old, ...(upserted && { upserted: upserted._id }) };
-    return { lastErrorObject, value: value && cmd.fields ? mingo.find([value], {}, cmd.fields).all()[0] : value, ok: 1 };
-  },
-
-  listCollections(db, cmd) {
-    const all = [...(dbs.get(db)?.keys() || [])].map(name => ({ name, type: 'collection', options: {}, info: { readOnly: false } }));
-    return openCursor(`${db}.$cmd.listCollections`, mingo.find(all, cmd.filter || {}).all());
-  },
-  listDatabases: () => ({ databases: [...dbs.keys()].map(name => ({ name, sizeOnDisk: 0 })), totalSize: 0, ok: 1 }),
-  create: (db, cmd) => (coll(db, cmd.create, true), { ok: 1 }),
-  drop: (db, cmd) => (dbs.get(db)?.delete(cmd.drop) ? { ok: 1 } : fail(26, 'ns not found')),
-  dropDatabase: db => (dbs.delete(db), { dropped: db, ok: 1 }),
-  createIndexes: (db, cmd) => (coll(db, cmd.createIndexes, true), { ok: 1 }), // indexes are not kept
-  listIndexes: (db, cmd) => openCursor(`${db}.${cmd.listIndexes}`, [{ v: 2, key: { _id: 1 }, name: '_id_' }]),
 };
 
 function runCommand(conn, body) {
