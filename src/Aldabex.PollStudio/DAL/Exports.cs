@@ -24,11 +24,11 @@ namespace Aldabex.PollStudio.DAL
 				var cells = wb.Worksheets[0].Cells;
 				for (int c = 0; c < fields.Count; c++)
 				{
-					cells[0, c].PutValue(fields[c]);
+					cells[0, c].Value = fields[c];
 					for (int r = 0; r < list.Count; r++)
 					{
 						var value = list[r].GetValue(fields[c], BsonNull.Value);
-						cells[r + 1, c].PutValue(label != null ? label(fields[c], value) : value.IsBsonNull ? null : BsonTypeMapper.MapToDotNetValue(value));
+						cells[r + 1, c].Value = label != null ? label(fields[c], value) : value.IsBsonNull ? null : BsonTypeMapper.MapToDotNetValue(value);
 					}
 				}
 				wb.Save(ExcelUtil.TempPath(fileName));
