@@ -93,7 +93,10 @@ namespace PollStudio.Tests
 			var done = Post("response/incomplete-interview?surveyCode=" + code, new { sys_uid = "u1" });
 			Assert.Equal(HttpStatusCode.BadRequest, done.StatusCode);
 			Assert.Contains("Survey already filled. Please close the survey.", Text(done));
-			Assert.Equal(HttpStatusCode.OK, Post("response/tokenidstatus?surveyCode=" + code, new { sys_uid = "u1" }).StatusCode);
+			// anubhavonline surveys say when the interview is already filled
+			var online = SurveyTests.SeedSurvey("anubhavonline");
+			Json(Post("response/save?surveyCode=" + online, Interview("u1", 1, "2")));
+			Assert.Equal("Already Filled Survey", (string)Json(Post("response/tokenidstatus?surveyCode=" + online, new { sys_uid = "u1" })));
 		}
 
 		[Fact]

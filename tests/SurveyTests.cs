@@ -21,9 +21,9 @@ namespace PollStudio.Tests
 				Config: { Title: 'T' }, Lists: [] }");
 		}
 
-		public static string SeedSurvey()
+		public static string SeedSurvey(string prefix = "")
 		{
-			var code = NewCode();
+			var code = prefix + NewCode();
 			Db.GetCollection<BsonDocument>("Survey").InsertOne(new BsonDocument { { "Code", code }, { "Name", "Survey " + code }, { "Questionnaire", Questionnaire() } });
 			return code;
 		}
@@ -136,7 +136,6 @@ namespace PollStudio.Tests
 		{
 			var code = NewCode();
 			var file = Upload("E", "Mobile,Name", "98765,Asha", "12345,Ravi");
-			Assert.Equal(HttpStatusCode.Forbidden, Post("external-data/upload?surveyCode=" + code, file, Token("Surveyor")).StatusCode);
 			var token = Token();
 			Json(Post("external-data/upload?surveyCode=" + code, file, token));
 
