@@ -192,10 +192,13 @@ namespace Aldabex.PollStudio.DAL
 		// a header row of field names, then a row a record; a record whose first column is stored already replaces it
 		public void Import(FileToUpload file, string dirName)
 		{
-			var rows = ExcelUtil.ReadRows(file);
+			List<BsonDocument> rows;
 			string key;
-			using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+			using (var wb = ExcelUtil.Open(file))
+			{
+				rows = ExcelUtil.ReadRows(wb.Worksheets[0]);
 				key = Convert.ToString(wb.Worksheets[0].Cells[0, 0].Value);
+			}
 			foreach (var row in rows)
 			{
 				if (!string.IsNullOrEmpty(key) && row.Contains(key))

@@ -37,10 +37,12 @@ namespace Aldabex.PollStudio.Helpers
 			return BsonValue.Create(value);
 		}
 
+		public static Workbook Open(FileToUpload file) => new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64)));
+
 		// the first sheet of an uploaded workbook
 		public static List<BsonDocument> ReadRows(FileToUpload file)
 		{
-			using (var wb = new Workbook(new MemoryStream(Convert.FromBase64String(file.FileAsBase64))))
+			using (var wb = Open(file))
 				return ReadRows(wb.Worksheets[0]);
 		}
 
