@@ -20,7 +20,7 @@ namespace PollStudio.Tests
 
 			var mail = Directory.GetFiles("/tmp/PollStudio/Mail").Select(File.ReadAllText).Single(x => x.Contains("To: " + user));
 			Assert.Contains("Dear " + user + ", secret for May 1-9", mail.Replace("=\r\n", ""));
-			Assert.Contains(Json(Get("email-log/list")), x => (string)x["To"] == user && (string)x["Status"] == "Sent");
+			Assert.Contains(Json(Get("email-log/list", token)), x => (string)x["To"] == user && (string)x["Status"] == "Sent");
 
 			var missing = Post("survey/send-survey-email?surveyCode=s&reminder=nosuch&month=May&date1=1&date2=9&date3=x", null, token);
 			Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);

@@ -30,6 +30,10 @@ namespace PollStudio.Tests
 			Assert.Equal(HttpStatusCode.OK, Get("appSetting/list", token).StatusCode);
 			// CheckAdmin reads the role claim: a surveyor may not upload translations
 			Assert.Equal(HttpStatusCode.Forbidden, Post("translation/upload?surveyCode=x", new { FileName = "a.xlsx" }, token).StatusCode);
+			// what changes or lists survey data, or uses the server's key, takes a login
+			foreach (var url in new[] { "response/list?surveyCode=x", "response/delete?surveyCode=x&respIds=1", "response/undelete?surveyCode=x&respIds=1", "abc/delete?ids=1&surveyCode=x",
+				"survey/update-questionnaire?surveyCode=x", "variable-label/add-versioned-sys-vars?surveyCode=x&version=1", "interview-file/list-with-count?surveyCode=x", "email-log/list", "crypto/encrypt?plainText=x" })
+				Assert.Equal(HttpStatusCode.Unauthorized, Get(url).StatusCode);
 		}
 
 		[Fact]
@@ -83,9 +87,10 @@ namespace PollStudio.Tests
 		[Fact]
 		public void Crypto_RoundTrips()
 		{
-			var encrypted = (string)Json(Get("crypto/encrypt?plainText=" + WebUtility.UrlEncode("pollstudio secret")));
+			var token = Token();
+			var encrypted = (string)Json(Get("crypto/encrypt?plainText=" + WebUtility.UrlEncode("pollstudio secret"), token));
 			Assert.NotEqual("pollstudio secret", encrypted);
-			Assert.Equal("pollstudio secret", (string)Json(Post("crypto/decrypt?encryptedText=" + WebUtility.UrlEncode(encrypted), null)));
+			Assert.Equal("pollstudio secret", (string)Json(Post("crypto/decrypt?encryptedText=" + WebUtility.UrlEncode(encrypted), null, token)));
 		}
 
 		[Fact]

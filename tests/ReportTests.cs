@@ -13,7 +13,7 @@ namespace PollStudio.Tests
 		static string Seed()
 		{
 			var code = ResponseTests.SeedResponses();
-			Json(Get("survey/update-questionnaire?surveyCode=" + code));
+			Json(Get("survey/update-questionnaire?surveyCode=" + code, Token()));
 			return code;
 		}
 
@@ -77,7 +77,7 @@ namespace PollStudio.Tests
 
 			// no responses: bases and percentages are 0
 			var empty = SurveyTests.SeedSurvey();
-			Json(Get("survey/update-questionnaire?surveyCode=" + empty));
+			Json(Get("survey/update-questionnaire?surveyCode=" + empty, Token()));
 			var none = Json(Get("crosstab?surveyCode=" + empty + "&stubQuest=Q1")).Single()["Banners"][0];
 			Assert.Equal(0, (int)none["Base"]);
 			Assert.Equal(new[] { 0.0, 0.0 }, none["Values"].Select(x => (double)x));

@@ -57,7 +57,7 @@ namespace PollStudio.Tests
 		{
 			var code = SeedResponses();
 			var filter = WebUtility.UrlEncode("{\"sys_start_device\": {\"$gte\": \"ISODate(2024-02-01T00:00:00.000Z)\"}}");
-			var page = Json(Get("response/list?surveyCode=" + code + "&filtersMongoDb=" + filter + "&pageNo=0&pageSize=1"));
+			var page = Json(Get("response/list?surveyCode=" + code + "&filtersMongoDb=" + filter + "&pageNo=0&pageSize=1", Token()));
 			Assert.Equal(2, (int)page["Count"]);
 			Assert.Equal("01/03/2024", (string)page["Data"].Single(x => (int)x["sys_resp_id"] == 3)["sys_start_device"]);
 
@@ -113,17 +113,18 @@ namespace PollStudio.Tests
 		public void Delete_UndeleteAndChangeStatus()
 		{
 			var code = SeedResponses();
-			Assert.NotNull((string)Json(Get("response/delete?surveyCode=" + code + "&respIds=1,2")));
+			var token = Token();
+			Assert.NotNull((string)Json(Get("response/delete?surveyCode=" + code + "&respIds=1,2", token)));
 			Assert.Equal(1, (int)Json(Get("response/getsurveystatusdata?surveyCode=" + code))["Count"]);
-			Json(Get("response/undelete?surveyCode=" + code + "&respIds=1,2"));
+			Json(Get("response/undelete?surveyCode=" + code + "&respIds=1,2", token));
 			Assert.Equal(3, (int)Json(Get("response/getsurveystatusdata?surveyCode=" + code))["Count"]);
 
-			Assert.Equal("2 records deleted successfully", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code)));
-			Assert.Equal("No records found to delete", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code)));
+			Assert.Equal("2 records deleted successfully", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code, token)));
+			Assert.Equal("No records found to delete", (string)Json(Get("abc/delete?ids=2,3&surveyCode=" + code, token)));
 			// a deleted response keeps its number: the next interview gets a new one
 			Assert.Equal(4, (int)Json(Post("response/save?surveyCode=" + code, Interview("u4", 0, "1"))));
-			Assert.Equal("2 records undeleted successfully", (string)Json(Get("abc/undelete?ids=2,3&surveyCode=" + code)));
-			Json(Get("abc/change-status?ids=2&status=1&surveyCode=" + code));
+			Assert.Equal("2 records undeleted successfully", (string)Json(Get("abc/undelete?ids=2,3&surveyCode=" + code, token)));
+			Json(Get("abc/change-status?ids=2&status=1&surveyCode=" + code, token));
 			Assert.Equal(1, Stored(code, "u2")["sys_survey_status"].AsInt32);
 		}
 
@@ -145,13 +146,14 @@ namespace PollStudio.Tests
 			Json(Upload(code, "zz", "zz_Q9.jpg", "image"));
 			Assert.True(File.Exists(Path.Combine(dir, "zz_Q9.jpg")));
 			Assert.True(Db.GetCollection<BsonDocument>("Log").Find(new BsonDocument("Message", new BsonRegularExpression("sys_uid zz not found"))).Any());
+			Assert.Equal(HttpStatusCode.BadRequest, Post("response/upload-file?surveyCode=" + code + "&uId=u3&questCode=Q9&type=audio", new MultipartFormDataContent { { new StringContent("x"), "note" } }).StatusCode);
 			File.WriteAllText(Path.Combine(dir, "u1_photo.jpg"), "photo");
 
 			var images = Json(Get("response/interview-image?surveycode=" + code));
 			Assert.Contains(images, x => (string)x["Name"] == "u1_photo.jpg" && (string)x["Base64"] == "cGhvdG8=");
 
 			Assert.Equal(HttpStatusCode.OK, Get("interview-file/download?surveyCode=" + code).StatusCode);
-			var page = Json(Get("interview-file/list-with-count?surveyCode=" + code));
+			var page = Json(Get("interview-file/list-with-count?surveyCode=" + code, Token()));
 			Assert.Equal(new[] { "1_photo.jpg", "3_Q9.m4a" }, page["Data"].Select(x => (string)x["Name"]));
 			using (var zip = new ZipArchive(Get("interview-file/download?surveyCode=" + code + "&filters=m4a").Content.ReadAsStreamAsync().Result))
 				Assert.Equal(new[] { "3_Q9.m4a" }, zip.Entries.Select(x => x.Name));
@@ -167,6 +169,7 @@ namespace PollStudio.Tests
 			Directory.CreateDirectory(Path.Combine(WebRoot, "Files", code, "InterviewFiles"));
 			File.WriteAllText(Path.Combine(WebRoot, "Files", code, "InterviewFiles", name + "_Q9.m4a"), "12345");
 			Json(Post("log", new { Level = 1, Message = "upload done for " + name }));
+			Json(Post("log", new { Level = 1 }));
 
 			var rows = Rows(Get("log/media-files?surveyCode=" + code + "&fileName=" + name), false);
 			Assert.Equal("1", rows[1]["D"]);

@@ -72,7 +72,7 @@ namespace PollStudio.Tests
 		public void UpdateQuestionnaire_BuildsVariablesOnce()
 		{
 			var code = SeedSurvey();
-			Json(Get("survey/update-questionnaire?surveyCode=" + code));
+			Json(Get("survey/update-questionnaire?surveyCode=" + code, Token()));
 			Json(Post("survey/updateQuestionnaire?surveyCode=" + code, Json(Get("survey/details?code=" + code))["Questionnaire"], Token()));
 			// a MultiSelect without options and a Grid without rows give no variables
 			Json(Post("survey/updateQuestionnaire?surveyCode=" + code, new { Questions = new[] { new { Code = "Q5", Type = "MultiSelect" }, new { Code = "Q6", Type = "Grid" } } }, Token()));
@@ -87,8 +87,9 @@ namespace PollStudio.Tests
 		public void VersionedSysVars_AddedOncePerVersion()
 		{
 			var code = NewCode();
-			Get("variable-label/add-versioned-sys-vars?surveyCode=" + code + "&version=2");
-			Get("variable-label/add-versioned-sys-vars?surveyCode=" + code + "&version=2");
+			var token = Token();
+			Get("variable-label/add-versioned-sys-vars?surveyCode=" + code + "&version=2", token);
+			Get("variable-label/add-versioned-sys-vars?surveyCode=" + code + "&version=2", token);
 			Assert.Equal(7, Json(Get("variable-label/list?surveyCode=" + code + "&$filter=Version eq 2")).Count());
 		}
 
@@ -100,15 +101,17 @@ namespace PollStudio.Tests
 			Directory.CreateDirectory(dir);
 			File.WriteAllBytes(Path.Combine(dir, "map.xlsx"), Xlsx(new[] { "Questions", "Code,Text,Type", "Q1,Gender,SingleSelect" },
 				new[] { "Variables", "Name,Label,QuestCode,Type", "Q1,Gender,Q1,SingleSelect" }, new[] { "ValueLabels", "Name,Value,Label", "Q1,1,Male", "Q1,2,Female" }));
-			var importId = (string)Json(Get("import/data-map?surveyCode=" + code + "&fileName=map.xlsx"));
+			var token = Token();
+			Assert.Equal(HttpStatusCode.Forbidden, Get("import/data-map?surveyCode=" + code + "&fileName=map.xlsx").StatusCode);
+			var importId = (string)Json(Get("import/data-map?surveyCode=" + code + "&fileName=map.xlsx", token));
 			Assert.Equal("Gender", (string)Json(Get("question/list?surveyCode=" + code + "&$filter=Code eq 'Q1'")).Single()["Text"]);
 			Assert.Equal("Female", (string)Json(Get("variable-label/list?surveyCode=" + code)).Single()["Values"][1]["Label"]);
 			Assert.True(Db.GetCollection<BsonDocument>("Log").Find(new BsonDocument("Reference", importId)).Any());
 
 			File.WriteAllBytes(Path.Combine(dir, "w1.xlsx"), Xlsx(new[] { "Data", "Id,Q1", "A,1", "B,2" }));
 			File.WriteAllBytes(Path.Combine(dir, "w2.xlsx"), Xlsx(new[] { "Data", "Id,Q1", "B,1", "C,2" }));
-			Json(Get("import/data?surveyCode=" + code + "&fileName=w1.xlsx&wave=1&pkCol=Id"));
-			Json(Get("import/data?surveyCode=" + code + "&fileName=w2.xlsx&wave=2&pkCol=Id"));
+			Json(Get("import/data?surveyCode=" + code + "&fileName=w1.xlsx&wave=1&pkCol=Id", token));
+			Json(Get("import/data?surveyCode=" + code + "&fileName=w2.xlsx&wave=2&pkCol=Id", token));
 			var data = Db.GetCollection<BsonDocument>("Data_" + code).Find(new BsonDocument()).ToList().ToDictionary(x => x["Id"].AsString);
 			Assert.Equal(new BsonValue[] { 2, 1, 2 }, new[] { "sys_resp_id", "Q1", "sys_wave" }.Select(x => data["B"][x]));
 			Assert.Equal(3, data["C"]["sys_resp_id"].ToInt32());

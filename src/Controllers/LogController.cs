@@ -85,12 +85,13 @@ namespace Aldabex.PollStudio.Controllers
         [AllowAnonymous]
         public HttpResponseMessage CheckMediaFiles(string surveyCode, string fileName, string filesDir=null)
         {
-            var filePath = HttpContext.Current.Server.MapPath(@"~/Data/" + fileName + ".xlsx");
+            var filePath = FileUtil.JoinPaths(HttpContext.Current.Server.MapPath(@"~/Data/"), fileName + ".xlsx");
             
             AsposeUtil.SetAsposeLic();
 
             if (filesDir == null)
                 filesDir = HttpContext.Current.Server.MapPath(@"~/Files/")  + surveyCode + "/";
+            filesDir = FileUtil.JoinPaths(HttpContext.Current.Server.MapPath(@"~/Files/"), filesDir);
 
             var filesAll = Directory.GetFiles(filesDir, "*", SearchOption.AllDirectories)
                 .Select(x => new { Length = new FileInfo(x).Length, FileName = Path.GetFileName(x) })
@@ -108,7 +109,7 @@ namespace Aldabex.PollStudio.Controllers
                 {
                     var respId = cells[index, 0].Value.ToString();
                     var uId = cells[index, 1].Value.ToString();
-                    var email = emailDocs.FirstOrDefault(x=>x.Contains(uId));
+                    var email = emailDocs.FirstOrDefault(x=>x != null && x.Contains(uId));
                     if (email != null)
                     {
                         cells[index, 5].Value = email;
@@ -126,7 +127,7 @@ namespace Aldabex.PollStudio.Controllers
                     }
                 }
 
-                filePath = HttpContext.Current.Server.MapPath(@"~/Temp/" + fileName + ".xlsx");
+                filePath = FileUtil.JoinPaths(HttpContext.Current.Server.MapPath(@"~/Temp/"), fileName + ".xlsx");
                 wb.Save(filePath);
             }
 
@@ -137,7 +138,6 @@ namespace Aldabex.PollStudio.Controllers
     }
 
     [RoutePrefix("email-log")]
-    [AllowAnonymous]
     public class EmailLogController : ApiController
     {
         [HttpGet]

@@ -4,7 +4,6 @@ using System.Web.Http;
 
 namespace Aldabex.PollStudio.Controllers
 {
-    [AllowAnonymous]
     [RoutePrefix("crypto")]
     public class CryptoController : ApiController
     {

@@ -85,11 +85,11 @@ namespace Aldabex.PollStudio.Controllers
         [AllowAnonymous]
         public HttpResponseMessage ViewAttachment(string fileName)
         {
-            var physicalPath = HttpContext.Current.Server.MapPath("~/Files/") + fileName;
+            var physicalPath = FileUtil.JoinPaths(HttpContext.Current.Server.MapPath("~/Files/"), fileName);
             var result = new HttpResponseMessage(HttpStatusCode.OK);
             if (File.Exists(physicalPath))
             {
-                var fileStream = new FileStream(physicalPath, FileMode.Open);
+                var fileStream = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 result.Content = new StreamContent(fileStream);
                 result.Content.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
             }

@@ -19,6 +19,8 @@ namespace Aldabex.PollStudio.Controllers
 		[HttpGet]
 		public IHttpActionResult ImportDataMap(string surveyCode, string fileName)
 		{
+			User.CheckAdmin();
+
 			var filePath = FileUtil.JoinPaths(
 				FileUtil.BaseDir, "Files", surveyCode, "Data", fileName);
 			var dirName = Guid.NewGuid().ToString();
@@ -37,6 +39,8 @@ namespace Aldabex.PollStudio.Controllers
 		[HttpGet]
 		public IHttpActionResult ImportData(string surveyCode, string fileName, int wave, string pkCol)
 		{
+			User.CheckAdmin();
+
 			var filePath = FileUtil.JoinPaths(
 				FileUtil.BaseDir, "Files", surveyCode, "Data", fileName);
 			var dirName = Guid.NewGuid().ToString();

@@ -72,7 +72,6 @@ namespace Aldabex.PollStudio.Controllers
 
 		[Route("update-questionnaire")]
 		[HttpGet]
-		[AllowAnonymous]
 		public IHttpActionResult UpdateQuestionnaire(string surveyCode)
 		{
 			SurveyDAL dal = new SurveyDAL();

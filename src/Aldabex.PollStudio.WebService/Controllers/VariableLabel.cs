@@ -17,11 +17,11 @@ using MongoDB.Driver;
 namespace Aldabex.PollStudio.Controllers
 {
 	[RoutePrefix("variable-label")]
-	[AllowAnonymous]
 	public class VariableLabelController : ApiController
 	{
 		[Route("list")]
 		[HttpGet]
+		[AllowAnonymous]
 		[EnableQuery]
 		public IQueryable<VariableLabel> GetQueryable(string surveyCode)
 		{

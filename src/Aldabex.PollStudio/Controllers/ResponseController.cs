@@ -76,7 +76,6 @@ namespace Aldabex.PollStudio.Controllers
 
         [Route("list")]
         [HttpGet]
-        [AllowAnonymous]
         public object GetListInterviews(string surveyCode, string filtersMongoDb = null, int pageNo = 0, int pageSize = 10)
         {
             filtersMongoDb = (filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")"));
@@ -288,7 +287,7 @@ namespace Aldabex.PollStudio.Controllers
                 await content.ReadAsMultipartAsync(provider);
 
                 var uploadingFileName = provider.FileData.Select(x => x.LocalFileName).FirstOrDefault();
-                var originalFileName = Path.Combine(fileuploadPath, provider.Contents[0].Headers.ContentDisposition.FileName.Trim('\"'));
+                var originalFileName = FileUtil.JoinPaths(fileuploadPath, provider.Contents[0].Headers.ContentDisposition.FileName.Trim('\"'));
 
                 if (respId.HasValue)
                 {
@@ -328,6 +327,7 @@ namespace Aldabex.PollStudio.Controllers
                 else
                     Logger.Log("Error while saving file. UId: " + uId + ", questCode: " + questCode + ", type:" + type + ", surveyCode:" + surveyCode + "..." + ex.ToString(), 3, ex, surveyCode, uId, respId);
 
+                return BadRequest("Error while saving file");
             }
             return Ok();
         }
@@ -477,7 +477,6 @@ namespace Aldabex.PollStudio.Controllers
 
         [Route("delete")]
         [HttpGet]
-        [AllowAnonymous]
         public IHttpActionResult Delete(string surveyCode, string respIds)
         {
             var ids = respIds.CsvToArray<int>();
@@ -490,7 +489,6 @@ namespace Aldabex.PollStudio.Controllers
 
         [Route("undelete")]
         [HttpGet]
-        [AllowAnonymous]
         public IHttpActionResult Undelete(string surveyCode, string respIds)
         {
             var ids = respIds.CsvToArray<int>();

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Web.Http;
 
 namespace Aldabex.PollStudio.Helpers
 {
@@ -11,7 +13,19 @@ namespace Aldabex.PollStudio.Helpers
 
 		public static string FilesDir => JoinPaths(BaseDir, "Files");
 
-		public static string JoinPaths(params string[] paths) => Path.Combine(paths.Where(x => !string.IsNullOrEmpty(x)).ToArray());
+		// Path.Combine, each part kept inside the folder before it: a part that leaves it (a "..", a rooted path) answers 400
+		public static string JoinPaths(params string[] paths)
+		{
+			var path = Path.GetFullPath(paths[0]);
+			foreach (var part in paths.Skip(1).Where(x => !string.IsNullOrEmpty(x)))
+			{
+				var dir = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+				path = Path.GetFullPath(Path.Combine(dir, part));
+				if (!(path + Path.DirectorySeparatorChar).StartsWith(dir))
+					throw new HttpResponseException(HttpStatusCode.BadRequest);
+			}
+			return path;
+		}
 
 		public static string GetInterviewFilesDir(string surveyCode)
 		{

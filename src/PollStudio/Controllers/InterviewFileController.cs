@@ -17,7 +17,6 @@ namespace Aldabex.PollStudio.Controllers {
     public class InterviewFileController : ApiController {
         [Route("list-with-count")]
         [HttpGet]
-        [AllowAnonymous]
         public PageDataWithCount ListWithCount(string surveyCode, string filters = null, string filtersMongoDb = null, int pageNo = 0, int pageSize = 10) {
             filtersMongoDb = filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")");
             List<InterviewFile> listInterviewFiles = new List<InterviewFile>();

@@ -11,9 +11,9 @@ using System.Linq;
 using Aldabex.Helpers;
 
 namespace Aldabex.PollStudio.Controllers {
-    [RoutePrefix("abc"), AllowAnonymous]
+    [RoutePrefix("abc")]
     public class TestController : ApiController {
-        [Route("")]
+        [Route(""), AllowAnonymous]
         [HttpGet]
         public IHttpActionResult CheckMediaFiles() {
             return Ok("ho");
