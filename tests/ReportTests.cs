@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -89,13 +90,17 @@ namespace PollStudio.Tests
 		[Fact]
 		public void Topline_TablePerQuestionOfCompletes()
 		{
-			var tables = Json(Get("topline-report?surveyCode=" + Seed()));
+			var code = Seed();
+			var tables = Json(Get("topline-report?surveyCode=" + code));
 			Assert.Equal(new[] { "SingleSelect", "MultiSelect", "Grid", "OpenEnd" }, tables.Select(x => (string)x["Type"]));
 			Assert.Equal(2, (int)tables[0]["Banners"][0]["Base"]);
 			Assert.Equal(new[] { 50.0, 50.0 }, tables[0]["Banners"][0]["Values"].Select(x => (double)x));
 			Assert.Equal(new[] { 100.0, 0, 100.0 }, tables[1]["Banners"][0]["Values"].Select(x => (double)x));
 			Assert.Equal(new[] { "Bad", "Good" }, tables[2]["Stubs"].Select(x => (string)x));
 			Assert.Equal(new[] { 0, 100.0 }, tables[2]["Banners"][0]["Values"].Select(x => (double)x));
+			// options of the same text
+			Db.GetCollection<BsonDocument>("VariableLabel_" + code).UpdateMany(new BsonDocument("QuestCode", "Q2"), new BsonDocument("$set", new BsonDocument("Label", "A")));
+			Assert.Equal(new[] { 100.0, 0, 100.0 }, Json(Get("topline-report?surveyCode=" + code))[1]["Banners"][0]["Values"].Select(x => (double)x));
 		}
 	}
 }

@@ -69,7 +69,7 @@ namespace PollStudioHelpers.Helpers
 			return FreqTable(vl, filter, showLabels, false);
 		}
 
-		// a stub per variable (Code_Option = 1 when chosen); for a Grid's rows, a stub per option as each row's table has
+		// a stub per variable (Code_Option = 1 when chosen); for a Grid, a stub per option and a banner per row, as each row's table has
 		public Table FreqMultiRespTable(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, List<VariableLabel> banners, bool showLabels)
 		{
 			var docs = Docs(filter);
@@ -79,21 +79,23 @@ namespace PollStudioHelpers.Helpers
 				QuestText = vls.Select(x => x.Label).FirstOrDefault(),
 				Type = type,
 				Stubs = type == "Grid" ? FreqTable(vls[0], filter, showLabels, true).Stubs : vls.Select(x => showLabels ? x.Label : x.Name).ToList(),
-				Banners = new List<Banner> { new Banner() { Base = docs.Count, Values = vls.Select(x => (double)Count(docs, x.Name, "1")).ToList() } }
+				Banners = type == "Grid" ? vls.Select(x => FreqTable(x, filter, showLabels, true).Banners[0]).ToList()
+					: new List<Banner> { new Banner() { Base = docs.Count, Values = vls.Select(x => (double)Count(docs, x.Name, "1")).ToList() } }
 			};
 		}
 
-		// keyed as the frequency table's stubs; percentages of all the (filtered) responses
+		// keyed as the frequency table's stubs (a label that two values share by each value); percentages of all the (filtered) responses
 		public Dictionary<string, double> PercSingleResp(VariableLabel vl, BsonDocument filter, bool showLabels)
 		{
 			var docs = Docs(filter);
-			return Values(vl, docs, vl.Type != "OpenEnd").ToDictionary(x => showLabels ? x.Value : x.Key, x => Perc(Count(docs, vl.Name, x.Key), docs.Count));
+			var values = Values(vl, docs, vl.Type != "OpenEnd");
+			return values.ToDictionary(x => showLabels && values.Count(y => y.Value == x.Value) == 1 ? x.Value : x.Key, x => Perc(Count(docs, vl.Name, x.Key), docs.Count));
 		}
 
 		public Dictionary<string, double> PercMultiResp(List<VariableLabel> vls, BsonDocument filter, VariableLabel banner, bool showLabels)
 		{
 			var docs = Docs(filter);
-			return vls.ToDictionary(x => showLabels ? x.Label : x.Name, x => Perc(Count(docs, x.Name, "1"), docs.Count));
+			return vls.ToDictionary(x => showLabels && vls.Count(y => y.Label == x.Label) == 1 ? x.Label : x.Name, x => Perc(Count(docs, x.Name, "1"), docs.Count));
 		}
 
 		// a banner per value of each banner variable (Base = respondents with it), over the stub variable's values

@@ -56,7 +56,7 @@ namespace Aldabex.Config
             context.Response.StatusCode = 500;
             context.Response.ReasonPhrase = "Internal Server Error";
             context.Response.ContentType = "application/json";
-            context.Response.Write(JsonConvert.SerializeObject(ex));
+            context.Response.Write(JsonConvert.SerializeObject(new ErrorMessage("An unexpected error occured")));
         }
     }
 }
