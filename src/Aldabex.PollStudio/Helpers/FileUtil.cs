@@ -21,7 +21,7 @@ namespace Aldabex.PollStudio.Helpers
 			{
 				var dir = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				path = Path.GetFullPath(Path.Combine(dir, part));
-				if (!(path + Path.DirectorySeparatorChar).StartsWith(dir))
+				if (!(path + Path.DirectorySeparatorChar).StartsWith(dir, StringComparison.Ordinal))
 					throw new HttpResponseException(HttpStatusCode.BadRequest);
 			}
 			return path;
