@@ -4,6 +4,7 @@ using Aldabex.PollStudio.Models;
 using Microsoft.Owin;
 using Newtonsoft.Json;
 using System;
+using System.Net;
 using System.Threading.Tasks;
 
 namespace Aldabex.Config
@@ -53,7 +54,7 @@ namespace Aldabex.Config
 
             Logger.Log(exception.ToString(), 3, exception, reference);
 
-            context.Response.StatusCode = 500;
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.ReasonPhrase = "Internal Server Error";
             context.Response.ContentType = "application/json";
             context.Response.Write(JsonConvert.SerializeObject(new ErrorMessage("An unexpected error occured")));

@@ -82,7 +82,7 @@ namespace Aldabex.Config
         {
             var key = GetSymmetricSecurityKey(jwtSecret);
 
-            var credentials = new SigningCredentials(key, "http://www.w3.org/2001/04/xmldsig-more#hmac-sha256", "http://www.w3.org/2001/04/xmlenc#sha256");
+            var credentials = new SigningCredentials(key, SecurityAlgorithms.HmacSha256Signature, SecurityAlgorithms.Sha256Digest);
 
             return credentials;
         }
