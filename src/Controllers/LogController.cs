@@ -54,7 +54,7 @@ namespace Aldabex.PollStudio.Controllers
             var x = options.ApplyTo(new LogDAL().GetQueryable()) as IQueryable<Log>;
 
             var pg = new PageResult<Log>(
-                x as IEnumerable<Log>,
+                x,
                 Request.ODataProperties().NextLink,
                 Request.ODataProperties().TotalCount);
 

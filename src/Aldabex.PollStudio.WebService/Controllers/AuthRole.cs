@@ -33,7 +33,7 @@ namespace Aldabex.PollStudio.Controllers
 			var results = options.ApplyTo(AuthRoleDAL.GetQueryable()).AsQueryable() as IQueryable<AuthRole>;
 			List<AuthRole> roles = results.ToList();
 			var presult = new PageResult<AuthRole>(
-				roles as IEnumerable<AuthRole>,
+				roles,
 				Request.ODataProperties().NextLink,
 				Request.ODataProperties().TotalCount);
 

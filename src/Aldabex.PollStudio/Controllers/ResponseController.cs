@@ -24,6 +24,7 @@ using Aldabex.PollStudio.Common;
 using Aldabex.PollStudio.Filters;
 using Aldabex.Helpers;
 using System.Net.Http.Formatting;
+using System.Web.Http.Results;
 using Aldabex.CrossTab.Controllers;
 
 namespace Aldabex.PollStudio.Controllers
@@ -43,7 +44,7 @@ namespace Aldabex.PollStudio.Controllers
             {
                 for (int j = 0; j < dataList[i].Count(); j++)
                 {
-                    if (dataList[i][j].AsBsonValue == BsonNull.Value)
+                    if (dataList[i][j] == BsonNull.Value)
                         dataList[i][j] = "";
                 }
             }
@@ -68,7 +69,7 @@ namespace Aldabex.PollStudio.Controllers
             var list = listing.Select(x => new { sys_resp_id = x.GetIntOrNull("sys_resp_id").Value, sys_survey_status = x.GetString("sys_survey_status") }).ToList();
             PageDataWithCount pageDataWithCount = new PageDataWithCount();
 
-            pageDataWithCount.Data = list.OrderByDescending(x => x.sys_resp_id).ToList().ToList();
+            pageDataWithCount.Data = list.OrderByDescending(x => x.sys_resp_id).ToList();
             pageDataWithCount.Count = list.Count();
             return pageDataWithCount;
 
@@ -91,7 +92,7 @@ namespace Aldabex.PollStudio.Controllers
             var list = listing.Select(x => new { sys_resp_id = x.GetIntOrNull("sys_resp_id").Value, sys_start_device = Convert.ToDateTime(x.GetString("sys_start_device")).ToString("dd/MM/yyyy"), sys_end_device = Convert.ToDateTime(x.GetString("sys_end_device")).ToString("dd/MM/yyyy"), sys_survey_status = x.GetString("sys_survey_status"), sys_last_quest = x.GetString("sys_last_quest"), sys_version = x.GetString("sys_version") }).ToList();
             PageDataWithCount pageDataWithCount = new PageDataWithCount();
 
-            pageDataWithCount.Data = list.OrderByDescending(x => x.sys_resp_id).Skip(pageSize * pageNo).Take(pageSize).ToList().ToList();
+            pageDataWithCount.Data = list.OrderByDescending(x => x.sys_resp_id).Skip(pageSize * pageNo).Take(pageSize).ToList();
             pageDataWithCount.Count = list.Count();
             return pageDataWithCount;
 
@@ -248,7 +249,7 @@ namespace Aldabex.PollStudio.Controllers
             var crossTab = crossTabController.CrossTabSingleResp(surveyCode, bannerQuest, stubQuest);
             var dal = new DataDAL(surveyCode);
 
-            var data = ((System.Web.Http.Results.OkNegotiatedContentResult<System.Collections.Generic.List<Aldabex.PollStudio.Models.Table>>)(object)crossTab).Content;
+            var data = ((OkNegotiatedContentResult<List<Table>>)crossTab).Content;
      
             var excelFile = dal.Excelcsv(data);
             return excelFile;

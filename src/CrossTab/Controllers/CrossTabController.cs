@@ -37,7 +37,7 @@ namespace Aldabex.CrossTab.Controllers
                 BannerValues = bannerQuest.Split(',').ToList();
                 foreach (var banner in BannerValues)
                 {
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => banner == x.QuestCode).ToList();
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => banner == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var vl in lstVariableLabel)
@@ -55,7 +55,7 @@ namespace Aldabex.CrossTab.Controllers
                 StubValues = stubQuest.Split(',').ToList();
                 foreach (var stub in StubValues)
                 {
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => stub == x.QuestCode).ToList();
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => stub == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var genVl in lstVariableLabel)
@@ -147,7 +147,7 @@ namespace Aldabex.CrossTab.Controllers
                     VariableLabel VariableLabelVar = null;
                     VariableLabel VariableLabelVarOpen = null;
                     Quest = Survey.Questionnaire.Questions[i];
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().AsEnumerable().ToList().Where(x => Quest.Code == x.QuestCode).ToList();
+                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => Quest.Code == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var vl in lstVariableLabel)

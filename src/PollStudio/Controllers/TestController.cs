@@ -22,7 +22,7 @@ namespace Aldabex.PollStudio.Controllers {
         [Route("delete")]
         [HttpGet]
         public IHttpActionResult Delete(string ids, string surveyCode) {
-            int[] arrayIds = ids.CsvToArray<int>(',').ToArray<int>();
+            int[] arrayIds = ids.CsvToArray<int>(',');
             string deleteId = Guid.NewGuid().ToString();
 
             int deleteCount = new DataDAL(surveyCode).Delete(arrayIds, deleteId);
@@ -36,7 +36,7 @@ namespace Aldabex.PollStudio.Controllers {
         [Route("undelete")]
         [HttpGet]
         public IHttpActionResult Undelete(string ids, string surveyCode) {
-            int[] arrayIds = ids.CsvToArray<int>(',').ToArray<int>();
+            int[] arrayIds = ids.CsvToArray<int>(',');
             string deleteId = Guid.NewGuid().ToString();
 
             int deleteCount = new DataDAL(surveyCode).Undelete(arrayIds);
@@ -50,7 +50,7 @@ namespace Aldabex.PollStudio.Controllers {
         [Route("change-status")]
         [HttpGet]
         public IHttpActionResult ChangeStatus(string ids, int status, string surveyCode) {
-            int[] arrayIds = ids.CsvToArray<int>(',').ToArray<int>();
+            int[] arrayIds = ids.CsvToArray<int>(',');
             string deleteId = Guid.NewGuid().ToString();
 
             long modifiedCount = new DataDAL(surveyCode).ChangeStatus(arrayIds, status);
