@@ -121,7 +121,7 @@ namespace Aldabex.PollStudio.Controllers
 						msg = msg.Replace("#WEB_URL#", AppSettingDAL.GetString("WEB_URL"));
 						msg = msg.Replace("#ANDROID_URL#", AppSettingDAL.GetString("ANDROID_URL"));
 						msg = msg.Replace("#APPLE_URL#", AppSettingDAL.GetString("APPLE_URL"));
-						var res = await EmailUtil.SendEmailAsync("PollStudio",
+						await EmailUtil.SendEmailAsync("PollStudio",
 							msg, null, userList[i].UserName, null, null, null);
 					}
 					else

@@ -64,8 +64,7 @@ namespace Aldabex.PollStudio.Controllers
         public object GetData(string surveyCode)
         {
             DataDAL dal = new DataDAL(surveyCode);
-            var listing = new List<BsonDocument>();
-            listing = dal.Collection.Aggregate().ToList();
+            var listing = dal.Collection.Aggregate().ToList();
             var list = listing.Select(x => new { sys_resp_id = x.GetIntOrNull("sys_resp_id").Value, sys_survey_status = x.GetString("sys_survey_status") }).ToList();
             PageDataWithCount pageDataWithCount = new PageDataWithCount();
 
@@ -82,7 +81,7 @@ namespace Aldabex.PollStudio.Controllers
             filtersMongoDb = (filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")"));
             DataDAL dal = new DataDAL(surveyCode);
             var filters = (filtersMongoDb != null ? BsonSerializer.Deserialize<BsonDocument>(filtersMongoDb) : null);
-            var listing = new List<BsonDocument>(); ;
+            var listing = new List<BsonDocument>();
 
             if (filters != null)
                 listing = dal.Collection.Aggregate().Match(filters).ToList();
@@ -101,12 +100,11 @@ namespace Aldabex.PollStudio.Controllers
         [HttpGet]
         public object GetFilteredData(string surveyCode, int respid)
         {
-            var VariableLabelDAL = new VariableLabelDAL(surveyCode);
             var dal = new DataDAL(surveyCode);
             var spssdal = new SpssDAL(surveyCode);
             var filtersMongoDb = "{ \"$and\": [ { \"sys_resp_id\": { \"$in\": [" + respid + "] } } ] }";
             var filters = BsonSerializer.Deserialize<BsonDocument>(filtersMongoDb);
-            var listing = new List<BsonDocument>(); ;
+            var listing = new List<BsonDocument>();
 
             if (filters != null)
                 listing = dal.Collection.Aggregate().Match(filters).ToList();
@@ -144,7 +142,7 @@ namespace Aldabex.PollStudio.Controllers
             filtersMongoDb = (filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")"));
             DataDAL dal = new DataDAL(surveyCode);
             var filters = (filtersMongoDb != null ? BsonSerializer.Deserialize<BsonDocument>(filtersMongoDb) : null);
-            var listing = new List<BsonDocument>(); ;
+            var listing = new List<BsonDocument>();
            
             if (filters != null)
                 listing = dal.Collection.Aggregate().Match(filters).ToList();
@@ -168,14 +166,13 @@ namespace Aldabex.PollStudio.Controllers
             filtersMongoDb = (filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")"));
             DataDAL dal = new DataDAL(surveyCode);
             var filters = (filtersMongoDb != null ? BsonSerializer.Deserialize<BsonDocument>(filtersMongoDb) : null);
-            var listing = new List<BsonDocument>(); ;
+            var listing = new List<BsonDocument>();
 
             if (filters != null)
                 listing = dal.Collection.Aggregate().Match(filters).ToList();
             else
                 listing = dal.Collection.Aggregate().ToList();
 
-            var spssDal = new SpssDAL(surveyCode);
             var excelFile = dal.ExportToValueLabelExcel(listing.ToList(), type);
 
             return excelFile;
@@ -188,7 +185,7 @@ namespace Aldabex.PollStudio.Controllers
             filtersMongoDb = (filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")"));
             DataDAL dal = new DataDAL(surveyCode);
             var filters = (filtersMongoDb != null ? BsonSerializer.Deserialize<BsonDocument>(filtersMongoDb) : null);
-            var listing = new List<BsonDocument>(); ;
+            var listing = new List<BsonDocument>();
 
             if (filters != null)
                 listing = dal.Collection.Aggregate().Match(filters).ToList();
@@ -206,7 +203,7 @@ namespace Aldabex.PollStudio.Controllers
         public IHttpActionResult Save(string surveyCode, Dictionary<string, Question> qMap, bool prev = false)
         {
             ResponseDAL dal = new ResponseDAL(surveyCode, _user);
-            int quotaResult = dal.CheckQuota(surveyCode, qMap);
+            dal.CheckQuota(surveyCode, qMap);
             var results = dal.Save(qMap, false, prev);
             return Ok(results);
         }
@@ -216,12 +213,10 @@ namespace Aldabex.PollStudio.Controllers
         [Authorize]
         public object GetChoicesOrder(string surveyCode,string uniqueid, string questcode)
         {
-            ResponseDAL responsedal = new ResponseDAL(surveyCode, _user);
             var dal = new DataDAL(surveyCode);
-            var listing = new List<BsonDocument>(); ;         
             int respid = Convert.ToInt32(uniqueid);
 
-            listing = dal.Collection.Aggregate().ToList();
+            var listing = dal.Collection.Aggregate().ToList();
 
           var list = listing.Select(x => new { sys_resp_id = x.GetIntOrNull("sys_resp_id").Value, choices_ordering = x.GetString(questcode + "_ConList") }).ToList();
             var data = list.FirstOrDefault(x => respid == x.sys_resp_id);
@@ -237,7 +232,7 @@ namespace Aldabex.PollStudio.Controllers
         {
             ResponseDAL dal = new ResponseDAL(surveyCode, _user);
             int respid = Convert.ToInt32(uniqueid);
-            var results = dal.SaveOrders(questCode, respid, ordering);
+            dal.SaveOrders(questCode, respid, ordering);
             return Ok("Done");
         }
 
@@ -506,8 +501,7 @@ namespace Aldabex.PollStudio.Controllers
         public object GetQuotaData(string surveyCode,string questcode,string answer)
         {
             DataDAL dal = new DataDAL(surveyCode);
-            var listing = new List<BsonDocument>();
-            listing = dal.Collection.Aggregate().ToList();
+            var listing = dal.Collection.Aggregate().ToList();
             var list = listing.Select(x => new { sys_resp_id = x.GetIntOrNull("sys_resp_id").Value, sys_survey_status = x.GetString("sys_survey_status"), result= x.GetString(questcode)}).ToList();
             int countquota = list.Where(x=>x.sys_survey_status=="1" && x.result==answer).Count();
             PageDataWithCount pageDataWithCount = new PageDataWithCount();

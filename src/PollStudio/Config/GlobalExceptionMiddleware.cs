@@ -38,7 +38,6 @@ namespace Aldabex.Config
         {
             string reference = null;
             Exception exception;
-            IOwinRequest request = context.Request;
 
             if (ex is CustomException)
             {

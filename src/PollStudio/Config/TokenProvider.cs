@@ -28,9 +28,7 @@ namespace Aldabex.Config
                 expires: DateTime.UtcNow.AddMinutes(validity),
                 signingCredentials: GetIdentitySigningCredentials(audienceSecret));
 
-            var tokenHandler = new JwtSecurityTokenHandler().WriteToken(token);
-
-            return tokenHandler;
+            return new JwtSecurityTokenHandler().WriteToken(token);
         }
 
         private IEnumerable<Claim> CreateClaims(AuthUser user)

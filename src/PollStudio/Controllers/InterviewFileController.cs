@@ -19,7 +19,6 @@ namespace Aldabex.PollStudio.Controllers {
         [HttpGet]
         public PageDataWithCount ListWithCount(string surveyCode, string filters = null, string filtersMongoDb = null, int pageNo = 0, int pageSize = 10) {
             filtersMongoDb = filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")");
-            List<InterviewFile> listInterviewFiles = new List<InterviewFile>();
 
             var InterviewFileDAL = new InterviewFileDAL(surveyCode);
 

@@ -37,8 +37,6 @@ namespace Aldabex.PollStudio.Controllers {
         [HttpGet]
         public IHttpActionResult Undelete(string ids, string surveyCode) {
             int[] arrayIds = ids.CsvToArray<int>(',');
-            string deleteId = Guid.NewGuid().ToString();
-
             int deleteCount = new DataDAL(surveyCode).Undelete(arrayIds);
 
             if (deleteCount == 0)
@@ -51,8 +49,6 @@ namespace Aldabex.PollStudio.Controllers {
         [HttpGet]
         public IHttpActionResult ChangeStatus(string ids, int status, string surveyCode) {
             int[] arrayIds = ids.CsvToArray<int>(',');
-            string deleteId = Guid.NewGuid().ToString();
-
             long modifiedCount = new DataDAL(surveyCode).ChangeStatus(arrayIds, status);
 
             if (modifiedCount == 0)
