@@ -51,10 +51,10 @@ namespace Aldabex.PollStudio.Controllers
         [Route("list-with-count")]
         public PageResult<Log> GetQueryable(ODataQueryOptions<Log> options)
         {
-            var x = options.ApplyTo(new LogDAL().GetQueryable()) as IQueryable<Log>;
+            var results = options.ApplyTo(new LogDAL().GetQueryable()) as IQueryable<Log>;
 
             var pg = new PageResult<Log>(
-                x,
+                results,
                 Request.ODataProperties().NextLink,
                 Request.ODataProperties().TotalCount);
 
@@ -144,8 +144,8 @@ namespace Aldabex.PollStudio.Controllers
         [Route("list")]
         public IHttpActionResult GetQueryableEmailLog()
         {
-            var logDAL = EmailLogDAL.GetQueryable();
-            return Ok(logDAL);
+            var emailLogs = EmailLogDAL.GetQueryable();
+            return Ok(emailLogs);
         }
 
     }

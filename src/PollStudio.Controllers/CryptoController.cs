@@ -22,8 +22,8 @@ namespace Aldabex.PollStudio.Controllers
         public IHttpActionResult Decrypt(string encryptedText)
         {
             Cryptography c = new Cryptography();
-            string encryptedText2 = c.Decrypt(encryptedText);
-            return Ok(encryptedText2);
+            string plainText = c.Decrypt(encryptedText);
+            return Ok(plainText);
         }
     }
 

@@ -375,7 +375,7 @@ namespace Aldabex.PollStudio.Controllers
         [Route("interview-image")]
         [HttpGet]
         [AllowAnonymous]
-        public List<RespImage> fecthImages(string surveycode)
+        public List<RespImage> FetchImages(string surveycode)
         {
           
             var fileuploadPath = FileUtil.GetInterviewFilesDir(surveycode);
@@ -419,11 +419,11 @@ namespace Aldabex.PollStudio.Controllers
                 }
                 if (surveystatus != null)
                 {
-                    string surveystatus1 = surveystatus.Answer;
-                    if (surveyCode.Contains("anubhavonline") && qTokenId != null && qTokenId.Answer != null && Convert.ToInt32(surveystatus1)==2 && qTokenId.Answer.Contains("TEST"))
+                    string statusAnswer = surveystatus.Answer;
+                    if (surveyCode.Contains("anubhavonline") && qTokenId != null && qTokenId.Answer != null && Convert.ToInt32(statusAnswer)==2 && qTokenId.Answer.Contains("TEST"))
                     {
                     }
-                    else if (Convert.ToInt32(surveystatus1) != 0)
+                    else if (Convert.ToInt32(statusAnswer) != 0)
                         return BadRequest("Survey already filled. Please close the survey.");
                 }
 
@@ -461,8 +461,8 @@ namespace Aldabex.PollStudio.Controllers
 
                     if (surveystatus != null)
                     {
-                        string surveystatus1 = surveystatus.Answer;
-                        if (Convert.ToInt32(surveystatus1) != 0)
+                        string statusAnswer = surveystatus.Answer;
+                        if (Convert.ToInt32(statusAnswer) != 0)
                             return Ok("Already Filled Survey");
                     }
                 }

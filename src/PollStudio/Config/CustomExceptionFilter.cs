@@ -52,9 +52,9 @@ namespace Aldabex.Config
 
             if (ex is HttpResponseException)
             {
-                var ty = (HttpResponseException)ex;
-                if (ty.Response != null)
-                    message += ty.Response.ToString();
+                var responseException = (HttpResponseException)ex;
+                if (responseException.Response != null)
+                    message += responseException.Response.ToString();
             }
 
             message += ex.Message;

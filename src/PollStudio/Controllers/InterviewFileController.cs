@@ -57,9 +57,9 @@ namespace Aldabex.PollStudio.Controllers {
             string tempFileDir = FileUtil.JoinPaths(FileUtil.BaseDir, "Temp");
             string[] tempFilePaths = Directory.GetFiles(tempFileDir);
             foreach (string tempFilePath in tempFilePaths) {
-                var fi1 = new FileInfo(tempFilePath);
-                DateTime creationTime1 = fi1.CreationTime;
-                if((DateTime.Now - creationTime1).TotalHours >= 2) {
+                var fileInfo = new FileInfo(tempFilePath);
+                DateTime creationTime = fileInfo.CreationTime;
+                if((DateTime.Now - creationTime).TotalHours >= 2) {
                     File.Delete(tempFilePath);
                 }
             }

@@ -15,7 +15,7 @@ namespace Aldabex.PollStudio.Controllers {
     public class TestController : ApiController {
         [Route(""), AllowAnonymous]
         [HttpGet]
-        public IHttpActionResult CheckMediaFiles() {
+        public IHttpActionResult Ping() {
             return Ok("ho");
         }
 
