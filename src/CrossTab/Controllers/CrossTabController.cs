@@ -21,8 +21,8 @@ namespace Aldabex.CrossTab.Controllers
         [HttpGet]
         public IHttpActionResult CrossTabSingleResp(string surveyCode, string bannerQuest = null, string stubQuest = null)
         {
-            VariableLabelDAL VariableLabelDAL = new VariableLabelDAL(surveyCode);
-            var DataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
+            VariableLabelDAL variableLabelDAL = new VariableLabelDAL(surveyCode);
+            var dataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
             var BannerValues = new List<string>();
             var StubValues = new List<string>();
             var listBanVariableLables = new List<VariableLabel>();
@@ -37,7 +37,7 @@ namespace Aldabex.CrossTab.Controllers
                 BannerValues = bannerQuest.Split(',').ToList();
                 foreach (var banner in BannerValues)
                 {
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => banner == x.QuestCode).ToList();
+                    var lstVariableLabel = variableLabelDAL.GetQueryable().ToList().Where(x => banner == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var vl in lstVariableLabel)
@@ -55,7 +55,7 @@ namespace Aldabex.CrossTab.Controllers
                 StubValues = stubQuest.Split(',').ToList();
                 foreach (var stub in StubValues)
                 {
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => stub == x.QuestCode).ToList();
+                    var lstVariableLabel = variableLabelDAL.GetQueryable().ToList().Where(x => stub == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var genVl in lstVariableLabel)
@@ -75,7 +75,7 @@ namespace Aldabex.CrossTab.Controllers
                 {
                     foreach (var vl in listVariableLables)
                     {
-                        TableTemp = DataHelper.CrossTabTable(vl, listBanVariableLables[0], listVariableLables, listBanVariableLables, null, null, null, true);
+                        TableTemp = dataHelper.CrossTabTable(vl, listBanVariableLables[0], listVariableLables, listBanVariableLables, null, null, null, true);
                         listTable.Add(TableTemp);
                     }
                 }
@@ -87,11 +87,11 @@ namespace Aldabex.CrossTab.Controllers
                 foreach (var vl in listBanVariableLables)
                 {
                     //generate Table
-                    TableTemp = DataHelper.FreqSingleRespTable(vl, null, null, true);
+                    TableTemp = dataHelper.FreqSingleRespTable(vl, null, null, true);
                     TableTemp.bannerActive = true;
-                    var countAll = DataHelper.CountAll(null);
+                    var countAll = dataHelper.CountAll(null);
                     TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
-                    var dataPoints = DataHelper.PercSingleResp(vl, null, false);
+                    var dataPoints = dataHelper.PercSingleResp(vl, null, false);
                     TableTemp.Banners[0].Values = dataPoints.Values.ToList();
 
                     listTable.Add(TableTemp);
@@ -102,11 +102,11 @@ namespace Aldabex.CrossTab.Controllers
                 foreach (var vl in listVariableLables)
                 {
                     //generate Table
-                    TableTemp = DataHelper.FreqSingleRespTable(vl, null, null, true);
+                    TableTemp = dataHelper.FreqSingleRespTable(vl, null, null, true);
                     TableTemp.stubActive = true;
-                    var countAll = DataHelper.CountAll(null);
+                    var countAll = dataHelper.CountAll(null);
                     TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
-                    var dataPoints = DataHelper.PercSingleResp(vl, null, false);
+                    var dataPoints = dataHelper.PercSingleResp(vl, null, false);
                     TableTemp.Banners[0].Values = dataPoints.Values.ToList();
                     listTable.Add(TableTemp);
                 }
@@ -119,10 +119,10 @@ namespace Aldabex.CrossTab.Controllers
         [HttpGet]
         public IHttpActionResult GetTopLineReport(string surveyCode, string bannerQuest = null, string stubQuest = null)
         {
-            VariableLabelDAL VariableLabelDAL = new VariableLabelDAL(surveyCode);
-            var DataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
-            var SurveyDAL = new SurveyDAL();
-            var Survey = SurveyDAL.GetDetails(surveyCode);
+            VariableLabelDAL variableLabelDAL = new VariableLabelDAL(surveyCode);
+            var dataHelper = new PollStudioHelpers.Helpers.DataHelper(surveyCode);
+            var surveyDAL = new SurveyDAL();
+            var survey = surveyDAL.GetDetails(surveyCode);
             var listTable = new List<Table>();
 
 
@@ -134,20 +134,20 @@ namespace Aldabex.CrossTab.Controllers
                     ? null
                     : BsonSerializer.Deserialize<BsonDocument>(query);
 
-            if (Survey.Questionnaire.Questions.Count > 0)
+            if (survey.Questionnaire.Questions.Count > 0)
             {
                 // Parent Questions Loop
-                for (int i = 0; i < Survey.Questionnaire.Questions.Count; i++)
+                for (int i = 0; i < survey.Questionnaire.Questions.Count; i++)
                 {
                     // Banner values
                     var BannerValues = new List<string>();
-                    Question Quest = new Question();
+                    Question quest = new Question();
                     var listVariableLables = new List<VariableLabel>();
                     var listBanVariableLables = new List<VariableLabel>();
                     VariableLabel VariableLabelVar = null;
                     VariableLabel VariableLabelVarOpen = null;
-                    Quest = Survey.Questionnaire.Questions[i];
-                    var lstVariableLabel = VariableLabelDAL.GetQueryable().ToList().Where(x => Quest.Code == x.QuestCode).ToList();
+                    quest = survey.Questionnaire.Questions[i];
+                    var lstVariableLabel = variableLabelDAL.GetQueryable().ToList().Where(x => quest.Code == x.QuestCode).ToList();
                     if (lstVariableLabel.Count > 0)
                     {
                         foreach (var vl in lstVariableLabel)
@@ -159,66 +159,66 @@ namespace Aldabex.CrossTab.Controllers
 
                     // Generating Table
                     Table TableTemp = null;
-                    if (Quest.Type == "OpenEnd")
+                    if (quest.Type == "OpenEnd")
                     {
                         foreach (var vl in listVariableLables)
                         {
-                            TableTemp = DataHelper.FreqOpenEndRespTable(vl, expressionFilterQuery, null, true);
-                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            TableTemp = dataHelper.FreqOpenEndRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = dataHelper.PercSingleResp(vl, expressionFilterQuery, false);
                             TableTemp.Banners[0].Values = dataPoints.Values.ToList();
                             TableTemp.Type = "OpenEnd";
-                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            var countAll = dataHelper.CountAll(expressionFilterQuery);
                             TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
                             listTable.Add(TableTemp);
                         }
                     }
-                    if (Quest.Type == "SingleSelect")
+                    if (quest.Type == "SingleSelect")
                     {
                         foreach (var vl in listVariableLables)
                         {
-                            TableTemp = DataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
-                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            TableTemp = dataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = dataHelper.PercSingleResp(vl, expressionFilterQuery, false);
                             TableTemp.Banners[0].Values = dataPoints.Values.ToList();
                             TableTemp.Type = "SingleSelect";
-                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            var countAll = dataHelper.CountAll(expressionFilterQuery);
                             TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
                             listTable.Add(TableTemp);
                         }
                     }
-                    if (Quest.Type == "MultiSelect")
+                    if (quest.Type == "MultiSelect")
                     {
-                        TableTemp = DataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
-                        var dataPoints = DataHelper.PercMultiResp(listVariableLables, expressionFilterQuery, null, true);
+                        TableTemp = dataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
+                        var dataPoints = dataHelper.PercMultiResp(listVariableLables, expressionFilterQuery, null, true);
                         TableTemp.Banners[0].Values = dataPoints.Values.ToList();
-                        TableTemp.Banners[0].Id = Quest.Code;
-                        TableTemp.Banners[0].Name = Quest.Text;
+                        TableTemp.Banners[0].Id = quest.Code;
+                        TableTemp.Banners[0].Name = quest.Text;
                         TableTemp.Type = "MultiSelect";
-                        var countAll = DataHelper.CountAll(expressionFilterQuery);
+                        var countAll = dataHelper.CountAll(expressionFilterQuery);
                         TableTemp.Banners[0].Base = Convert.ToInt32(countAll);
                         listTable.Add(TableTemp);
                     }
-                    if (Quest.Type == "Grid")
+                    if (quest.Type == "Grid")
                     {
                         var tab = new Table();
                         var AllTables = new List<Table>();
                         foreach (var vl in listVariableLables)
                         {
-                            tab = DataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
-                            var dataPoints = DataHelper.PercSingleResp(vl, expressionFilterQuery, false);
+                            tab = dataHelper.FreqSingleRespTable(vl, expressionFilterQuery, null, true);
+                            var dataPoints = dataHelper.PercSingleResp(vl, expressionFilterQuery, false);
                             tab.Banners[0].Values = dataPoints.Values.ToList();
                             tab.Type = "SingleSelect";
-                            var countAll = DataHelper.CountAll(expressionFilterQuery);
+                            var countAll = dataHelper.CountAll(expressionFilterQuery);
                             tab.Banners[0].Base = Convert.ToInt32(countAll);
                             AllTables.Add(tab);
                         }
-                        TableTemp = DataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
+                        TableTemp = dataHelper.FreqMultiRespTable(listVariableLables, expressionFilterQuery, null, null, true);
                         TableTemp.Banners.Clear();
                         foreach (var z in AllTables)
                         {
                             TableTemp.Banners.Add(z.Banners[0]);
                         }
                         TableTemp.Type = "Grid";
-                        TableTemp.QuestText = "[" + Quest.Code + " : Grid] " + Quest.Text;
+                        TableTemp.QuestText = "[" + quest.Code + " : Grid] " + quest.Text;
                         listTable.Add(TableTemp);
                     }
                 }

@@ -20,20 +20,20 @@ namespace Aldabex.PollStudio.Controllers {
         public PageDataWithCount ListWithCount(string surveyCode, string filters = null, string filtersMongoDb = null, int pageNo = 0, int pageSize = 10) {
             filtersMongoDb = filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")");
 
-            var InterviewFileDAL = new InterviewFileDAL(surveyCode);
+            var interviewFileDAL = new InterviewFileDAL(surveyCode);
 
-            var ListDataProperties = InterviewFileDAL.GetFileData(surveyCode);
-            InterviewFileDAL.RenameMediaFiles(ListDataProperties);
+            var ListDataProperties = interviewFileDAL.GetFileData(surveyCode);
+            interviewFileDAL.RenameMediaFiles(ListDataProperties);
 
-            ListDataProperties = InterviewFileDAL.GetFileData(surveyCode, filtersMongoDb);
+            ListDataProperties = interviewFileDAL.GetFileData(surveyCode, filtersMongoDb);
 
 
-            var ListInterviewFile = InterviewFileDAL.GetMediaFiles(ListDataProperties, filters);
+            var ListInterviewFile = interviewFileDAL.GetMediaFiles(ListDataProperties, filters);
 
-            PageDataWithCount PageDataWithCount = new PageDataWithCount();
-            PageDataWithCount.Data = ListInterviewFile.OrderBy(x => x.RespId).ThenBy(x => x.QuestCode).Skip(pageSize * pageNo).Take(pageSize).ToList();
-            PageDataWithCount.Count = ListInterviewFile.Count();
-            return PageDataWithCount;
+            PageDataWithCount pageDataWithCount = new PageDataWithCount();
+            pageDataWithCount.Data = ListInterviewFile.OrderBy(x => x.RespId).ThenBy(x => x.QuestCode).Skip(pageSize * pageNo).Take(pageSize).ToList();
+            pageDataWithCount.Count = ListInterviewFile.Count();
+            return pageDataWithCount;
         }
 
         [Route("download")]
@@ -42,10 +42,10 @@ namespace Aldabex.PollStudio.Controllers {
         public HttpResponseMessage Download(string surveyCode, string filters = null, string filtersMongoDb = null) {
 
             filtersMongoDb = filtersMongoDb == null ? null : filtersMongoDb.Replace("\"ISODate(", "ISODate(\"").Replace("000Z)\"", "000Z\")");
-            var InterviewFileDAL = new InterviewFileDAL(surveyCode);
+            var interviewFileDAL = new InterviewFileDAL(surveyCode);
 
-            var ListDataProperties = InterviewFileDAL.GetFileData(surveyCode, filtersMongoDb);
-            var ListInterviewFile = InterviewFileDAL.GetMediaFiles(ListDataProperties, filters);
+            var ListDataProperties = interviewFileDAL.GetFileData(surveyCode, filtersMongoDb);
+            var ListInterviewFile = interviewFileDAL.GetMediaFiles(ListDataProperties, filters);
 
             var renamedMediaDir = FileUtil.JoinPaths(FileUtil.FilesDir, surveyCode, "MediaFiles", "RenamedFiles");
             string[] filePaths = Directory.GetFiles(renamedMediaDir);
